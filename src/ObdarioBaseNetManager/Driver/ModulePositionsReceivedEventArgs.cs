@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using IndoorLocator.Api;
+
+namespace OBRELIA.Obdario.NetManager.Driver
+{
+	public class ModulePositionsReceivedEventArgs : EventArgs
+	{
+		public uint ModuleAddress { get; internal set; }
+		public int DbId { get; internal set; }
+		public IList<GprmcData> Positions { get; internal set; }
+	}
+}
