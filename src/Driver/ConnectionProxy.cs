@@ -257,7 +257,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                 return null;
 
             var lowerLogBound = memoryPartition.LowerLogBound;
-            var upperLogBound = memoryPartition.NewestLogEntryPos;
+            var upperLogBound = memoryPartition.UpperLogBound;
             var endMarkerReached = Connection.Capabilities.UsesLargeMemory()
                 ? Connection.ReadLogEntryFromFlash(memoryPartition.UpperLogBound, readClockBeforeIfNeeded: true).IsEndMarker()
                 : Connection.ReadLogEntryFromEEProm(memoryPartition.UpperLogBound).IsEndMarker();

@@ -31,7 +31,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
     }
 
     public CellularDriver(string mekmName, Guid mekmId, IPEndPoint localEp)
-      : base(mekmName, mekmId)
+      : base(mekmName, mekmId, false, true, true)
     {
       Log.InfoFormat($"Constructor IP {localEp}");
       _localEp = localEp;

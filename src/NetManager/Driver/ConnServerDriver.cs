@@ -23,7 +23,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
     private TcpListener _listener;
 
     public ConnServerDriver(string mekmName, Guid mekmId, IPEndPoint localEp)
-      : base(mekmName, mekmId)
+      : base(mekmName, mekmId, false, true, true)
     {
       Log.InfoFormat($"Constructor IP {localEp}");
       _localEp = localEp;

@@ -589,7 +589,7 @@ namespace OBRELIA.Obdario.NetManager.Driver {
       if (_performAccConfig) {
         if (_performAccConfig && this is Ap3201Driver && (proxy.AccMode & AccMode.ConnectableAndVisible) != 0) {
           Log.Warn("Workaround active: Active modules forced to not visible");
-          proxy.AccMode &= ~AccMode.Visible;
+          proxy.AccMode &= ~AccMode.ConnectableAndVisible;
         }
         proxy.SendAccConfig();
       } else {

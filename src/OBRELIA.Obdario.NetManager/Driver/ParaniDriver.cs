@@ -48,6 +48,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             : base(mekmName, mekmId, modulesAreActive)
         {
             _listenEp = listenEp;
+            AccessPointAddress = accessPointHostName;
             _parani = new ParaniConnection(accessPointHostName);
             _parani.LoggedIn += AccessPointOnLoggedIn;
             _parani.ModuleFound += ParaniOnModuleFound;
@@ -323,7 +324,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
 
             // Ghost Timeout for Connection
             TargetModules[address.MacAddress] = nextTry;
-            var delimiteredMac = NetManager.Util.Net.NetUtil.CreateDelimitedMac(address.MacAddress, ':');
+            var delimiteredMac = Util.Net.NetUtil.CreateDelimitedMac(address.MacAddress, ':');
             
             if (!_commandQueue.Contains("CONN " + delimiteredMac))
             {

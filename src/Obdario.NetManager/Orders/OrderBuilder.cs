@@ -4,8 +4,6 @@ using System.Reflection;
 using log4net;
 using MekmDataSetDa.DataSetDaTableAdapters;
 using OBRELIA.Obdario.NetManager.Driver;
-using OBRELIA.Obdario.NetManager.Driver.SensorAccessPoint;
-using OBRELIA.Obdario.NetManager.Hybrid;
 using OBRELIA.Obdario.NetManager.Mekm;
 using OBRELIA.Obdario.NetManager.Orders.OrderParts;
 using OBRELIA.Obdario.Hybrid;
@@ -116,7 +114,7 @@ namespace OBRELIA.Obdario.NetManager.Orders
                 // Get the lock status (was skipping this for manufacturing wake-up
                 // because old version of mekm would possibly crash.) 
                 result.Add(new GetStatus(StatusTargetField.BeforeOrder, _daStateRow));
-                if (0 != (OrderType & OrderTypes.ReadAndClearSCLogAndAlarm))
+                if (0 != (OrderType & OrderTypes.ClearCrash))
                 {
                     result.Add(new ClearCrash());
                 }
@@ -129,7 +127,7 @@ namespace OBRELIA.Obdario.NetManager.Orders
                 // used to work. 
 
                 // Process BTR order
-                if (0 != (OrderType & OrderTypes.ReadBtrAndShift) && !firstInitOrModuleChange)
+                if (0 != (OrderType & OrderTypes.SetBtr) && !firstInitOrModuleChange)
                 {
                     result.Add(new ShiftBtr(_daStateRow.RuntimeCounter, _daStateRow.EffectiveCounter));
                 }
@@ -147,7 +145,7 @@ namespace OBRELIA.Obdario.NetManager.Orders
                 }
 
                 // Read the Btr?
-                if (0 != (OrderType & OrderTypes.ReadBtr) || 0 != (OrderType & OrderTypes.ReadBtrAndShift))
+                if (0 != (OrderType & OrderTypes.ReadBtr) || 0 != (OrderType & OrderTypes.SetBtr))
                 {
                     result.Add(new ReadBtr(_daStateRow));
                 }
@@ -218,7 +216,7 @@ namespace OBRELIA.Obdario.NetManager.Orders
             result.Add(new ReadTime(_daStateRow));
 
             // Write the CFG BYTE(s) order
-            if (0 != (OrderType & OrderTypes.WriteConfig))
+            if (0 != (OrderType & OrderTypes.Config))
             {
                 result.Add(new WriteConfig(_daUpdateRow, _daConfigurationRow, _daStateRow));
                 if (!_daConfigurationRow.IsSmartLockV2CfgNull())
@@ -228,13 +226,13 @@ namespace OBRELIA.Obdario.NetManager.Orders
             }
 
             // Write Alarm Config Byte?
-            if (0 != (OrderType & OrderTypes.WriteAlarm))
+            if (0 != (OrderType & OrderTypes.ConfigAlarm))
             {
                 result.Add(new WriteAlarmConfig(_daConfigurationRow, firstInitOrModuleChange));
             }
 
             // Bulk Cfg (CFG + COUNT + Miniplus Mæssig_Start) or Alarm
-            if ((0 != (OrderType & OrderTypes.WriteConfig)) || (0 != (OrderType & OrderTypes.WriteAlarm)))
+            if ((0 != (OrderType & OrderTypes.Config)) || (0 != (OrderType & OrderTypes.ConfigAlarm)))
             {
                 result.Add(new ResetHybrid());
             }
@@ -269,19 +267,19 @@ namespace OBRELIA.Obdario.NetManager.Orders
             }
 
             // Write departure control texts
-            if (0 != (OrderType & OrderTypes.DepartureControlTexts))
+            if (0 != (OrderType & OrderTypes.DepartureControl))
             {
                 result.Add(new WriteDepartureControlTexts(_daUpdateRow, _daDepartureControlDataTable));
             }
             
             // Mek plus if needed?
-            if (0 != (OrderType & OrderTypes.WriteConfig) && (IsMekHybrid ?? false))
+            if (0 != (OrderType & OrderTypes.Config) && (IsMekHybrid ?? false))
             {
                 result.Add(new WriteModPlusConfigByte1(_daConfigurationRow));
             }
 
             // Master count
-            if (0 != (OrderType & OrderTypes.WriteConfig) ||
+            if (0 != (OrderType & OrderTypes.Config) ||
                 0 != (OrderType & OrderTypes.PartitionEeprom) ||
                 0 != (OrderType & OrderTypes.CellsDiff) ||
                 0 != (OrderType & OrderTypes.CellsFull) ||
@@ -306,22 +304,22 @@ namespace OBRELIA.Obdario.NetManager.Orders
                 result.Add(new SetRepairMode(true));
             }
 
-            if (0 != (OrderType & OrderTypes.CS3TeachStart))
+            if (0 != (OrderType & OrderTypes.CsIIITeachStart))
             {
                 result.Add(new TeachStart(_daStateRow));
             }
 
-            if (0 != (OrderType & OrderTypes.CS3TeachStopAndReadProfile))
+            if (0 != (OrderType & OrderTypes.CsIIITeachStop))
             {
                 result.Add(new TeachStopAndReadProfile(_daStateRow));
             }
 
-            if (_cs3Equipped || 0 != (OrderType & OrderTypes.CS3WriteProfile))
+            if (_cs3Equipped || 0 != (OrderType & OrderTypes.ConfigCs))
             {
                 result.Add(new GetCs3Status(_daStateRow));
             }
 
-            if (0 != (OrderType & OrderTypes.CS3WriteProfile))
+            if (0 != (OrderType & OrderTypes.ConfigCs))
             {
                 result.Add(new WriteCs3Config(_daCsProfileDataTable, _daStateRow));
             }

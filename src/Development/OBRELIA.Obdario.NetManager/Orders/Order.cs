@@ -166,7 +166,7 @@ namespace OBRELIA.Obdario.NetManager.Orders
                 throw new ArgumentException("DaReadLog must not be empty when ReadLog is active");
             }
 
-            if (((int)orderType & (int)OrderTypes.ChangeLogSize) > 0)
+            if (((int)orderType & (int)OrderTypes.PartitionEeprom) > 0)
             {
                 if (DataSet.DaConfiguration.Rows.Count < 1)
                 {
@@ -187,25 +187,25 @@ namespace OBRELIA.Obdario.NetManager.Orders
             // helper constants for clarity
             bool csIII = !daOrdersRow.IsCSIIINull() && daOrdersRow.CSIII;
 
-            if (((int) orderType & (int)OrderTypes.TeachStart) > 0 && !csIII)
+            if (((int) orderType & (int)OrderTypes.CsIIITeachStart) > 0 && !csIII)
             {
                 throw new ArgumentException("Cannot start teach without Cs3");
             }
 
-            if (((int) orderType & (int) OrderTypes.TeachEnd) > 0 && !csIII)
+            if (((int) orderType & (int) OrderTypes.CsIIITeachStop) > 0 && !csIII)
             {
                 throw new ArgumentException("Cannot start teach without Cs3");
             }
 
-            if (((int) orderType & (int) OrderTypes.TeachStart) > 0 &&
-                ((int) orderType & (int) OrderTypes.TeachEnd) > 0)
+            if (((int) orderType & (int) OrderTypes.CsIIITeachStart) > 0 &&
+                ((int) orderType & (int) OrderTypes.CsIIITeachStop) > 0)
             {
                 throw new ArgumentException("Start and stop teach in the same order");
             }
 
 
-            if (((int) orderType & (int) OrderTypes.FlashApp) > 0 ||
-                ((int) orderType & (int) OrderTypes.FlashBooter) > 0)
+            if (((int) orderType & (int) OrderTypes.FlashHybridD) > 0 ||
+                ((int) orderType & (int) OrderTypes.FlashHybridFOrSmartLock) > 0)
             {
                 if (FirmwareBundle == null)
                 {
@@ -226,7 +226,7 @@ namespace OBRELIA.Obdario.NetManager.Orders
             DataSet.DaOrders[0].ExecutionStartTime = DateTime.Now;
             var orderContext = new OrderContext();
 
-            if (DetectedBootloaderType == BootloaderType.Standard)
+            if (DetectedBootloaderType == BootloaderType.None)
             {
                 var mekmMasterEntry = Connection.ReadMekmMaster();
                 orderContext.UpdateNrInModule = mekmMasterEntry.UpdateNr;

@@ -11,7 +11,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 		private readonly bool _activateRepairMode;
 
 		public SetRepairMode(bool activate)
-			: base(activate ? OrderTypes.ActivateRepairMode : OrderTypes.DeactivateRepairMode)
+			: base(activate ? OrderTypes.SetRepairMode : OrderTypes.ClearRepairMode)
 		{
 		    _activateRepairMode = activate;
 		}

@@ -40,6 +40,11 @@ namespace OBRELIA.Obdario.NetManager.Driver
 
         internal abstract AbstractAccessPointConnection AccessPoint { get; }
 
+        /// <summary>
+        ///     Host name or IP address of the access point
+        /// </summary>
+        public string AccessPointAddress { get; protected set; }
+
         public List<string> MacFilter
         {
             get

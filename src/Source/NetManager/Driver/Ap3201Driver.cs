@@ -22,6 +22,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
         {
             Log.Debug(
                 $"Creating AP3201 Driver \"{mekmName}\" {accessPointHostname}:default Active={modulesAreActive}");
+            AccessPointAddress = accessPointHostname;
             _ap3201 = new Ap3201Connection(accessPointHostname)
             {
                 DriverNdc = DriverNdc

@@ -35,7 +35,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             ConnectionClosedBeforeGoodbyeAcc = 0x50
         }
 
-        internal DriverErrorEventArgs(DriverErrorLevel errorLevel, DriverErrorType type, object[] param)
+        internal DriverErrorEventArgs(DriverErrorLevel errorLevel, DriverErrorType type, params object[] param)
         {
             ErrorLevel = errorLevel;
             ErrorType = type;

@@ -72,7 +72,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
 						}
 					}
 					if (driverOrCrashCulpritTransponder.HasValue) if (crashLogPos.HasValue || !findCrashEntry) break;
-					startPos = memP.CalculateLogOverflow(startPos - 1);
+					startPos = memP.CalculateLogOverflow(startPos + 1);
 				}
 			}
 			return new LogStatusInformation

@@ -1,0 +1,221 @@
+// The host's (MEKM's) part, and no more: configures logging, registers the host services, sets the data provider,
+// creates the driver named on the command line, and on ConnectionReady prints what the connection says, makes the
+// proxy calls or runs the order named on the command line, prints the results, then stops the driver.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using MekmApi.Common;
+using MekmApi.EasyReport.Api.Services;
+using MekmApi.Mekm.Api.Services;
+using OBRELIA.Obdario.IndoorLocator.Api;
+using OBRELIA.Obdario.NetManager;
+using OBRELIA.Obdario.NetManager.Driver;
+
+internal static class Program
+{
+    private static readonly List<string> Calls = new List<string>();
+    private static readonly List<KeyValuePair<string, string>> Firmware = new List<KeyValuePair<string, string>>();
+    private static string _orderFile;
+    private static readonly ManualResetEvent Done = new ManualResetEvent(false);
+
+    private static int Main(string[] args)
+    {
+        if (args.Length < 2)
+        {
+            Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path] [--call Name[:arg,...]]... " +
+                                    "[--order file.xml] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
+                                    "[--person transponder=name]... [--timeout seconds]");
+            Console.Error.WriteLine("drivers: connserver <listenHost:port>");
+            return 2;
+        }
+        var dataProvider = new DataProvider();
+        var moduleService = new MekmModuleService();
+        var timeout = 60;
+        for (var i = 2; i < args.Length; i++)
+        {
+            var value = i + 1 < args.Length ? args[i + 1] : null;
+            switch (args[i])
+            {
+                case "--log": Logging.Configure(value); i++; break;
+                case "--call": Calls.Add(value); i++; break;
+                case "--order": _orderFile = value; i++; break;
+                case "--timeout": timeout = int.Parse(value); i++; break;
+                case "--firmware":
+                    var fw = value.Split('=');
+                    Firmware.Add(new KeyValuePair<string, string>(fw[0], fw[1]));
+                    i++;
+                    break;
+                case "--module":
+                    var m = value.Split('=');
+                    var address = uint.Parse(m[0], NumberStyles.HexNumber);
+                    dataProvider.ModuleNames[address] = m[2];
+                    moduleService.AddModule(moduleService.Modules.Count + 1, int.Parse(m[1]), (int) address, m[2]);
+                    i++;
+                    break;
+                case "--person":
+                    var p = value.Split('=');
+                    dataProvider.PersonNames[long.Parse(p[0])] = p[1];
+                    i++;
+                    break;
+                default:
+                    Console.Error.WriteLine("unknown option " + args[i]);
+                    return 2;
+            }
+        }
+
+        var indoorLocator = new IndoorLocatorService();
+        var easyReport = new EasyReportService();
+        IocUtil.Register<IIndoorLocatorService>(indoorLocator);
+        IocUtil.Register<IMekmModuleService>(moduleService);
+        IocUtil.Register<IEasyReportService>(easyReport);
+        NetManager.DataProvider = dataProvider;
+
+        var driver = CreateDriver(args[0], args[1]);
+        driver.Error += (s, e) => Console.WriteLine($"Error: {e.ErrorLevel} {e.ErrorType} {string.Join(", ", e.Param)} {e.Exception?.Message}");
+        driver.ModuleInfo += (s, e) => Console.WriteLine($"ModuleInfo: {e.CurrentAction} {e.ModuleAddress}");
+        driver.ConnectionReady += OnConnectionReady;
+        driver.Start();
+        var ok = Done.WaitOne(TimeSpan.FromSeconds(timeout));
+        if (!ok)
+        {
+            Console.WriteLine("No connection within " + timeout + " s");
+        }
+        driver.Stop();
+        driver.Dispose();
+
+        Console.WriteLine("Host services received:");
+        foreach (var report in indoorLocator.ModuleStatusReports)
+        {
+            var e = report.Event;
+            Console.WriteLine($"  ModuleStatusEvent: module {e.ModuleId.ModuleAddress:X4} db {e.ModuleId.DbID} name {e.VehicleName} " +
+                              $"driver {e.DriverName} status {e.Status} remote {e.RemoteAddress} AP {e.WifiAccessPointAddress} " +
+                              $"icons {string.Join("/", e.MekmStatusIcons ?? new string[0])} position {report.Position}");
+        }
+        foreach (var position in dataProvider.Positions)
+        {
+            Console.WriteLine("  Position: " + position);
+        }
+        foreach (var crash in easyReport.Crashes)
+        {
+            Console.WriteLine("  Easy Report crash: " + crash);
+        }
+        return ok ? 0 : 1;
+    }
+
+    private static ObreliaDriver CreateDriver(string name, string address)
+    {
+        switch (name)
+        {
+            case "connserver":
+                return new ConnServerDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
+            default:
+                throw new ArgumentException("unknown driver " + name);
+        }
+    }
+
+    private static void OnConnectionReady(object sender, ConnectionReadyEventArgs e)
+    {
+        try
+        {
+            Console.WriteLine($"ConnectionReady: module {e.ModuleAddress:X4} type {e.ModuleType} version {e.ModuleVersion} " +
+                              $"db {e.DbId} update {e.UpdateNr} remote {e.RemoteAddress} bootloader {e.IsBootloaderActive} {e.DetectedBootloader}");
+            Console.WriteLine($"  driver transponder {e.DriverTransponder} crash time {e.CrashLogTime} flashed {e.FlashedSuccessfully}");
+            var proxy = e.Proxy;
+            proxy.OrderProgress += (s, p) => Console.WriteLine($"Progress: {p.StepsCompleted}/{p.StepsTotal} {p.PercentDone}%");
+            proxy.Error += (s, err) => Console.WriteLine($"Proxy error: {err.ErrorType} {string.Join(", ", err.Param)}");
+            foreach (var call in Calls)
+            {
+                try
+                {
+                    Console.WriteLine($"{call} = {Describe(Call(proxy, call))}");
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"{call} failed: {ex.GetType().Name} {ex.Message}");
+                }
+            }
+            foreach (var fw in Firmware)
+            {
+                using (var stream = File.OpenRead(fw.Value))
+                {
+                    typeof(ConnectionProxy).GetMethod("LoadFirmware" + fw.Key).Invoke(proxy, new object[] { stream });
+                }
+            }
+            if (_orderFile != null)
+            {
+                var result = proxy.ExecuteOrder(File.ReadAllText(_orderFile));
+                Console.WriteLine($"Order success {result.Success} reason {result.Reason?.GetType().Name} {result.Reason?.Message}");
+                Console.WriteLine(result.DataXml);
+            }
+        }
+        finally
+        {
+            Done.Set();
+        }
+    }
+
+    private static object Call(ConnectionProxy proxy, string call)
+    {
+        var parts = call.Split(new[] { ':' }, 2);
+        var args = parts.Length > 1 ? parts[1].Split(',') : new string[0];
+        var method = typeof(ConnectionProxy).GetMethods().First(m => m.Name == parts[0] && m.GetParameters().Length == args.Length);
+        var values = method.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
+        return method.Invoke(proxy, values);
+    }
+
+    private static object Convert(string text, Type type)
+    {
+        var underlying = Nullable.GetUnderlyingType(type);
+        if (underlying != null)
+        {
+            return text.Length == 0 ? null : Convert(text, underlying);
+        }
+        return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+    }
+
+    private static string Describe(object value)
+    {
+        if (value == null || value is string || value.GetType().IsPrimitive || value is DateTime)
+        {
+            return value?.ToString() ?? "null";
+        }
+        var properties = value.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0);
+        return "{ " + string.Join(", ", properties.Select(p => p.Name + " = " + p.GetValue(value))) + " }";
+    }
+
+    private sealed class DataProvider : INetManagerDataProvider
+    {
+        public readonly Dictionary<uint, string> ModuleNames = new Dictionary<uint, string>();
+        public readonly Dictionary<long, string> PersonNames = new Dictionary<long, string>();
+        public readonly List<string> Positions = new List<string>();
+
+        public string GetModuleName(uint moduleAddress, int dbId)
+        {
+            return ModuleNames.TryGetValue(moduleAddress, out var name) ? name : null;
+        }
+
+        public bool IsModuleCurrentlyNeeded(uint moduleAddress, string gpsPosition, bool supportsGpsLog)
+        {
+            return true;
+        }
+
+        public IEnumerable<string> GetModuleStatusIcons(uint moduleAddress, int dbId)
+        {
+            return ModuleNames.ContainsKey(moduleAddress) ? new[] { "known" } : new string[0];
+        }
+
+        public string GetPersonNameByTransponder(long transponderId)
+        {
+            return PersonNames.TryGetValue(transponderId, out var name) ? name : null;
+        }
+
+        public void ReportModulePosition(uint moduleAddress, int dbId, string positionText)
+        {
+            Positions.Add($"{moduleAddress:X4} db {dbId}: {positionText}");
+        }
+    }
+}
