@@ -133,9 +133,9 @@ internal static class Program
                 {
                     Console.WriteLine($"{call} = {Describe(Call(proxy, call))}");
                 }
-                catch (Exception ex)
+                catch (System.Reflection.TargetInvocationException ex)
                 {
-                    Console.WriteLine($"{call} failed: {ex.GetType().Name} {ex.Message}");
+                    Console.WriteLine($"{call} failed: {ex.InnerException.GetType().Name} {ex.InnerException.Message}");
                 }
             }
             foreach (var fw in Firmware)
@@ -179,7 +179,7 @@ internal static class Program
 
     private static string Describe(object value)
     {
-        if (value == null || value is string || value.GetType().IsPrimitive || value is DateTime)
+        if (value == null || value is string || value.GetType().IsPrimitive || value.GetType().IsEnum || value is DateTime)
         {
             return value?.ToString() ?? "null";
         }
