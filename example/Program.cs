@@ -26,7 +26,7 @@ internal static class Program
     {
         if (args.Length < 2)
         {
-            Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path] [--call Name[:arg,...]]... " +
+            Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path | --telnet port] [--level ALL|NORMAL|WARN] [--call Name[:arg,...]]... " +
                                     "[--order file.xml] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
                                     "[--person transponder=name]... [--timeout seconds]");
             Console.Error.WriteLine("drivers: connserver <listenHost:port>");
@@ -41,6 +41,8 @@ internal static class Program
             switch (args[i])
             {
                 case "--log": Logging.Configure(value); i++; break;
+                case "--telnet": Logging.TelnetPort = int.Parse(value); Logging.ConfigureTelnetOnly(); i++; break;
+                case "--level": Logging.SetLevel((Logging.ObreliaDebugLevel)Enum.Parse(typeof(Logging.ObreliaDebugLevel), value)); i++; break;
                 case "--call": Calls.Add(value); i++; break;
                 case "--order": _orderFile = value; i++; break;
                 case "--timeout": timeout = int.Parse(value); i++; break;
@@ -88,6 +90,9 @@ internal static class Program
         driver.Dispose();
 
         Console.WriteLine("Host services received:");
+        Console.WriteLine($"  drivers created {indoorLocator.DriversCreated.Count}, started {indoorLocator.DriversStarted.Count}, " +
+                          $"stopped {indoorLocator.DriversStopped.Count}, destroyed {indoorLocator.DriversDestroyed.Count}, " +
+                          $"error states {string.Join(",", indoorLocator.ErrorStates.Select(e => e.IsError))}");
         foreach (var report in indoorLocator.ModuleStatusReports)
         {
             var e = report.Event;
@@ -98,6 +103,10 @@ internal static class Program
         foreach (var position in dataProvider.Positions)
         {
             Console.WriteLine("  Position: " + position);
+        }
+        foreach (var position in easyReport.Positions)
+        {
+            Console.WriteLine("  Easy Report position: " + position);
         }
         foreach (var crash in easyReport.Crashes)
         {
