@@ -121,12 +121,15 @@ namespace NetManager.Tests
             Logging.ConfigureTelnetOnly();
             using (var client = new TcpClient("127.0.0.1", Logging.TelnetPort))
             {
-                Thread.Sleep(200);
-                LogManager.GetLogger(typeof(ConnServerDriver)).Info("telnet line");
-                var reader = new StreamReader(client.GetStream());
+                // the appender accepts its clients in the background: log until the line arrives
+                for (var i = 0; i < 100 && client.Available < 40; i++)
+                {
+                    LogManager.GetLogger(typeof(ConnServerDriver)).Info("telnet line");
+                    Thread.Sleep(100);
+                }
                 client.ReceiveTimeout = 5000;
-                string line;
-                while (!(line = reader.ReadLine()).Contains("telnet line"))
+                var reader = new StreamReader(client.GetStream());
+                while (!reader.ReadLine().Contains("telnet line"))
                 {
                 }
             }
