@@ -127,6 +127,7 @@ namespace NetManager.Tests
                     LogManager.GetLogger(typeof(ConnServerDriver)).Info("telnet line");
                     Thread.Sleep(100);
                 }
+                LogManager.GetLogger(typeof(ConnServerDriver)).Info("telnet line");
                 client.ReceiveTimeout = 5000;
                 var reader = new StreamReader(client.GetStream());
                 while (!reader.ReadLine().Contains("telnet line"))
