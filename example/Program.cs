@@ -29,7 +29,7 @@ internal static class Program
             Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path] [--call Name[:arg,...]]... " +
                                     "[--order file.xml] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
                                     "[--person transponder=name]... [--timeout seconds]");
-            Console.Error.WriteLine("drivers: connserver <listenHost:port>");
+            Console.Error.WriteLine("drivers: connserver <listenHost:port>, pollip <host[,host...]> (module on TCP 10001)");
             return 2;
         }
         var dataProvider = new DataProvider();
@@ -112,6 +112,8 @@ internal static class Program
         {
             case "connserver":
                 return new ConnServerDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
+            case "pollip":
+                return new PollingIpDriver("Example", Guid.NewGuid(), address.Split(','));
             default:
                 throw new ArgumentException("unknown driver " + name);
         }
@@ -124,6 +126,10 @@ internal static class Program
             Console.WriteLine($"ConnectionReady: module {e.ModuleAddress:X4} type {e.ModuleType} version {e.ModuleVersion} " +
                               $"db {e.DbId} update {e.UpdateNr} remote {e.RemoteAddress} bootloader {e.IsBootloaderActive} {e.DetectedBootloader}");
             Console.WriteLine($"  driver transponder {e.DriverTransponder} crash time {e.CrashLogTime} flashed {e.FlashedSuccessfully}");
+            if (e.IsBootloaderActive)
+            {
+                Console.WriteLine($"  bootloader serial number {e.SmartLockSerialNumber}");
+            }
             var proxy = e.Proxy;
             proxy.OrderProgress += (s, p) => Console.WriteLine($"Progress: {p.StepsCompleted}/{p.StepsTotal} {p.PercentDone}%");
             proxy.Error += (s, err) => Console.WriteLine($"Proxy error: {err.ErrorType} {string.Join(", ", err.Param)}");

@@ -313,7 +313,7 @@ namespace NetManager.Devices
 
                 // bootloader and IO board
                 case "DetectActivatedBootloader":
-                    return Ok(_state.Bootloader.Active ? _state.Bootloader.Type : BootloaderType.None);
+                    return Ok(DetectBootloader());
                 case "AtMegaBootloaderReadSerialNumber":
                     Require(_state.Bootloader.Active && _state.Bootloader.Type.IsAtMega() &&
                             _state.Bootloader.Type != BootloaderType.Seh, name);
@@ -510,7 +510,7 @@ namespace NetManager.Devices
 
         private void RequireAcc(string command)
         {
-            Require(!_state.Capabilities.IsSmartLock() && _state.Acc.Fitted, command + " (no ACC)");
+            Require(_state.Acc.Fitted, command + " (no ACC)");
         }
 
         private void RequireCs3(string command)
@@ -1103,6 +1103,34 @@ namespace NetManager.Devices
             else
             {
                 RunImage(info);
+            }
+        }
+
+        /// <summary>
+        /// The running bootloader; a MEK hybrid's AtMega bootloader while its V6 holds a staged image ready (the V6
+        /// is flashing it) answers without its kind: Undetermined.
+        /// </summary>
+        private BootloaderType DetectBootloader()
+        {
+            if (!_state.Bootloader.Active)
+            {
+                return BootloaderType.None;
+            }
+            return _state.Bootloader.Type == BootloaderType.MekHybrid && StagedImageReady()
+                ? BootloaderType.Undetermined
+                : _state.Bootloader.Type;
+        }
+
+        /// <summary>
+        /// What the IO controller does once no connection runs: a staged image with start mode
+        /// ApplicationStartedIfIdleNoOrders is started (the module restarts with it).
+        /// </summary>
+        public void WhenIdle()
+        {
+            _state.Prepare();
+            if (_state.StagedFlash.StartMode == FirmwareStartMode.ApplicationStartedIfIdleNoOrders)
+            {
+                StartStagedImage();
             }
         }
 

@@ -338,6 +338,10 @@ namespace NetManager.Devices
 
         private void AfterConnection(string peer)
         {
+            lock (_sync)
+            {
+                new ModuleCommands(State, null).WhenIdle();
+            }
             try
             {
                 SaveState();
