@@ -20,6 +20,7 @@ internal static class Program
     private static readonly List<string> Calls = new List<string>();
     private static readonly List<KeyValuePair<string, string>> Firmware = new List<KeyValuePair<string, string>>();
     private static string _orderFile;
+    private static int _abortAt = -1;
     private static readonly ManualResetEvent Done = new ManualResetEvent(false);
 
     private static int Main(string[] args)
@@ -27,7 +28,7 @@ internal static class Program
         if (args.Length < 2)
         {
             Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path] [--call Name[:arg,...]]... " +
-                                    "[--order file.xml] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
+                                    "[--order file.xml] [--abort-at percent] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
                                     "[--person transponder=name]... [--timeout seconds]");
             Console.Error.WriteLine("drivers: connserver <listenHost:port>");
             return 2;
@@ -43,6 +44,7 @@ internal static class Program
                 case "--log": Logging.Configure(value); i++; break;
                 case "--call": Calls.Add(value); i++; break;
                 case "--order": _orderFile = value; i++; break;
+                case "--abort-at": _abortAt = int.Parse(value); i++; break;
                 case "--timeout": timeout = int.Parse(value); i++; break;
                 case "--firmware":
                     var fw = value.Split('=');
@@ -125,7 +127,14 @@ internal static class Program
                               $"db {e.DbId} update {e.UpdateNr} remote {e.RemoteAddress} bootloader {e.IsBootloaderActive} {e.DetectedBootloader}");
             Console.WriteLine($"  driver transponder {e.DriverTransponder} crash time {e.CrashLogTime} flashed {e.FlashedSuccessfully}");
             var proxy = e.Proxy;
-            proxy.OrderProgress += (s, p) => Console.WriteLine($"Progress: {p.StepsCompleted}/{p.StepsTotal} {p.PercentDone}%");
+            proxy.OrderProgress += (s, p) =>
+            {
+                Console.WriteLine($"Progress: {p.StepsCompleted}/{p.StepsTotal} {p.PercentDone}%");
+                if (_abortAt >= 0 && p.PercentDone >= _abortAt)
+                {
+                    proxy.AbortOrder();
+                }
+            };
             proxy.Error += (s, err) => Console.WriteLine($"Proxy error: {err.ErrorType} {string.Join(", ", err.Param)}");
             foreach (var call in Calls)
             {
@@ -147,9 +156,16 @@ internal static class Program
             }
             if (_orderFile != null)
             {
-                var result = proxy.ExecuteOrder(File.ReadAllText(_orderFile));
-                Console.WriteLine($"Order success {result.Success} reason {result.Reason?.GetType().Name} {result.Reason?.Message}");
-                Console.WriteLine(result.DataXml);
+                try
+                {
+                    var result = proxy.ExecuteOrder(File.ReadAllText(_orderFile));
+                    Console.WriteLine($"Order success {result.Success} reason {result.Reason?.GetType().Name} {result.Reason?.Message}");
+                    Console.WriteLine(result.DataXml);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"Order refused: {ex.GetType().Name} {ex.Message}");
+                }
             }
         }
         finally

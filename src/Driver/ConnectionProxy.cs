@@ -441,6 +441,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             catch (Exception e)
             {
                 Log.Error("Error creating order", e);
+                _currentOrder = null;
                 throw;
             }
 

@@ -221,7 +221,7 @@ namespace NetManager.Devices
                     return Ok(true);
 
                 case "WriteMemoryPartition":
-                    Require(!_state.Capabilities.UsesLargeMemory(), name);
+                    // large memory too: transponders and masters (its log lies in the flash, see BuildMemoryPartition)
                     WriteMemoryPartition(a.Get<int>(0), a.Get<int>(1), a.Get<int>(2));
                     return Ok();
 

@@ -627,7 +627,8 @@ namespace NetManager.Devices
     {
         public bool Fitted { get; set; }
 
-        public string Version { get; set; } = "ACC-WL 3.4.1";
+        /// <summary>AccGetStatus version: 4 characters firmware version, then the device (WL, BT, IPWL, IPV6, IP3G).</summary>
+        public string Version { get; set; } = "3.41WL";
 
         public AccStatusIpStatus? IpStatus { get; set; }
 

@@ -79,7 +79,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
             MemoryPartition current = Connection.ReadMemoryPartiton();
             _partitionStep++;
-            if (!_firstInitOrModuleChange && IsPartitionedAs(current, logSize, masterCount))
+            if (!_firstInitOrModuleChange && IsPartitionedAs(current, logSize, transponderCount, masterCount, largeMemory))
             {
                 Log.InfoFormat("Skipping partition (unchanged): log size {0}, {1} transponders, {2} masters",
                     logSize, transponderCount, masterCount);
@@ -108,7 +108,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
             MemoryPartition written = Connection.ReadMemoryPartiton();
             _partitionStep++;
-            if (!IsPartitionedAs(written, logSize, masterCount))
+            if (!IsPartitionedAs(written, logSize, transponderCount, masterCount, largeMemory))
             {
                 throw new ModuleErrorException(string.Format(
                     "Memory partition reads log {0:X4}-{1:X4}, {2} masters after writing log size {3}, {4} masters",
@@ -134,10 +134,14 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
             return _configRow.LogSize;
         }
 
-        private static bool IsPartitionedAs(MemoryPartition partition, int logSize, int masterCount)
+        // Large memory modules report the bounds of their flash log, not of the EEPROM log
+        private static bool IsPartitionedAs(MemoryPartition partition, int logSize, int transponderCount, int masterCount,
+            bool largeMemory)
         {
             return partition.LogPointerValid
-                   && partition.UpperLogBound - partition.LowerLogBound + 1 == logSize
+                   && (largeMemory
+                       ? partition.UpperTransponderBound == transponderCount - 1
+                       : partition.UpperLogBound - partition.LowerLogBound + 1 == logSize)
                    && partition.MaxMasterCount == masterCount;
         }
 
