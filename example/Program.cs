@@ -20,6 +20,7 @@ internal static class Program
     private static readonly List<string> Calls = new List<string>();
     private static readonly List<KeyValuePair<string, string>> Firmware = new List<KeyValuePair<string, string>>();
     private static string _orderFile;
+    private static int _abortAt = -1;
     private static readonly ManualResetEvent Done = new ManualResetEvent(false);
 
     private static int Main(string[] args)
@@ -27,7 +28,7 @@ internal static class Program
         if (args.Length < 2)
         {
             Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path | --telnet port] [--level ALL|NORMAL|WARN] [--call Name[:arg,...]]... " +
-                                    "[--order file.xml] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
+                                    "[--order file.xml] [--abort-at percent] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
                                     "[--person transponder=name]... [--timeout seconds]");
             Console.Error.WriteLine("drivers: connserver <listenHost:port>, pollip <host[,host...]> (module on TCP 10001)");
             return 2;
@@ -45,6 +46,7 @@ internal static class Program
                 case "--level": Logging.SetLevel((Logging.ObreliaDebugLevel)Enum.Parse(typeof(Logging.ObreliaDebugLevel), value)); i++; break;
                 case "--call": Calls.Add(value); i++; break;
                 case "--order": _orderFile = value; i++; break;
+                case "--abort-at": _abortAt = int.Parse(value); i++; break;
                 case "--timeout": timeout = int.Parse(value); i++; break;
                 case "--firmware":
                     var fw = value.Split('=');
@@ -140,7 +142,14 @@ internal static class Program
                 Console.WriteLine($"  bootloader serial number {e.SmartLockSerialNumber}");
             }
             var proxy = e.Proxy;
-            proxy.OrderProgress += (s, p) => Console.WriteLine($"Progress: {p.StepsCompleted}/{p.StepsTotal} {p.PercentDone}%");
+            proxy.OrderProgress += (s, p) =>
+            {
+                Console.WriteLine($"Progress: {p.StepsCompleted}/{p.StepsTotal} {p.PercentDone}%");
+                if (_abortAt >= 0 && p.PercentDone >= _abortAt)
+                {
+                    proxy.AbortOrder();
+                }
+            };
             proxy.Error += (s, err) => Console.WriteLine($"Proxy error: {err.ErrorType} {string.Join(", ", err.Param)}");
             foreach (var call in Calls)
             {
@@ -162,9 +171,16 @@ internal static class Program
             }
             if (_orderFile != null)
             {
-                var result = proxy.ExecuteOrder(File.ReadAllText(_orderFile));
-                Console.WriteLine($"Order success {result.Success} reason {result.Reason?.GetType().Name} {result.Reason?.Message}");
-                Console.WriteLine(result.DataXml);
+                try
+                {
+                    var result = proxy.ExecuteOrder(File.ReadAllText(_orderFile));
+                    Console.WriteLine($"Order success {result.Success} reason {result.Reason?.GetType().Name} {result.Reason?.Message}");
+                    Console.WriteLine(result.DataXml);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"Order refused: {ex.GetType().Name} {ex.Message}");
+                }
             }
         }
         finally
