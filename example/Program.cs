@@ -20,6 +20,7 @@ internal static class Program
     private static readonly List<string> Calls = new List<string>();
     private static readonly List<KeyValuePair<string, string>> Firmware = new List<KeyValuePair<string, string>>();
     private static string _orderFile;
+    private static readonly List<string> DriverSettings = new List<string>();
     private static readonly ManualResetEvent Done = new ManualResetEvent(false);
 
     private static int Main(string[] args)
@@ -28,8 +29,10 @@ internal static class Program
         {
             Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path] [--call Name[:arg,...]]... " +
                                     "[--order file.xml] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
-                                    "[--person transponder=name]... [--timeout seconds]");
+                                    "[--person transponder=name]... [--timeout seconds] [--set DriverProperty=value]... [--not-needed]");
             Console.Error.WriteLine("drivers: connserver <listenHost:port>");
+            Console.Error.WriteLine("         connect <moduleHost> (ConnServerDriver.ConnectToModule), btconnserver <listenHost:port>, " +
+                                    "cellular <listenHost:port>, pollingip <host>[,<host>...], easypoint <host:port>");
             return 2;
         }
         var dataProvider = new DataProvider();
@@ -56,6 +59,13 @@ internal static class Program
                     moduleService.AddModule(moduleService.Modules.Count + 1, int.Parse(m[1]), (int) address, m[2]);
                     i++;
                     break;
+                case "--set":
+                    DriverSettings.Add(value);
+                    i++;
+                    break;
+                case "--not-needed":
+                    dataProvider.Needed = false;
+                    break;
                 case "--person":
                     var p = value.Split('=');
                     dataProvider.PersonNames[long.Parse(p[0])] = p[1];
@@ -78,7 +88,23 @@ internal static class Program
         driver.Error += (s, e) => Console.WriteLine($"Error: {e.ErrorLevel} {e.ErrorType} {string.Join(", ", e.Param)} {e.Exception?.Message}");
         driver.ModuleInfo += (s, e) => Console.WriteLine($"ModuleInfo: {e.CurrentAction} {e.ModuleAddress}");
         driver.ConnectionReady += OnConnectionReady;
-        driver.Start();
+        foreach (var setting in DriverSettings)
+        {
+            Set(driver, setting);
+        }
+        try
+        {
+            driver.Start();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Start failed: {ex.GetType().Name} {ex.Message}");
+            return 1;
+        }
+        if (args[0] == "connect")
+        {
+            driver.ConnectToModule(new WlanAddress(args[1]));
+        }
         var ok = Done.WaitOne(TimeSpan.FromSeconds(timeout));
         if (!ok)
         {
@@ -112,6 +138,22 @@ internal static class Program
         {
             case "connserver":
                 return new ConnServerDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
+            case "connect":
+                // listens too (any free port); the module is dialled by ConnectToModule
+                return new ConnServerDriver("Example", Guid.NewGuid(), new IPEndPoint(IPAddress.Any, 0));
+            case "btconnserver":
+                return new OBRELIA.Obdario.NetManager.Driver.Bluetooth.BluetoothConnServerDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
+            case "cellular":
+                var cellular = new CellularDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
+                cellular.ModulePositionsReceived += (s, e) => Console.WriteLine($"ModulePositionsReceived: module {e.ModuleAddress:X4} db {e.DbId}: " +
+                                                                                string.Join(" | ", e.Positions.Select(p => p.ToMekmString())));
+                return cellular;
+            case "pollingip":
+                return new PollingIpDriver("Example", Guid.NewGuid(), address.Split(','));
+            case "easypoint":
+                var colon = address.LastIndexOf(':');
+                return new OBRELIA.Obdario.NetManager.Driver.Impl.EasyPointDriver("Example", Guid.NewGuid(), address.Substring(0, colon),
+                    int.Parse(address.Substring(colon + 1)));
             default:
                 throw new ArgumentException("unknown driver " + name);
         }
@@ -124,6 +166,10 @@ internal static class Program
             Console.WriteLine($"ConnectionReady: module {e.ModuleAddress:X4} type {e.ModuleType} version {e.ModuleVersion} " +
                               $"db {e.DbId} update {e.UpdateNr} remote {e.RemoteAddress} bootloader {e.IsBootloaderActive} {e.DetectedBootloader}");
             Console.WriteLine($"  driver transponder {e.DriverTransponder} crash time {e.CrashLogTime} flashed {e.FlashedSuccessfully}");
+            if (e.RemoteAddress is BluetoothAddress bluetooth)
+            {
+                Console.WriteLine($"  Bluetooth MAC {bluetooth.MacAddress} name {bluetooth.FriendlyName}");
+            }
             var proxy = e.Proxy;
             proxy.OrderProgress += (s, p) => Console.WriteLine($"Progress: {p.StepsCompleted}/{p.StepsTotal} {p.PercentDone}%");
             proxy.Error += (s, err) => Console.WriteLine($"Proxy error: {err.ErrorType} {string.Join(", ", err.Param)}");
@@ -167,6 +213,25 @@ internal static class Program
         return method.Invoke(proxy, values);
     }
 
+    /// <summary>"Name=value": sets the driver's property or field of that name (TimeSpan as hh:mm:ss).</summary>
+    private static void Set(ObreliaDriver driver, string setting)
+    {
+        var nameValue = setting.Split(new[] { '=' }, 2);
+        var member = driver.GetType().GetMember(nameValue[0]).Single();
+        var property = member as System.Reflection.PropertyInfo;
+        var field = member as System.Reflection.FieldInfo;
+        var type = property?.PropertyType ?? field.FieldType;
+        var value = type == typeof(TimeSpan) ? TimeSpan.Parse(nameValue[1], CultureInfo.InvariantCulture) : Convert(nameValue[1], type);
+        if (property != null)
+        {
+            property.SetValue(driver, value);
+        }
+        else
+        {
+            field.SetValue(driver, value);
+        }
+    }
+
     private static object Convert(string text, Type type)
     {
         var underlying = Nullable.GetUnderlyingType(type);
@@ -192,6 +257,7 @@ internal static class Program
         public readonly Dictionary<uint, string> ModuleNames = new Dictionary<uint, string>();
         public readonly Dictionary<long, string> PersonNames = new Dictionary<long, string>();
         public readonly List<string> Positions = new List<string>();
+        public bool Needed = true;
 
         public string GetModuleName(uint moduleAddress, int dbId)
         {
@@ -200,7 +266,8 @@ internal static class Program
 
         public bool IsModuleCurrentlyNeeded(uint moduleAddress, string gpsPosition, bool supportsGpsLog)
         {
-            return true;
+            Console.WriteLine($"IsModuleCurrentlyNeeded: module {moduleAddress:X4} position {gpsPosition} GPS log {supportsGpsLog}: {Needed}");
+            return Needed;
         }
 
         public IEnumerable<string> GetModuleStatusIcons(uint moduleAddress, int dbId)

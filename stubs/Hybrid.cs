@@ -735,9 +735,15 @@ namespace OBRELIA.Obdario.Hybrid
         private volatile bool _disposed;
         private EventHandler _closedHandlers;
 
+        // A driver that keeps its socket may make a new connection over it for each module connection
+        // (EasyPointDriver): the newest connection on a socket reads it, the older ones end (as if closed).
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Socket, StreamConnection> SocketReaders =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<Socket, StreamConnection>();
+
         public StreamConnection(Socket socket)
         {
             _socket = socket ?? throw new ArgumentNullException(nameof(socket));
+            SocketReaders.AddOrUpdate(socket, this);
             StartReader();
         }
 
@@ -822,6 +828,10 @@ namespace OBRELIA.Obdario.Hybrid
                 int read;
                 try
                 {
+                    if (_socket != null && !WaitForSocketData())
+                    {
+                        break;
+                    }
                     read = _socket != null ? _socket.Receive(chunk) : _stream.Read(chunk, 0, chunk.Length);
                 }
                 catch (TimeoutException)
@@ -849,6 +859,23 @@ namespace OBRELIA.Obdario.Hybrid
                 }
             }
             MarkClosed();
+        }
+
+        /// <summary>Waits until the socket has data or ended; false when a newer connection reads the socket.</summary>
+        private bool WaitForSocketData()
+        {
+            while (true)
+            {
+                bool readable = _socket.Poll(200000, SelectMode.SelectRead);
+                if (SocketReaders.TryGetValue(_socket, out var newest) && newest != this)
+                {
+                    return false;
+                }
+                if (readable || _disposed)
+                {
+                    return true;
+                }
+            }
         }
 
         private void MarkClosed()

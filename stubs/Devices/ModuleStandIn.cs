@@ -33,6 +33,7 @@ namespace NetManager.Devices
             State = ModuleState.Load(stateFilePath);
             Output = Console.Out;
             ReconnectPause = TimeSpan.FromSeconds(2);
+            BeforeProtocol = ModulePreamble.Run;
         }
 
         /// <summary>Uses the given state; <paramref name="stateFilePath"/> may be null (nothing is written).</summary>
@@ -43,6 +44,7 @@ namespace NetManager.Devices
             State.Normalize();
             Output = Console.Out;
             ReconnectPause = TimeSpan.FromSeconds(2);
+            BeforeProtocol = ModulePreamble.Run;
         }
 
         /// <summary>The module state. Commands lock it (<see cref="StateLock"/>) while they run.</summary>
@@ -65,7 +67,7 @@ namespace NetManager.Devices
         /// <summary>
         /// Hook for what a real module sends (and reads) on the raw stream before the command protocol starts:
         /// port password prompt, cellular welcome lines, DTINFO header. Called with the connection's raw stream
-        /// before the first command is read; null: nothing is sent.
+        /// before the first command is read; null: nothing is sent. Default: <see cref="ModulePreamble.Run"/> (State.Preamble).
         /// </summary>
         public Action<Stream, ModuleState> BeforeProtocol { get; set; }
 

@@ -123,6 +123,9 @@ namespace NetManager.Devices
 
         public FirmwareState Firmware { get; set; }
 
+        /// <summary>What the module sends before the protocol (password prompt, DTINFO, cellular welcome); null: nothing.</summary>
+        public PreambleState Preamble { get; set; }
+
         /// <summary>Capabilities of the module's type and version (the connection's rule).</summary>
         [JsonIgnore]
         public HybridCapabilities Capabilities => HybridCapabilities.ForVersion(HybridType, HybridVersion);

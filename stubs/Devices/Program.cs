@@ -15,7 +15,8 @@ namespace NetManager.Devices
             "usage: NetManager.Devices module --state <file.json> (--connect host:port | --listen host:port) [--once] [--pause <seconds>]\n" +
             "  --connect  dial a driver's listen endpoint; dial again after each connection (after --pause, default 2 s) unless --once\n" +
             "  --listen   accept connections of drivers that dial out (--once: stop after the first connection)\n" +
-            "  The state file is written back after every connection.";
+            "  The state file is written back after every connection.\n" +
+            "       NetManager.Devices easypoint --console host:port [--password <pw>]   (EasyPoint telnet console; its port is 23)";
 
         public static int Main(string[] args)
         {
@@ -30,6 +31,8 @@ namespace NetManager.Devices
                 {
                     case "module":
                         return RunModule(args);
+                    case "easypoint":
+                        return RunEasyPoint(args);
                     default:
                         Console.Error.WriteLine("unknown device: " + args[0]);
                         Console.Error.WriteLine(Usage);
@@ -146,6 +149,47 @@ namespace NetManager.Devices
             stop.Wait();
             module.Stop();
             module.SaveState();
+            return 0;
+        }
+
+        private static int RunEasyPoint(string[] args)
+        {
+            var console = new EasyPointConsole();
+            string listen = null;
+            for (int i = 1; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--console":
+                        listen = Value(args, ref i);
+                        break;
+                    case "--password":
+                        console.Password = Value(args, ref i);
+                        break;
+                    default:
+                        throw new UsageException("unknown option: " + args[i]);
+                }
+            }
+            if (listen == null)
+            {
+                throw new UsageException("--console is missing");
+            }
+            SplitHostPort(listen, out var host, out var port);
+            console.Listen(new IPEndPoint(ResolveAddress(host), port));
+            Console.WriteLine("easypoint: console listening on " + console.ListenEndPoint);
+            var stop = new ManualResetEventSlim(false);
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
+            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+            {
+                context.Cancel = true;
+                stop.Set();
+            });
+            stop.Wait();
+            console.Stop();
             return 0;
         }
 
