@@ -20,6 +20,8 @@ internal static class Program
     private static readonly List<string> Calls = new List<string>();
     private static readonly List<KeyValuePair<string, string>> Firmware = new List<KeyValuePair<string, string>>();
     private static string _orderFile;
+    private static string _listen;
+    private static bool _active;
     private static readonly ManualResetEvent Done = new ManualResetEvent(false);
 
     private static int Main(string[] args)
@@ -28,8 +30,8 @@ internal static class Program
         {
             Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path] [--call Name[:arg,...]]... " +
                                     "[--order file.xml] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
-                                    "[--person transponder=name]... [--timeout seconds]");
-            Console.Error.WriteLine("drivers: connserver <listenHost:port>");
+                                    "[--person transponder=name]... [--timeout seconds] [--active] [--listen host:port]");
+            Console.Error.WriteLine("drivers: connserver <listenHost:port> | ap3201 <apHost> [--active] | parani <apHost> --listen <host:port> [--active]");
             return 2;
         }
         var dataProvider = new DataProvider();
@@ -44,6 +46,8 @@ internal static class Program
                 case "--call": Calls.Add(value); i++; break;
                 case "--order": _orderFile = value; i++; break;
                 case "--timeout": timeout = int.Parse(value); i++; break;
+                case "--active": _active = true; break;
+                case "--listen": _listen = value; i++; break;
                 case "--firmware":
                     var fw = value.Split('=');
                     Firmware.Add(new KeyValuePair<string, string>(fw[0], fw[1]));
@@ -78,6 +82,12 @@ internal static class Program
         driver.Error += (s, e) => Console.WriteLine($"Error: {e.ErrorLevel} {e.ErrorType} {string.Join(", ", e.Param)} {e.Exception?.Message}");
         driver.ModuleInfo += (s, e) => Console.WriteLine($"ModuleInfo: {e.CurrentAction} {e.ModuleAddress}");
         driver.ConnectionReady += OnConnectionReady;
+        if (driver is AbstractAccessPointDriver ap)
+        {
+            ap.AccessPointConnected += (s, e) => Console.WriteLine("AccessPointConnected " + ap.AccessPointAddress);
+            ap.AccessPointDisconnected += (s, e) => Console.WriteLine("AccessPointDisconnected " + ap.AccessPointAddress);
+            ap.AccessPointConnectError += (s, e) => Console.WriteLine("AccessPointConnectError " + e.Exception.Message);
+        }
         driver.Start();
         var ok = Done.WaitOne(TimeSpan.FromSeconds(timeout));
         if (!ok)
@@ -112,6 +122,10 @@ internal static class Program
         {
             case "connserver":
                 return new ConnServerDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
+            case "ap3201":
+                return new Ap3201Driver("Example", Guid.NewGuid(), address, _active);
+            case "parani":
+                return new ParaniDriver("Example", Guid.NewGuid(), address, IPEndPoint.Parse(_listen), _active);
             default:
                 throw new ArgumentException("unknown driver " + name);
         }

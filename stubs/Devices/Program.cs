@@ -15,7 +15,11 @@ namespace NetManager.Devices
             "usage: NetManager.Devices module --state <file.json> (--connect host:port | --listen host:port) [--once] [--pause <seconds>]\n" +
             "  --connect  dial a driver's listen endpoint; dial again after each connection (after --pause, default 2 s) unless --once\n" +
             "  --listen   accept connections of drivers that dial out (--once: stop after the first connection)\n" +
-            "  The state file is written back after every connection.";
+            "  The state file is written back after every connection.\n" +
+            "       NetManager.Devices (ap3201 | parani) --host <address> --module mac,name,cod,rssi,state.json|-[,active]... [--call-pause <seconds>]\n" +
+            "  an access point console on <address>, TCP 10101 (AP3201) or 2525 (Parani), reaching the modules given: Bluetooth\n" +
+            "  address, name, class of device, signal strength (dB), module state file (-: a page to it times out); active modules\n" +
+            "  call in where the access point lets them (again --call-pause after each link, default 30 s).";
 
         public static int Main(string[] args)
         {
@@ -30,6 +34,9 @@ namespace NetManager.Devices
                 {
                     case "module":
                         return RunModule(args);
+                    case "ap3201":
+                    case "parani":
+                        return RunAccessPoint(args);
                     default:
                         Console.Error.WriteLine("unknown device: " + args[0]);
                         Console.Error.WriteLine(Usage);
@@ -146,6 +153,68 @@ namespace NetManager.Devices
             stop.Wait();
             module.Stop();
             module.SaveState();
+            return 0;
+        }
+
+        private static int RunAccessPoint(string[] args)
+        {
+            IPAddress host = null;
+            var modules = new System.Collections.Generic.List<ApModule>();
+            double pauseSeconds = 30;
+            for (int i = 1; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--host":
+                        host = ResolveAddress(Value(args, ref i));
+                        break;
+                    case "--module":
+                        try
+                        {
+                            modules.Add(ApModule.Parse(Value(args, ref i)));
+                        }
+                        catch (FormatException e)
+                        {
+                            throw new UsageException(e.Message);
+                        }
+                        break;
+                    case "--call-pause":
+                        if (!double.TryParse(Value(args, ref i), NumberStyles.Float, CultureInfo.InvariantCulture, out pauseSeconds) ||
+                            pauseSeconds < 0)
+                        {
+                            throw new UsageException("--call-pause needs a number of seconds");
+                        }
+                        break;
+                    default:
+                        throw new UsageException("unknown option: " + args[i]);
+                }
+            }
+            if (host == null)
+            {
+                throw new UsageException("--host is missing");
+            }
+            AccessPointStandIn accessPoint = args[0] == "ap3201" ? new Ap3201StandIn(modules) : new ParaniStandIn(modules);
+            accessPoint.CallPause = TimeSpan.FromSeconds(pauseSeconds);
+            accessPoint.Start(host);
+            Console.WriteLine("{0}: console on {1}, {2} module(s)", args[0], host, modules.Count);
+
+            var stop = new ManualResetEventSlim(false);
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
+            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+            {
+                context.Cancel = true;
+                stop.Set();
+            });
+            stop.Wait();
+            accessPoint.Stop();
+            foreach (var module in modules)
+            {
+                module.Module?.SaveState();
+            }
             return 0;
         }
 

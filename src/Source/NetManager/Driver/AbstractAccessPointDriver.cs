@@ -160,6 +160,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                     {
                         Log.InfoFormat("Error during connect: {0}", e.Message);
                         AccessPointConnectError?.Invoke(this, new AccessPointConnectErrorEventArgs(e));
+                        TimClock.Change(PollPeriod * 1000, -1);
                         return;
                     }
                 }
