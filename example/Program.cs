@@ -22,6 +22,8 @@ internal static class Program
     private static string _orderFile;
     private static int _abortAt = -1;
     private static readonly List<string> DriverSettings = new List<string>();
+    private static string _listen;
+    private static bool _active;
     private static readonly ManualResetEvent Done = new ManualResetEvent(false);
 
     private static int Main(string[] args)
@@ -30,10 +32,11 @@ internal static class Program
         {
             Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path | --telnet port] [--level ALL|NORMAL|WARN] [--call Name[:arg,...]]... " +
                                     "[--order file.xml] [--abort-at percent] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
-                                    "[--person transponder=name]... [--timeout seconds] [--set DriverProperty=value]... [--not-needed]");
+                                    "[--person transponder=name]... [--timeout seconds] [--set DriverProperty=value]... [--not-needed] [--active] [--listen host:port]");
             Console.Error.WriteLine("drivers: connserver <listenHost:port>");
             Console.Error.WriteLine("         connect <moduleHost> (ConnServerDriver.ConnectToModule), btconnserver <listenHost:port>, " +
                                     "cellular <listenHost:port>, pollingip <host>[,<host>...], easypoint <host:port>");
+            Console.Error.WriteLine("         ap3201 <apHost> [--active], parani <apHost> --listen <host:port> [--active]");
             return 2;
         }
         var dataProvider = new DataProvider();
@@ -51,6 +54,8 @@ internal static class Program
                 case "--order": _orderFile = value; i++; break;
                 case "--abort-at": _abortAt = int.Parse(value); i++; break;
                 case "--timeout": timeout = int.Parse(value); i++; break;
+                case "--active": _active = true; break;
+                case "--listen": _listen = value; i++; break;
                 case "--firmware":
                     var fw = value.Split('=');
                     Firmware.Add(new KeyValuePair<string, string>(fw[0], fw[1]));
@@ -92,6 +97,12 @@ internal static class Program
         driver.Error += (s, e) => Console.WriteLine($"Error: {e.ErrorLevel} {e.ErrorType} {string.Join(", ", e.Param)} {e.Exception?.Message}");
         driver.ModuleInfo += (s, e) => Console.WriteLine($"ModuleInfo: {e.CurrentAction} {e.ModuleAddress}");
         driver.ConnectionReady += OnConnectionReady;
+        if (driver is AbstractAccessPointDriver ap)
+        {
+            ap.AccessPointConnected += (s, e) => Console.WriteLine("AccessPointConnected " + ap.AccessPointAddress);
+            ap.AccessPointDisconnected += (s, e) => Console.WriteLine("AccessPointDisconnected " + ap.AccessPointAddress);
+            ap.AccessPointConnectError += (s, e) => Console.WriteLine("AccessPointConnectError " + e.Exception.Message);
+        }
         foreach (var setting in DriverSettings)
         {
             Set(driver, setting);
@@ -165,6 +176,10 @@ internal static class Program
                 var colon = address.LastIndexOf(':');
                 return new OBRELIA.Obdario.NetManager.Driver.Impl.EasyPointDriver("Example", Guid.NewGuid(), address.Substring(0, colon),
                     int.Parse(address.Substring(colon + 1)));
+            case "ap3201":
+                return new Ap3201Driver("Example", Guid.NewGuid(), address, _active);
+            case "parani":
+                return new ParaniDriver("Example", Guid.NewGuid(), address, IPEndPoint.Parse(_listen), _active);
             default:
                 throw new ArgumentException("unknown driver " + name);
         }

@@ -52,6 +52,10 @@ namespace MekmDataSetDa
         private static T Get<T>(DataRow row, [CallerMemberName] string column = null)
         {
             object value = row[column];
+            if (value is DBNull && typeof(T) == typeof(string))
+            {
+                return default(T); // string columns read null where they hold none (nullValue "_null")
+            }
             if (value is DBNull)
             {
                 throw new StrongTypingException($"The value for column '{column}' in table '{row.Table.TableName}' is DBNull.");
