@@ -14,12 +14,18 @@ using MekmApi.Mekm.Api.Services;
 using OBRELIA.Obdario.IndoorLocator.Api;
 using OBRELIA.Obdario.NetManager;
 using OBRELIA.Obdario.NetManager.Driver;
+using OBRELIA.Obdario.NetManager.Driver.Impl;
+using OBRELIA.Obdario.NetManager.HybridTypeStrategy;
+using OBRELIA.Obdario.NetManager.HybridTypeStrategy.Impl;
 
 internal static class Program
 {
     private static readonly List<string> Calls = new List<string>();
     private static readonly List<KeyValuePair<string, string>> Firmware = new List<KeyValuePair<string, string>>();
     private static string _orderFile;
+    private static string _strategy;
+    private static bool _programCable;
+    private static List<string> _macFilter;
     private static readonly ManualResetEvent Done = new ManualResetEvent(false);
 
     private static int Main(string[] args)
@@ -30,6 +36,8 @@ internal static class Program
                                     "[--order file.xml] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
                                     "[--person transponder=name]... [--timeout seconds]");
             Console.Error.WriteLine("drivers: connserver <listenHost:port>");
+            Console.Error.WriteLine("         serial <port> | ftdi <COMname|locationId> [--strategy galnetor|smartlock] [--program-cable]");
+            Console.Error.WriteLine("         btstick <passive|active> [--mac-filter regex,...] (radio and devices: NETMANAGER_BT_* settings)");
             return 2;
         }
         var dataProvider = new DataProvider();
@@ -44,6 +52,9 @@ internal static class Program
                 case "--call": Calls.Add(value); i++; break;
                 case "--order": _orderFile = value; i++; break;
                 case "--timeout": timeout = int.Parse(value); i++; break;
+                case "--strategy": _strategy = value; i++; break;
+                case "--program-cable": _programCable = true; break;
+                case "--mac-filter": _macFilter = value.Split(',').ToList(); i++; break;
                 case "--firmware":
                     var fw = value.Split('=');
                     Firmware.Add(new KeyValuePair<string, string>(fw[0], fw[1]));
@@ -78,7 +89,16 @@ internal static class Program
         driver.Error += (s, e) => Console.WriteLine($"Error: {e.ErrorLevel} {e.ErrorType} {string.Join(", ", e.Param)} {e.Exception?.Message}");
         driver.ModuleInfo += (s, e) => Console.WriteLine($"ModuleInfo: {e.CurrentAction} {e.ModuleAddress}");
         driver.ConnectionReady += OnConnectionReady;
-        driver.Start();
+        try
+        {
+            driver.Start();
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"Start failed: {e.GetType().Name} {e.Message}");
+            driver.Dispose();
+            return 1;
+        }
         var ok = Done.WaitOne(TimeSpan.FromSeconds(timeout));
         if (!ok)
         {
@@ -112,9 +132,25 @@ internal static class Program
         {
             case "connserver":
                 return new ConnServerDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
+            case "serial":
+                return new SerialDriver("Example", Guid.NewGuid(), address) { HybridTypeStrategy = Strategy() };
+            case "ftdi":
+                return new SerialFtdiDriver("Example", Guid.NewGuid(), address, _programCable) { HybridTypeStrategy = Strategy() };
+            case "btstick":
+                var stick = new BluetoothStickDriver("Example", Guid.NewGuid(), address == "active");
+                if (_macFilter != null)
+                {
+                    stick.MacFilter = _macFilter;
+                }
+                return stick;
             default:
                 throw new ArgumentException("unknown driver " + name);
         }
+    }
+
+    private static HybridTypeStrategy Strategy()
+    {
+        return _strategy == "smartlock" ? new SmartLockStrategy() : new GalnetorStrategy();
     }
 
     private static void OnConnectionReady(object sender, ConnectionReadyEventArgs e)

@@ -1,20 +1,29 @@
 // Stand-in for FTDI's D2XX driver and its managed wrapper (FTD2XX_NET.FTDI).
 // The FTDI devices come from the environment variable NETMANAGER_FTDI_DEVICES, a ';'-separated list of
 // "COMNAME,locationId,deviceType,host:port" (deviceType: an FT_DEVICE name without "FT_DEVICE_", e.g. 232R).
-// Opening a device connects a TCP client to host:port, where the module stand-in listens; reads and writes go over
-// that socket. Line settings (baud rate, data characteristics, flow control, DTR, RTS) are kept on the device and not
-// sent. The EEPROM strings are kept per location id for the life of the process.
+// A device is the cable; the module stand-in listening at host:port is what hangs on it. The first write after
+// opening dials host:port; reads and writes go over that socket. Without a module (nothing listening, or the module
+// went) the cable stays usable: what is written goes nowhere (each write dials again), reads time out. Line settings
+// (baud rate, data characteristics, flow control, DTR, RTS) are kept on the device and not sent. The EEPROM strings
+// are kept per location id for the life of the process, and in the JSON file NETMANAGER_FTDI_EEPROM names, if set.
+// The connection stand-in reads with a thread per connection, and the serial drivers make a new connection on the
+// same device for each try without closing the old one: the device gives its input to the thread that began reading
+// last, an earlier reader gets FT_IO_ERROR (its connection ends), as if the one caller that waits for an answer read.
 
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Net.Sockets;
+using System.Text.Json;
+using System.Threading;
 
 namespace FTD2XX_NET
 {
     public class FTDI
     {
         internal const string DevicesVariable = "NETMANAGER_FTDI_DEVICES";
+        private const string EepromVariable = "NETMANAGER_FTDI_EEPROM";
 
         public enum FT_STATUS
         {
@@ -134,6 +143,10 @@ namespace FTD2XX_NET
 
         private DeviceConfig _device;
         private Socket _socket;
+        private uint _readTimeout;
+        private uint _writeTimeout;
+        private readonly HashSet<int> _readers = new HashSet<int>();
+        private int _reader;
 
         public FTDI()
         {
@@ -196,9 +209,43 @@ namespace FTD2XX_NET
             {
                 string typeName = device.Type.ToString().Substring("FT_DEVICE_".Length);
                 state = new DeviceState { Description = "FT" + typeName + " USB UART" };
+                string[] saved;
+                if (ReadEepromFile().TryGetValue(device.LocationId.ToString(CultureInfo.InvariantCulture), out saved) && saved.Length == 3)
+                {
+                    state.Manufacturer = saved[0];
+                    state.ManufacturerID = saved[1];
+                    state.Description = saved[2];
+                }
                 States[device.LocationId] = state;
             }
             return state;
+        }
+
+        /// <summary>The EEPROM file: location id → [Manufacturer, ManufacturerID, Description]; empty without one.</summary>
+        private static Dictionary<string, string[]> ReadEepromFile()
+        {
+            string path = Environment.GetEnvironmentVariable(EepromVariable);
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+            {
+                return new Dictionary<string, string[]>();
+            }
+            return JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(path)) ?? new Dictionary<string, string[]>();
+        }
+
+        private static void WriteEepromFile(uint locationId, DeviceState state)
+        {
+            string path = Environment.GetEnvironmentVariable(EepromVariable);
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                return;
+            }
+            Dictionary<string, string[]> all = ReadEepromFile();
+            all[locationId.ToString(CultureInfo.InvariantCulture)] = new[] { state.Manufacturer, state.ManufacturerID, state.Description };
+            File.WriteAllText(path, JsonSerializer.Serialize(all, new JsonSerializerOptions
+            {
+                WriteIndented = true,
+                Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+            }));
         }
 
         public FT_STATUS GetNumberOfDevices(ref uint devcount)
@@ -245,7 +292,7 @@ namespace FTD2XX_NET
 
         private FT_STATUS Open(DeviceConfig device)
         {
-            if (_socket != null)
+            if (_device != null)
             {
                 Close();
             }
@@ -260,38 +307,40 @@ namespace FTD2XX_NET
                 state.Opened = true;
             }
 
+            lock (_readers)
+            {
+                _readers.Clear();
+                _reader = 0;
+            }
+            _device = device;
+            return FT_STATUS.FT_OK;
+        }
+
+        /// <summary>Connects to the module at the device's endpoint; no module there: no socket.</summary>
+        private Socket Dial()
+        {
+            DeviceConfig device = _device;
             Socket socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
             try
             {
                 socket.NoDelay = true;
                 socket.Connect(device.Host, device.Port);
+                socket.ReceiveTimeout = (int)Math.Min(_readTimeout, int.MaxValue);
+                socket.SendTimeout = (int)Math.Min(_writeTimeout, int.MaxValue);
             }
             catch (Exception)
             {
                 socket.Dispose();
-                lock (StatesLock)
-                {
-                    StateOf(device).Opened = false;
-                }
-                return FT_STATUS.FT_DEVICE_NOT_OPENED;
+                return null;
             }
-
-            _device = device;
             _socket = socket;
-            return FT_STATUS.FT_OK;
+            return socket;
         }
 
-        public FT_STATUS Close()
+        /// <summary>The module went: the cable has nobody at its end.</summary>
+        private void Hangup(Socket socket)
         {
-            Socket socket = _socket;
-            DeviceConfig device = _device;
-            if (socket == null)
-            {
-                return FT_STATUS.FT_INVALID_HANDLE;
-            }
-
-            _socket = null;
-            _device = null;
+            Interlocked.CompareExchange(ref _socket, null, socket);
             try
             {
                 socket.Shutdown(SocketShutdown.Both);
@@ -300,6 +349,23 @@ namespace FTD2XX_NET
             {
             }
             socket.Dispose();
+        }
+
+        public FT_STATUS Close()
+        {
+            Socket socket = _socket;
+            DeviceConfig device = _device;
+            if (device == null)
+            {
+                return FT_STATUS.FT_INVALID_HANDLE;
+            }
+
+            _socket = null;
+            _device = null;
+            if (socket != null)
+            {
+                Hangup(socket);
+            }
             lock (StatesLock)
             {
                 StateOf(device).Opened = false;
@@ -400,10 +466,16 @@ namespace FTD2XX_NET
         /// <summary>Timeouts in milliseconds; 0 waits without limit.</summary>
         public FT_STATUS SetTimeouts(uint ReadTimeout, uint WriteTimeout)
         {
+            if (_device == null)
+            {
+                return FT_STATUS.FT_INVALID_HANDLE;
+            }
+            _readTimeout = ReadTimeout;
+            _writeTimeout = WriteTimeout;
             Socket socket = _socket;
             if (socket == null)
             {
-                return FT_STATUS.FT_INVALID_HANDLE;
+                return FT_STATUS.FT_OK;
             }
             try
             {
@@ -420,12 +492,12 @@ namespace FTD2XX_NET
         /// <summary>FT_PURGE_RX (bit 0) discards the input that has arrived; bit 1 (TX) has nothing to discard.</summary>
         public FT_STATUS Purge(uint purgemask)
         {
-            Socket socket = _socket;
-            if (socket == null)
+            if (_device == null)
             {
                 return FT_STATUS.FT_INVALID_HANDLE;
             }
-            if ((purgemask & FT_PURGE.FT_PURGE_RX) == 0)
+            Socket socket = _socket;
+            if (socket == null || (purgemask & FT_PURGE.FT_PURGE_RX) == 0)
             {
                 return FT_STATUS.FT_OK;
             }
@@ -446,13 +518,12 @@ namespace FTD2XX_NET
 
         /// <summary>
         /// Waits up to the read timeout for input and returns what has arrived (at most numBytesToRead).
-        /// On timeout: FT_OK with numBytesRead 0. When the other end has closed: FT_IO_ERROR.
+        /// On timeout, and without a module: FT_OK with numBytesRead 0. A reader that another began after: FT_IO_ERROR.
         /// </summary>
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
         {
             numBytesRead = 0;
-            Socket socket = _socket;
-            if (socket == null)
+            if (_device == null)
             {
                 return FT_STATUS.FT_INVALID_HANDLE;
             }
@@ -464,35 +535,67 @@ namespace FTD2XX_NET
             {
                 return FT_STATUS.FT_OK;
             }
+            if (!IsCurrentReader(true))
+            {
+                return FT_STATUS.FT_IO_ERROR;
+            }
 
+            Socket socket = _socket;
+            int timeoutMs = (int)Math.Min(_readTimeout, int.MaxValue / 1000);
+            if (socket == null)
+            {
+                Thread.Sleep(timeoutMs == 0 ? 100 : timeoutMs);
+                return _device == null ? FT_STATUS.FT_INVALID_HANDLE : FT_STATUS.FT_OK;
+            }
             try
             {
-                int timeoutMs = socket.ReceiveTimeout;
-                int waitMicroseconds = timeoutMs <= 0 || timeoutMs > int.MaxValue / 1000 ? -1 : timeoutMs * 1000;
-                if (!socket.Poll(waitMicroseconds, SelectMode.SelectRead))
+                if (!socket.Poll(timeoutMs == 0 ? -1 : timeoutMs * 1000, SelectMode.SelectRead))
                 {
                     return FT_STATUS.FT_OK;
+                }
+                if (!IsCurrentReader(false))
+                {
+                    return FT_STATUS.FT_IO_ERROR;
                 }
 
                 int received = socket.Receive(dataBuffer, 0, (int)numBytesToRead, SocketFlags.None);
                 if (received == 0)
                 {
-                    return FT_STATUS.FT_IO_ERROR;
+                    Hangup(socket);
                 }
                 numBytesRead = (uint)received;
                 return FT_STATUS.FT_OK;
             }
             catch (Exception)
             {
-                return _socket == null ? FT_STATUS.FT_INVALID_HANDLE : FT_STATUS.FT_IO_ERROR;
+                if (_device == null)
+                {
+                    return FT_STATUS.FT_INVALID_HANDLE;
+                }
+                Hangup(socket);
+                return FT_STATUS.FT_OK;
             }
         }
 
+        /// <summary>True for the thread that began reading last; a thread reading for the first time becomes it.</summary>
+        private bool IsCurrentReader(bool mayTakeOver)
+        {
+            int thread = Environment.CurrentManagedThreadId;
+            lock (_readers)
+            {
+                if (mayTakeOver && _readers.Add(thread))
+                {
+                    _reader = thread;
+                }
+                return _reader == thread;
+            }
+        }
+
+        /// <summary>Sends to the module; without one (each write dials again) the bytes go nowhere.</summary>
         public FT_STATUS Write(byte[] dataBuffer, int numBytesToWrite, ref uint numBytesWritten)
         {
             numBytesWritten = 0;
-            Socket socket = _socket;
-            if (socket == null)
+            if (_device == null)
             {
                 return FT_STATUS.FT_INVALID_HANDLE;
             }
@@ -501,20 +604,21 @@ namespace FTD2XX_NET
                 return FT_STATUS.FT_INVALID_PARAMETER;
             }
 
+            Socket socket = _socket ?? Dial();
             try
             {
                 int sent = 0;
-                while (sent < numBytesToWrite)
+                while (socket != null && sent < numBytesToWrite)
                 {
                     sent += socket.Send(dataBuffer, sent, numBytesToWrite - sent, SocketFlags.None);
                 }
-                numBytesWritten = (uint)sent;
-                return FT_STATUS.FT_OK;
             }
             catch (Exception)
             {
-                return FT_STATUS.FT_IO_ERROR;
+                Hangup(socket);
             }
+            numBytesWritten = (uint)numBytesToWrite;
+            return FT_STATUS.FT_OK;
         }
 
         private FT_STATUS ReadEeprom(FT_DEVICE expectedType, FT_EEPROM_DATA data)
@@ -545,6 +649,7 @@ namespace FTD2XX_NET
                 s.Manufacturer = data.Manufacturer ?? string.Empty;
                 s.ManufacturerID = data.ManufacturerID ?? string.Empty;
                 s.Description = data.Description ?? string.Empty;
+                WriteEepromFile(device.LocationId, s);
                 return FT_STATUS.FT_OK;
             });
         }

@@ -1029,6 +1029,11 @@ namespace OBRELIA.Obdario.Hybrid
             {
                 throw new ConnectionClosedException("Connection disposed");
             }
+            if (_serialPort != null && IsClosed)
+            {
+                // a hung-up port (a pty whose other end went) would keep the bytes queued and block its Close
+                throw new ConnectionClosedException("Serial port closed");
+            }
             try
             {
                 lock (_writeLock)
@@ -1049,7 +1054,7 @@ namespace OBRELIA.Obdario.Hybrid
                 }
             }
             catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException ||
-                                      e is InvalidOperationException)
+                                      e is InvalidOperationException || e is TimeoutException)
             {
                 MarkClosed();
                 throw new ConnectionClosedException("Connection closed while writing: " + e.Message, e);

@@ -134,7 +134,8 @@ namespace MekmDataSetDa
             {
             }
 
-            public string DeviceVersion { get => Get<string>(this); set => Set(this, value); }
+            // nullValue "_empty" in the schema: the order parts test it with String.IsNullOrEmpty
+            public string DeviceVersion { get => IsNull("DeviceVersion") ? string.Empty : Get<string>(this); set => Set(this, value); }
             public string DeviceVersionLong { get => Get<string>(this); set => Set(this, value); }
             public int HybridType { get => Get<int>(this); set => Set(this, value); }
             public int HybridVersion { get => Get<int>(this); set => Set(this, value); }
