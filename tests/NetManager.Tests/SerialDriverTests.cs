@@ -289,6 +289,7 @@ namespace NetManager.Tests
                     socat.Kill();
                 }
                 socat.WaitForExit();
+                File.Delete(link);
             });
             WaitFor(() => File.Exists(link));
             return socat;
