@@ -14,6 +14,9 @@ using MekmApi.Mekm.Api.Services;
 using OBRELIA.Obdario.IndoorLocator.Api;
 using OBRELIA.Obdario.NetManager;
 using OBRELIA.Obdario.NetManager.Driver;
+using OBRELIA.Obdario.NetManager.Driver.Impl;
+using OBRELIA.Obdario.NetManager.HybridTypeStrategy;
+using OBRELIA.Obdario.NetManager.HybridTypeStrategy.Impl;
 
 internal static class Program
 {
@@ -24,6 +27,9 @@ internal static class Program
     private static readonly List<string> DriverSettings = new List<string>();
     private static string _listen;
     private static bool _active;
+    private static string _strategy;
+    private static bool _programCable;
+    private static List<string> _macFilter;
     private static readonly ManualResetEvent Done = new ManualResetEvent(false);
 
     private static int Main(string[] args)
@@ -37,6 +43,8 @@ internal static class Program
             Console.Error.WriteLine("         connect <moduleHost> (ConnServerDriver.ConnectToModule), btconnserver <listenHost:port>, " +
                                     "cellular <listenHost:port>, pollingip <host>[,<host>...], easypoint <host:port>");
             Console.Error.WriteLine("         ap3201 <apHost> [--active], parani <apHost> --listen <host:port> [--active]");
+            Console.Error.WriteLine("         serial <port> | ftdi <COMname|locationId> [--strategy galnetor|smartlock] [--program-cable]");
+            Console.Error.WriteLine("         btstick <passive|active> [--mac-filter regex,...] (radio and devices: NETMANAGER_BT_* settings)");
             return 2;
         }
         var dataProvider = new DataProvider();
@@ -56,6 +64,9 @@ internal static class Program
                 case "--timeout": timeout = int.Parse(value); i++; break;
                 case "--active": _active = true; break;
                 case "--listen": _listen = value; i++; break;
+                case "--strategy": _strategy = value; i++; break;
+                case "--program-cable": _programCable = true; break;
+                case "--mac-filter": _macFilter = value.Split(',').ToList(); i++; break;
                 case "--firmware":
                     var fw = value.Split('=');
                     Firmware.Add(new KeyValuePair<string, string>(fw[0], fw[1]));
@@ -114,6 +125,7 @@ internal static class Program
         catch (Exception ex)
         {
             Console.WriteLine($"Start failed: {ex.GetType().Name} {ex.Message}");
+            driver.Dispose();
             return 1;
         }
         if (args[0] == "connect")
@@ -180,9 +192,25 @@ internal static class Program
                 return new Ap3201Driver("Example", Guid.NewGuid(), address, _active);
             case "parani":
                 return new ParaniDriver("Example", Guid.NewGuid(), address, IPEndPoint.Parse(_listen), _active);
+            case "serial":
+                return new SerialDriver("Example", Guid.NewGuid(), address) { HybridTypeStrategy = Strategy() };
+            case "ftdi":
+                return new SerialFtdiDriver("Example", Guid.NewGuid(), address, _programCable) { HybridTypeStrategy = Strategy() };
+            case "btstick":
+                var stick = new BluetoothStickDriver("Example", Guid.NewGuid(), address == "active");
+                if (_macFilter != null)
+                {
+                    stick.MacFilter = _macFilter;
+                }
+                return stick;
             default:
                 throw new ArgumentException("unknown driver " + name);
         }
+    }
+
+    private static HybridTypeStrategy Strategy()
+    {
+        return _strategy == "smartlock" ? new SmartLockStrategy() : new GalnetorStrategy();
     }
 
     private static void OnConnectionReady(object sender, ConnectionReadyEventArgs e)
