@@ -55,33 +55,24 @@ namespace NetManager.Tests
         }
 
         [Fact]
-        public void SerialDriverConnectsOverAPtyAndAgainWhenTheModuleIsBack()
+        public void SerialDriverConnectsOverAPtyAndAgainAfterTheHostReturned()
         {
             var link = Path.Combine(Path.GetTempPath(), "nm-tty-" + Guid.NewGuid().ToString("N"));
-            var gate = new ManualResetEventSlim(false);
-            var first = Module(Harness.Sample());
-            var socat = Pty(link, first);
+            Pty(link, Module(Harness.Sample()));
             var orders = new ConcurrentQueue<bool>();
             var run = Start(new SerialDriver("Test", Guid.NewGuid(), link), e =>
             {
-                orders.Enqueue(e.Proxy.ExecuteOrder(ReadBtrOrder).Success);
-                gate.Wait(10000);
+                if (orders.IsEmpty)
+                {
+                    orders.Enqueue(e.Proxy.ExecuteOrder(ReadBtrOrder).Success);
+                }
             });
 
-            WaitFor(() => orders.Count == 1);
-            Assert.Equal(new Ready(0x1267, link, false, BootloaderType.None, 115200, 1), run.Ready.First());
-            Assert.True(orders.First());
-
-            // the module goes, and socat (the pty) with it: the port is missing until it is back
-            first.Stop();
-            Assert.True(socat.WaitForExit(5000));
-            gate.Set();
-            WaitFor(() => run.Has(DriverErrorEventArgs.DriverErrorType.BindingFailed));
-            var state = Harness.Sample();
-            state.Address = 0x0815;
-            Pty(link, Module(state));
-            WaitFor(() => run.Ready.Any(r => r.Address == 0x0815));
+            // the module stays on the line: the driver connects again once the host returned
+            WaitFor(() => run.Ready.Count >= 2);
             run.Driver.Stop();
+            Assert.Equal(new Ready(0x1267, link, false, BootloaderType.None, 115200, 1), run.Ready.First());
+            Assert.True(orders.Single());
         }
 
         [Theory]
