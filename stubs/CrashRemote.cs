@@ -2,7 +2,7 @@
 // connection with Crash Remote / CS-III, ACC, V6 and IO board commands), .CrashRemote, .V6 and .Firmware.
 //
 // ---------------------------------------------------------------------------------------------------------------
-// Command list of the line protocol (PROTOCOL.md). Request: "Command" or "Command <json array of args>"; answer:
+// Command list of the line protocol. Request: "Command" or "Command <json array of args>"; answer:
 // "OK", "OK <json>" or "ERR <ExceptionName> <message>". JSON with OBRELIA.Obdario.Hybrid.Wire.Options (enums as
 // names, DateTime ISO 8601, byte[] base64). "-> void" means the answer is "OK". "local" = not sent.
 //

@@ -1,6 +1,6 @@
 // Stand-in for the module protocol library, part OBRELIA.Obdario.Hybrid (HybridConnection, the stream connection,
 // the data types, capabilities and exceptions), OBRELIA.Obdario.Hybrid.Firmware (firmware bundle and flashers) and
-// OBRELIA.Obdario.Hybrid.MEKHybridProtocol. The connection talks the plain line protocol of PROTOCOL.md with the module
+// OBRELIA.Obdario.Hybrid.MEKHybridProtocol. The connection talks a plain line protocol with the module
 // stand-in (stubs/Devices); the command list is at the top of CrashRemote.cs.
 using System;
 using System.Collections.Generic;
@@ -1133,7 +1133,7 @@ namespace OBRELIA.Obdario.Hybrid
     #region Connection
 
     /// <summary>
-    /// A connection to a module over the line protocol of PROTOCOL.md: each module command sends one request line
+    /// A connection to a module over the line protocol (command list at the top of CrashRemote.cs): each module command sends one request line
     /// ("Command" or "Command [json args]") and reads one answer line ("OK", "OK json", "ERR ExceptionName message").
     /// Lines that are neither (welcome lines, leftovers, a bootloader's answer) are skipped; when no answer comes
     /// within Stream.ReadTimeout, ResponseTimeoutException is thrown with Buffer = the skipped and partial bytes

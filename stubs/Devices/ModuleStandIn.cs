@@ -1,5 +1,5 @@
 // Stand-in for a hybrid key/lock module (with Crash Remote, ACC and V6 boards): the device side of the
-// line protocol described in /tmp/nm/PROTOCOL.md. It answers from a ModuleState loaded from a JSON file and
+// line protocol (command list at the top of stubs/CrashRemote.cs). It answers from a ModuleState loaded from a JSON file and
 // writes the state back after every connection.
 
 using System;
@@ -401,7 +401,7 @@ namespace NetManager.Devices
         public string Answer { get; }
     }
 
-    /// <summary>One connection: reads request lines, answers each with one line (PROTOCOL.md).</summary>
+    /// <summary>One connection: reads request lines, answers each with one line (the line protocol).</summary>
     public class ModuleSession
     {
         private readonly ModuleStandIn _owner;

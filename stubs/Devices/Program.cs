@@ -1,4 +1,4 @@
-// Stand-in devices for the NetManager library (modules and, later, access points): command line entry.
+// Stand-in devices for the NetManager library (module, EasyPoint console, access points): command line entry.
 
 using System;
 using System.Globalization;
