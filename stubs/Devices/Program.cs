@@ -112,17 +112,7 @@ namespace NetManager.Devices
                 module.State.EffectiveReadableVersion, Path.GetFullPath(stateFile));
 
             var stop = new ManualResetEventSlim(false);
-            Console.CancelKeyPress += (sender, e) =>
-            {
-                e.Cancel = true;
-                stop.Set();
-            };
-            // kill / timeout: stop cleanly too, so the state is written
-            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
-            {
-                context.Cancel = true;
-                stop.Set();
-            });
+            using var signals = StopOnSignals(stop);
 
             if (connect != null)
             {
@@ -185,16 +175,7 @@ namespace NetManager.Devices
             console.Listen(new IPEndPoint(ResolveAddress(host), port));
             Console.WriteLine("easypoint: console listening on " + console.ListenEndPoint);
             var stop = new ManualResetEventSlim(false);
-            Console.CancelKeyPress += (sender, e) =>
-            {
-                e.Cancel = true;
-                stop.Set();
-            };
-            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
-            {
-                context.Cancel = true;
-                stop.Set();
-            });
+            using var signals = StopOnSignals(stop);
             stop.Wait();
             console.Stop();
             return 0;
@@ -243,16 +224,7 @@ namespace NetManager.Devices
             Console.WriteLine("{0}: console on {1}, {2} module(s)", args[0], host, modules.Count);
 
             var stop = new ManualResetEventSlim(false);
-            Console.CancelKeyPress += (sender, e) =>
-            {
-                e.Cancel = true;
-                stop.Set();
-            };
-            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
-            {
-                context.Cancel = true;
-                stop.Set();
-            });
+            using var signals = StopOnSignals(stop);
             stop.Wait();
             accessPoint.Stop();
             foreach (var module in modules)
@@ -260,6 +232,21 @@ namespace NetManager.Devices
                 module.Module?.SaveState();
             }
             return 0;
+        }
+
+        /// <summary>Ctrl+C and SIGTERM (kill, timeout) set <paramref name="stop"/>, so the device stops cleanly and writes its state.</summary>
+        private static PosixSignalRegistration StopOnSignals(ManualResetEventSlim stop)
+        {
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
+            return PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+            {
+                context.Cancel = true;
+                stop.Set();
+            });
         }
 
         private static string Value(string[] args, ref int i)
