@@ -276,14 +276,19 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 		    InvokeProgressChanged();
 		}
 
-		private void InitDefaultEventConfig(byte newType, byte newVersion)
+		internal static bool HasEventsTimer(byte type, byte version)
 		{
-			Log.Info("Init default event config");
 		    const byte v69 = 0x45;
 		    const byte v20 = 0x14;
 		    const byte v70 = 0x46;
-			if (newType == v69 && newVersion >= v20 || 
-                newType >= v70)
+			return type == v69 && version >= v20 || 
+                type >= v70;
+		}
+
+		private void InitDefaultEventConfig(byte newType, byte newVersion)
+		{
+			Log.Info("Init default event config");
+			if (HasEventsTimer(newType, newVersion))
 			{
 				byte[] cfg = new byte[12];
 				for (int i = 0; i < 12; i++)

@@ -171,7 +171,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
                                 "DaConfiguration.EventsTimerConfig must have {0} bytes, has {1}",
                                 EventsTimerConfigLength, eventsTimerConfig.Length));
                         }
-                        if (SupportsEventsTimer())
+                        if (FlashHybridOrSmartLockFirmware.HasEventsTimer(Connection.HybridType, Connection.HybridVersion))
                         {
                             Connection.WriteEventsTimer(new EventsTimerConfiguration(eventsTimerConfig));
                         }
@@ -186,16 +186,6 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
                     Log.DebugFormat("Skipping {0} (variable configuration, not supported)", step);
                     break;
             }
-        }
-
-        // The events timer came with hybrid type 0x45 version 0x14 (as FlashHybridOrSmartLockFirmware sets its default)
-        private bool SupportsEventsTimer()
-        {
-            const byte v69 = 0x45;
-            const byte v20 = 0x14;
-            const byte v70 = 0x46;
-            byte type = Connection.HybridType;
-            return type == v69 && Connection.HybridVersion >= v20 || type >= v70;
         }
 
         private void ReportNotSupported(WriteConfigStep step)
