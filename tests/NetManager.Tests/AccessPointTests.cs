@@ -26,7 +26,7 @@ namespace NetManager.Tests
             {
                 var rec = new Recorder(driver, e => e.Proxy.ReadTimeDiff());
                 driver.Start();
-                Assert.True(Until(() => rec.Results.Count == 1 && ap.Pongs > 0));
+                Assert.True(Harness.Until(() => rec.Results.Count == 1 && ap.Pongs > 0));
 
                 var ready = rec.Ready[0];
                 Assert.Equal(-12L, rec.Results[0]);
@@ -51,7 +51,7 @@ namespace NetManager.Tests
                 driver.CodFilter = new List<string> { "001F00" };
                 var rec = new Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => rec.Has("ModuleInfo CoDFilterMismatch 000B53000001") &&
+                Assert.True(Harness.Until(() => rec.Has("ModuleInfo CoDFilterMismatch 000B53000001") &&
                                         rec.Has("ModuleInfo MacFilterMismatch 000B53000002") && Count(ap, "INQUIRY") >= 2));
                 Assert.Equal(0, Count(ap, "CALL"));
             }
@@ -69,10 +69,10 @@ namespace NetManager.Tests
             {
                 var rec = new Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => rec.Has("ModuleInfo ConnectError 000B53000001")));
+                Assert.True(Harness.Until(() => rec.Has("ModuleInfo ConnectError 000B53000001")));
                 Assert.Empty(rec.Ready);
                 module.Module = behind;
-                Assert.True(Until(() => rec.Ready.Count == 1));
+                Assert.True(Harness.Until(() => rec.Ready.Count == 1));
                 Assert.True(Count(ap, "CALL 000B53000001") >= 2);
             }
             ap.Stop();
@@ -86,13 +86,13 @@ namespace NetManager.Tests
             {
                 var rec = new Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => rec.Has("Connected")));
+                Assert.True(Harness.Until(() => rec.Has("Connected")));
                 ap.Stop();
-                Assert.True(Until(() => rec.Has("Disconnected")));
+                Assert.True(Harness.Until(() => rec.Has("Disconnected")));
                 // cannot be reached while it is away
-                Assert.True(Until(() => rec.Has("ConnectError")));
+                Assert.True(Harness.Until(() => rec.Has("ConnectError")));
                 ap.Start(ap.Host);
-                Assert.True(Until(() => rec.Times("Connected") == 2));
+                Assert.True(Harness.Until(() => rec.Times("Connected") == 2));
             }
             ap.Stop();
         }
@@ -108,9 +108,9 @@ namespace NetManager.Tests
                 var nearRec = new Recorder(nearDriver);
                 var farRec = new Recorder(farDriver);
                 nearDriver.Start();
-                Assert.True(Until(() => nearRec.Ready.Count == 1));
+                Assert.True(Harness.Until(() => nearRec.Ready.Count == 1));
                 farDriver.Start();
-                Assert.True(Until(() => farRec.Ready.Count == 1));
+                Assert.True(Harness.Until(() => farRec.Ready.Count == 1));
                 Assert.Equal("000B53000002", farRec.Ready[0].RemoteAddress.ToString());
                 Assert.Equal(0, Count(far, "CALL 000B53000001"));
             }
@@ -126,7 +126,7 @@ namespace NetManager.Tests
             {
                 var rec = new Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => rec.Ready.Count == 1));
+                Assert.True(Harness.Until(() => rec.Ready.Count == 1));
                 Assert.Equal(3, ap.PageMode);
                 Assert.Equal(0, Count(ap, "INQUIRY") + Count(ap, "CALL"));
             }
@@ -142,12 +142,12 @@ namespace NetManager.Tests
             {
                 var rec = new Recorder(driver, e => release.Wait(20000));
                 driver.Start();
-                Assert.True(Until(() => rec.Ready.Count == 7));
+                Assert.True(Harness.Until(() => rec.Ready.Count == 7));
                 Thread.Sleep(500);
                 Assert.Equal(7, Count(ap, "CALL"));
                 Assert.Equal(7, ap.Links.Count);
                 release.Set();
-                Assert.True(Until(() => rec.Ready.Count == 8));
+                Assert.True(Harness.Until(() => rec.Ready.Count == 8));
             }
             ap.Stop();
         }
@@ -162,7 +162,7 @@ namespace NetManager.Tests
                 driver.ExcludedWifiChannels = new uint[] { 1, 6 };
                 var rec = new Recorder(driver, e => e.Proxy.ReadTimeDiff());
                 driver.Start();
-                Assert.True(Until(() => rec.Results.Count == 1));
+                Assert.True(Harness.Until(() => rec.Results.Count == 1));
 
                 var address = (BluetoothAddress)rec.Ready[0].RemoteAddress;
                 Assert.Equal("000B53000001", address.MacAddress.ToString());
@@ -173,7 +173,7 @@ namespace NetManager.Tests
                 Assert.Equal("on 20 5 0x9E8B33", parani.Settings["PINQ"]);
                 Assert.Throws<Exception>(() => driver.InquiryInterval = 5);
                 // the module is no longer needed: its slot is disconnected at a later poll
-                Assert.True(Until(() => parani.Links.Count == 0 && Count(parani, "DISC 0") == 1));
+                Assert.True(Harness.Until(() => parani.Links.Count == 0 && Count(parani, "DISC 0") == 1));
                 Quiet(parani);
             }
             parani.Stop();
@@ -198,12 +198,12 @@ namespace NetManager.Tests
                 driver.Start();
                 if (expired)
                 {
-                    Assert.True(Until(() => rec.Has("ModuleInfo MacFilterMismatch 000B53000001")));
+                    Assert.True(Harness.Until(() => rec.Has("ModuleInfo MacFilterMismatch 000B53000001")));
                     Assert.Equal(0, Count(parani, "CONN"));
                 }
                 else
                 {
-                    Assert.True(Until(() => rec.Ready.Count == 1));
+                    Assert.True(Harness.Until(() => rec.Ready.Count == 1));
                 }
                 Quiet(parani);
             }
@@ -220,12 +220,12 @@ namespace NetManager.Tests
             {
                 var rec = new Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => rec.Has("Connected")));
+                Assert.True(Harness.Until(() => rec.Has("Connected")));
                 parani.Settings[setting] = setting == "SCAN" ? "inquiry page" : new IPEndPoint(IPAddress.Loopback, 1).ToString();
                 // two minutes later: the next configuration check
                 typeof(AbstractAccessPointDriver).GetField("LastConfigurationCheck", BindingFlags.NonPublic | BindingFlags.Instance)
                     .SetValue(driver, DateTime.MinValue);
-                Assert.True(Until(() => rec.Has("Error ERROR AccessPointConfigurationChanged") && rec.Has("Disconnected")));
+                Assert.True(Harness.Until(() => rec.Has("Error ERROR AccessPointConfigurationChanged") && rec.Has("Disconnected")));
                 Quiet(parani);
             }
             parani.Stop();
@@ -239,11 +239,11 @@ namespace NetManager.Tests
             {
                 var rec = new Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => rec.Has("Error WARNING AccessPointConfigurationChanged")));
+                Assert.True(Harness.Until(() => rec.Has("Error WARNING AccessPointConfigurationChanged")));
                 Assert.Equal(3, Count(parani, "STAT"));
                 Assert.Equal(1, Count(parani, "REBOOT"));
                 // after the reboot the access point is sound again
-                Assert.True(Until(() => rec.Has("Connected")));
+                Assert.True(Harness.Until(() => rec.Has("Connected")));
                 Quiet(parani);
             }
             parani.Stop();
@@ -308,20 +308,6 @@ namespace NetManager.Tests
                 lines = Count(ap, "");
                 Thread.Sleep(300);
             } while (Count(ap, "") != lines);
-        }
-
-        private static bool Until(Func<bool> condition, int seconds = 15)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > until)
-                {
-                    return false;
-                }
-                Thread.Sleep(50);
-            }
-            return true;
         }
 
         /// <summary>What the driver tells the host: access point events, module info, errors, connections (and the host's results).</summary>

@@ -43,6 +43,21 @@ namespace NetManager.Tests
             return ModuleState.Load(Path.Combine(AppContext.BaseDirectory, "sample-module.json"));
         }
 
+        /// <summary>Polls <paramref name="condition"/> until it holds (true) or the time is up (false).</summary>
+        public static bool Until(Func<bool> condition, int milliseconds = 15000)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                {
+                    return false;
+                }
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

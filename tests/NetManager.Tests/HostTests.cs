@@ -95,10 +95,7 @@ namespace NetManager.Tests
             using (var driver = new Ap3201Driver("AP", id, "127.0.0.77", false))
             {
                 driver.Start();
-                for (var i = 0; i < 100 && !Harness.IndoorLocator.ErrorStates.Any(e => e.DriverId == id); i++)
-                {
-                    Thread.Sleep(50);
-                }
+                Harness.Until(() => Harness.IndoorLocator.ErrorStates.Any(e => e.DriverId == id), 5000);
                 driver.Stop();
             }
             Assert.Contains(Harness.IndoorLocator.ErrorStates, e => e.DriverId == id && e.IsError);

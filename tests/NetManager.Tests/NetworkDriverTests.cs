@@ -45,16 +45,7 @@ namespace NetManager.Tests
 
         private static bool Until(Func<bool> condition, int milliseconds = 8000)
         {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > milliseconds)
-                {
-                    return false;
-                }
-                Thread.Sleep(20);
-            }
-            return true;
+            return Harness.Until(condition, milliseconds);
         }
 
         /// <summary>A driver's events; ConnectionReady runs the host's part and keeps its result.</summary>

@@ -323,12 +323,7 @@ namespace NetManager.Tests
 
         private static void WaitFor(Func<bool> condition)
         {
-            var until = DateTime.UtcNow.AddSeconds(15);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out");
-                Thread.Sleep(20);
-            }
+            Assert.True(Harness.Until(condition), "timed out");
         }
     }
 }
