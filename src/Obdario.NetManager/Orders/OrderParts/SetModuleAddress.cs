@@ -1,17 +1,11 @@
-using System;
 using System.Reflection;
 using log4net;
 using OBRELIA.Obdario.NetManager.Mekm;
 
 namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 {
-    /// <summary>
-    /// Programs the module address MEKM assigned to the module (DaState.HybridID) on first init or module change.
-    /// </summary>
     internal class SetModuleAddress : OrderPart
     {
-        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
         private readonly uint _moduleAddress;
 
         public SetModuleAddress(uint moduleAddress) : base(OrderTypes.None)
@@ -21,11 +15,6 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
         public override void Execute()
         {
-            if (_moduleAddress == 0)
-            {
-                throw new ArgumentOutOfRangeException("moduleAddress", "DaState.HybridID 0 is no module address");
-            }
-
             Log.InfoFormat("Programming module address {0} (module had {1})", _moduleAddress, Connection.ModuleAddress);
             Connection.ProgramModuleAddress(_moduleAddress);
         }
@@ -34,5 +23,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
         {
             return 1;
         }
+
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
     }
 }
