@@ -6,19 +6,8 @@ using MekmDataSetDa;
 
 namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 {
-    /// <summary>
-    /// Reads the module state (<see cref="MekmHybridState"/>) before or after the order into DaState.HybridStateBefore
-    /// or DaState.HybridStateAfter.
-    /// </summary>
-    /// <remarks>
-    /// Modules with the extended status tell active from passive crash; with the plain status a crash counts as
-    /// passive (as ConnectionProxy.ReadCrashDetail does). After the order, a crash that was there before the order and
-    /// is gone now is reported as <see cref="MekmHybridState.CrashReset"/>.
-    /// </remarks>
     internal class GetStatus : OrderPart
     {
-        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
         private readonly StatusTargetField _target;
         private readonly DataSetDa.DaStateRow _stateRow;
 
@@ -49,7 +38,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
         private MekmHybridState ReadHybridState()
         {
-            if (Connection.Capabilities != null && Connection.Capabilities.SupportsTwoRelaisCommands())
+            if (Connection.Capabilities.SupportsTwoRelaisCommands())
             {
                 GetExtendedModuleStatusResponse status = Connection.GetExtendedModuleStatus();
                 if ((byte)(status.CrashAndLedStatus & CrashAndLedStatus.ActiveCrash) > 0)
@@ -63,6 +52,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
                 return status.ModuleStatus.IsLoggedOn ? MekmHybridState.LogOn : MekmHybridState.Idle;
             }
 
+            // the plain status tells no active crash (as ConnectionProxy.ReadCrashDetail)
             ModuleStatus moduleStatus = Connection.GetModuleStatus();
             if (moduleStatus.IsCrash)
             {
@@ -85,5 +75,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
         {
             return 1;
         }
+
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
     }
 }
