@@ -1,4 +1,3 @@
-using System;
 using System.Reflection;
 using log4net;
 using OBRELIA.Obdario.CrashRemote;
@@ -9,20 +8,8 @@ using MekmDataSetDa;
 
 namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 {
-    /// <summary>
-    /// Writes the module configuration of DaConfiguration step by step (<see cref="WriteConfigStep"/>): config byte,
-    /// relay time, Hybrid DM times, relay alarm time and events timer.
-    /// </summary>
-    /// <remarks>
-    /// A step whose DaConfiguration value is null leaves the module as it is. A step the module does not support is
-    /// skipped with a warning (InsufficientHardwareCapabilities). The steps for the variable configuration (VDI, V6 GPS,
-    /// Beladungssensor) are not supported by the driver. The configuration belongs to the order's update: the part is
-    /// obsolete when the module already holds a newer update.
-    /// </remarks>
     internal class WriteConfig : OrderPart
     {
-        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
         private static readonly WriteConfigStep[] Steps =
         {
             WriteConfigStep.ReadConfigByte,
@@ -30,29 +17,20 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
             WriteConfigStep.SetRelaisTime,
             WriteConfigStep.WriteDmTimes,
             WriteConfigStep.SetRelaisAnsTime,
-            WriteConfigStep.WriteEventsTimer,
-            WriteConfigStep.WriteVdiConfig,
-            WriteConfigStep.WriteV6GpsConfig,
-            WriteConfigStep.WriteBeladungssensorConfig
+            WriteConfigStep.WriteEventsTimer
         };
-
-        // Length of the events timer block (EventsTimerConfiguration)
-        private const int EventsTimerConfigLength = 12;
 
         private readonly DataSetDa.DaUpdateRow _updateRow;
         private readonly DataSetDa.DaConfigurationRow _configRow;
-        private readonly DataSetDa.DaStateRow _stateRow;
 
         private int _stepProgress;
         private byte? _moduleConfigByte;
-        private bool _configByteNotSupported;
 
         public WriteConfig(DataSetDa.DaUpdateRow updateRow, DataSetDa.DaConfigurationRow configRow,
             DataSetDa.DaStateRow stateRow) : base(OrderTypes.Config)
         {
             _updateRow = updateRow;
             _configRow = configRow;
-            _stateRow = stateRow;
         }
 
         public override bool IsObsolete()
@@ -75,11 +53,18 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
         public override void Execute()
         {
-            Log.InfoFormat("Writing configuration of module {0}", _stateRow != null ? _stateRow.HybridID : 0);
+            Log.InfoFormat("Writing configuration of module {0}", Connection.ModuleAddress);
             foreach (WriteConfigStep step in Steps)
             {
                 CheckForAbort();
-                ExecuteStep(step);
+                try
+                {
+                    ExecuteStep(step);
+                }
+                catch (CommandNotSupportedException)
+                {
+                    ReportNotSupported(step);
+                }
                 _stepProgress++;
                 InvokeProgressChanged();
             }
@@ -92,65 +77,37 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
                 case WriteConfigStep.ReadConfigByte:
                     if (!_configRow.IsConfigByteNull())
                     {
-                        try
-                        {
-                            _moduleConfigByte = Connection.ReadConfigByte();
-                        }
-                        catch (CommandNotSupportedException)
-                        {
-                            _configByteNotSupported = true;
-                            ReportNotSupported(step);
-                        }
+                        _moduleConfigByte = Connection.ReadConfigByte();
                     }
                     break;
 
                 case WriteConfigStep.WriteConfigByte:
-                    if (!_configRow.IsConfigByteNull() && !_configByteNotSupported)
+                    // not read: not asked for or not supported
+                    if (_moduleConfigByte != null && _moduleConfigByte != _configRow.ConfigByte)
                     {
-                        if (_moduleConfigByte == _configRow.ConfigByte)
-                        {
-                            Log.DebugFormat("Skipping write of config byte {0:X2} (not changed).", _configRow.ConfigByte);
-                        }
-                        else
-                        {
-                            Log.DebugFormat("Config byte: {0:X2} -> {1:X2}", _moduleConfigByte, _configRow.ConfigByte);
-                            Connection.WriteConfigByte(_configRow.ConfigByte);
-                        }
+                        Log.DebugFormat("Config byte: {0:X2} -> {1:X2}", _moduleConfigByte, _configRow.ConfigByte);
+                        Connection.WriteConfigByte(_configRow.ConfigByte);
                     }
                     break;
 
                 case WriteConfigStep.SetRelaisTime:
                     if (!_configRow.IsRelaisTimeNull())
                     {
-                        try
-                        {
-                            Connection.WriteRelaisTime(_configRow.RelaisTime);
-                        }
-                        catch (CommandNotSupportedException)
-                        {
-                            ReportNotSupported(step);
-                        }
+                        Connection.WriteRelaisTime(_configRow.RelaisTime);
                     }
                     break;
 
                 case WriteConfigStep.WriteDmTimes:
                     if (!_configRow.IsDmTimesNull())
                     {
-                        try
-                        {
-                            Connection.WriteDmTimes(_configRow.DmTimes);
-                        }
-                        catch (CommandNotSupportedException)
-                        {
-                            ReportNotSupported(step);
-                        }
+                        Connection.WriteDmTimes(_configRow.DmTimes);
                     }
                     break;
 
                 case WriteConfigStep.SetRelaisAnsTime:
                     if (!_configRow.IsRelaisAnsTimeNull())
                     {
-                        if (Connection.Capabilities != null && Connection.Capabilities.SupportsTwoRelaisCommands())
+                        if (Connection.Capabilities.SupportsTwoRelaisCommands())
                         {
                             Connection.WriteRelaisAnsTime(_configRow.RelaisAnsTime);
                         }
@@ -164,26 +121,15 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
                 case WriteConfigStep.WriteEventsTimer:
                     if (!_configRow.IsEventsTimerConfigNull())
                     {
-                        byte[] eventsTimerConfig = _configRow.EventsTimerConfig;
-                        if (eventsTimerConfig.Length != EventsTimerConfigLength)
-                        {
-                            throw new ArgumentException(string.Format(
-                                "DaConfiguration.EventsTimerConfig must have {0} bytes, has {1}",
-                                EventsTimerConfigLength, eventsTimerConfig.Length));
-                        }
                         if (FlashHybridOrSmartLockFirmware.HasEventsTimer(Connection.HybridType, Connection.HybridVersion))
                         {
-                            Connection.WriteEventsTimer(new EventsTimerConfiguration(eventsTimerConfig));
+                            Connection.WriteEventsTimer(new EventsTimerConfiguration(_configRow.EventsTimerConfig));
                         }
                         else
                         {
                             ReportNotSupported(step);
                         }
                     }
-                    break;
-
-                default:
-                    Log.DebugFormat("Skipping {0} (variable configuration, not supported)", step);
                     break;
             }
         }
@@ -205,5 +151,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
         {
             return Steps.Length;
         }
+
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
     }
 }
