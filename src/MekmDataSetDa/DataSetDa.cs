@@ -82,8 +82,6 @@ namespace MekmDataSetDa
 
             public int Count => Rows.Count;
             public DaOrdersRow this[int index] => (DaOrdersRow)Rows[index];
-            public DaOrdersRow NewDaOrdersRow() => (DaOrdersRow)NewRow();
-            public void AddDaOrdersRow(DaOrdersRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaOrdersRow(builder);
             protected override Type GetRowType() => typeof(DaOrdersRow);
         }
@@ -102,7 +100,6 @@ namespace MekmDataSetDa
             public DateTime ExecutionFinishTime { get => Get<DateTime>(this); set => Set(this, value); }
             public bool CSIII { get => Get<bool>(this); set => Set(this, value); }
             public bool IsCSIIINull() => IsNull("CSIII");
-            public void SetCSIIINull() => this["CSIII"] = DBNull.Value;
         }
 
         // ---------------------------------------------------------------- DaState
@@ -126,8 +123,6 @@ namespace MekmDataSetDa
 
             public int Count => Rows.Count;
             public DaStateRow this[int index] => (DaStateRow)Rows[index];
-            public DaStateRow NewDaStateRow() => (DaStateRow)NewRow();
-            public void AddDaStateRow(DaStateRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaStateRow(builder);
             protected override Type GetRowType() => typeof(DaStateRow);
         }
@@ -167,34 +162,21 @@ namespace MekmDataSetDa
             public bool CSIII_TeachRunning { get => Get<bool>(this); set => Set(this, value); }
 
             public bool IsDeviceVersionLongNull() => IsNull("DeviceVersionLong");
-            public void SetDeviceVersionLongNull() => this["DeviceVersionLong"] = DBNull.Value;
-            public bool IsRepairModeNull() => IsNull("RepairMode");
             public void SetRepairModeNull() => this["RepairMode"] = DBNull.Value;
-            public bool IsBatteryStateNull() => IsNull("BatteryState");
             public void SetBatteryStateNull() => this["BatteryState"] = DBNull.Value;
-            public bool IsUvvStateNull() => IsNull("UvvState");
             public void SetUvvStateNull() => this["UvvState"] = DBNull.Value;
-            public bool IsBtrAlarmStateNull() => IsNull("BtrAlarmState");
             public void SetBtrAlarmStateNull() => this["BtrAlarmState"] = DBNull.Value;
-            public bool IsEffAlarmStateNull() => IsNull("EffAlarmState");
             public void SetEffAlarmStateNull() => this["EffAlarmState"] = DBNull.Value;
-            public bool IsHWStateD0Null() => IsNull("HWStateD0");
             public void SetHWStateD0Null() => this["HWStateD0"] = DBNull.Value;
-            public bool IsHWStateD1Null() => IsNull("HWStateD1");
             public void SetHWStateD1Null() => this["HWStateD1"] = DBNull.Value;
-            public bool IsHWStateD2Null() => IsNull("HWStateD2");
             public void SetHWStateD2Null() => this["HWStateD2"] = DBNull.Value;
-            public bool IsHWStateD6Null() => IsNull("HWStateD6");
             public void SetHWStateD6Null() => this["HWStateD6"] = DBNull.Value;
-            public bool IsHWStateD7Null() => IsNull("HWStateD7");
             public void SetHWStateD7Null() => this["HWStateD7"] = DBNull.Value;
             public bool IsCSIII_ProfileNull() => IsNull("CSIII_Profile");
-            public void SetCSIII_ProfileNull() => this["CSIII_Profile"] = DBNull.Value;
             public int HybridStateBefore { get => Get<int>(this); set => Set(this, value); }
             public int HybridStateAfter { get => Get<int>(this); set => Set(this, value); }
             public bool IsHybridStateBeforeNull() => IsNull("HybridStateBefore");
             public bool IsCSIII_TeachRunningNull() => IsNull("CSIII_TeachRunning");
-            public void SetCSIII_TeachRunningNull() => this["CSIII_TeachRunning"] = DBNull.Value;
         }
 
         // ---------------------------------------------------------------- DaUpdate
@@ -211,8 +193,6 @@ namespace MekmDataSetDa
 
             public int Count => Rows.Count;
             public DaUpdateRow this[int index] => (DaUpdateRow)Rows[index];
-            public DaUpdateRow NewDaUpdateRow() => (DaUpdateRow)NewRow();
-            public void AddDaUpdateRow(DaUpdateRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaUpdateRow(builder);
             protected override Type GetRowType() => typeof(DaUpdateRow);
         }
@@ -245,8 +225,6 @@ namespace MekmDataSetDa
 
             public int Count => Rows.Count;
             public DaCellsRow this[int index] => (DaCellsRow)Rows[index];
-            public DaCellsRow NewDaCellsRow() => (DaCellsRow)NewRow();
-            public void AddDaCellsRow(DaCellsRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaCellsRow(builder);
             protected override Type GetRowType() => typeof(DaCellsRow);
         }
@@ -263,7 +241,6 @@ namespace MekmDataSetDa
             public byte CellByte { get => Get<byte>(this); set => Set(this, value); }
             public bool Done { get => Get<bool>(this); set => Set(this, value); }
             public bool IsCellByteNull() => IsNull("CellByte");
-            public void SetCellByteNull() => this["CellByte"] = DBNull.Value;
         }
 
         // ---------------------------------------------------------------- DaConfiguration
@@ -284,8 +261,6 @@ namespace MekmDataSetDa
 
             public int Count => Rows.Count;
             public DaConfigurationRow this[int index] => (DaConfigurationRow)Rows[index];
-            public DaConfigurationRow NewDaConfigurationRow() => (DaConfigurationRow)NewRow();
-            public void AddDaConfigurationRow(DaConfigurationRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaConfigurationRow(builder);
             protected override Type GetRowType() => typeof(DaConfigurationRow);
         }
@@ -315,7 +290,6 @@ namespace MekmDataSetDa
             public int RelaisAnsTime { get => Get<int>(this); set => Set(this, value); }
             public byte[] DmTimes { get => Get<byte[]>(this); set => Set(this, value); }
             public byte[] EventsTimerConfig { get => Get<byte[]>(this); set => Set(this, value); }
-            public bool IsLogSizeNull() => IsNull("LogSize");
             public bool IsConfigByteNull() => IsNull("ConfigByte");
             public bool IsRelaisTimeNull() => IsNull("RelaisTime");
             public bool IsRelaisAnsTimeNull() => IsNull("RelaisAnsTime");
@@ -323,25 +297,15 @@ namespace MekmDataSetDa
             public bool IsEventsTimerConfigNull() => IsNull("EventsTimerConfig");
 
             public bool IsSmartLockV2CfgNull() => IsNull("SmartLockV2Cfg");
-            public void SetSmartLockV2CfgNull() => this["SmartLockV2Cfg"] = DBNull.Value;
             public bool IsBtrWarningNull() => IsNull("BtrWarning");
-            public void SetBtrWarningNull() => this["BtrWarning"] = DBNull.Value;
             public bool IsBtrAlarmNull() => IsNull("BtrAlarm");
-            public void SetBtrAlarmNull() => this["BtrAlarm"] = DBNull.Value;
             public bool IsBtrOverdueNull() => IsNull("BtrOverdue");
-            public void SetBtrOverdueNull() => this["BtrOverdue"] = DBNull.Value;
             public bool IsEffWarningNull() => IsNull("EffWarning");
-            public void SetEffWarningNull() => this["EffWarning"] = DBNull.Value;
             public bool IsEffAlarmNull() => IsNull("EffAlarm");
-            public void SetEffAlarmNull() => this["EffAlarm"] = DBNull.Value;
             public bool IsEffOverdueNull() => IsNull("EffOverdue");
-            public void SetEffOverdueNull() => this["EffOverdue"] = DBNull.Value;
             public bool IsUvvWarningNull() => IsNull("UvvWarning");
-            public void SetUvvWarningNull() => this["UvvWarning"] = DBNull.Value;
             public bool IsUvvAlarmNull() => IsNull("UvvAlarm");
-            public void SetUvvAlarmNull() => this["UvvAlarm"] = DBNull.Value;
             public bool IsUvvOverdueNull() => IsNull("UvvOverdue");
-            public void SetUvvOverdueNull() => this["UvvOverdue"] = DBNull.Value;
         }
 
         // ---------------------------------------------------------------- DaDepartureControl
@@ -360,8 +324,6 @@ namespace MekmDataSetDa
 
             public int Count => Rows.Count;
             public DaDepartureControlRow this[int index] => (DaDepartureControlRow)Rows[index];
-            public DaDepartureControlRow NewDaDepartureControlRow() => (DaDepartureControlRow)NewRow();
-            public void AddDaDepartureControlRow(DaDepartureControlRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaDepartureControlRow(builder);
             protected override Type GetRowType() => typeof(DaDepartureControlRow);
         }
@@ -404,7 +366,6 @@ namespace MekmDataSetDa
             public int Count => Rows.Count;
             public DaReadLogRow this[int index] => (DaReadLogRow)Rows[index];
             public DaReadLogRow NewDaReadLogRow() => (DaReadLogRow)NewRow();
-            public void AddDaReadLogRow(DaReadLogRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaReadLogRow(builder);
             protected override Type GetRowType() => typeof(DaReadLogRow);
         }
@@ -424,17 +385,11 @@ namespace MekmDataSetDa
             public bool Done { get => Get<bool>(this); set => Set(this, value); }
 
             public bool IsReadToTimeNull() => IsNull("ReadToTime");
-            public void SetReadToTimeNull() => this["ReadToTime"] = DBNull.Value;
             public bool IsReadFromTimeNull() => IsNull("ReadFromTime");
-            public void SetReadFromTimeNull() => this["ReadFromTime"] = DBNull.Value;
             public bool IsReadMaxCountNull() => IsNull("ReadMaxCount");
-            public void SetReadMaxCountNull() => this["ReadMaxCount"] = DBNull.Value;
             public bool IsLastLogEntryPositionNull() => IsNull("LastLogEntryPosition");
-            public void SetLastLogEntryPositionNull() => this["LastLogEntryPosition"] = DBNull.Value;
             public bool IsLastLogEntryTimeNull() => IsNull("LastLogEntryTime");
-            public void SetLastLogEntryTimeNull() => this["LastLogEntryTime"] = DBNull.Value;
             public bool IsLastLogEntryValueNull() => IsNull("LastLogEntryValue");
-            public void SetLastLogEntryValueNull() => this["LastLogEntryValue"] = DBNull.Value;
         }
 
         // ---------------------------------------------------------------- DaLog
@@ -492,9 +447,6 @@ namespace MekmDataSetDa
             }
 
             public int Count => Rows.Count;
-            public DaCsProfileRow this[int index] => (DaCsProfileRow)Rows[index];
-            public DaCsProfileRow NewDaCsProfileRow() => (DaCsProfileRow)NewRow();
-            public void AddDaCsProfileRow(DaCsProfileRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaCsProfileRow(builder);
             protected override Type GetRowType() => typeof(DaCsProfileRow);
         }
@@ -524,8 +476,6 @@ namespace MekmDataSetDa
                     ("CSDetails", typeof(string)));
             }
 
-            public int Count => Rows.Count;
-            public DaCsLogRow this[int index] => (DaCsLogRow)Rows[index];
             public DaCsLogRow NewDaCsLogRow() => (DaCsLogRow)NewRow();
             public void AddDaCsLogRow(DaCsLogRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaCsLogRow(builder);
@@ -562,8 +512,6 @@ namespace MekmDataSetDa
                     ("ErrorDetail", typeof(string)));
             }
 
-            public int Count => Rows.Count;
-            public DaErrorRow this[int index] => (DaErrorRow)Rows[index];
             public DaErrorRow NewDaErrorRow() => (DaErrorRow)NewRow();
             public void AddDaErrorRow(DaErrorRow row) => Rows.Add(row);
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => new DaErrorRow(builder);
