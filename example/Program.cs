@@ -7,6 +7,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
 using System.Threading;
 using MekmApi.Common;
 using MekmApi.EasyReport.Api.Services;
@@ -29,7 +31,10 @@ internal static class Program
     private static bool _active;
     private static string _strategy;
     private static bool _programCable;
-    private static List<string> _macFilter;
+    private static readonly List<string> Icons = new List<string>();
+    private static string _connectTo;
+    private static int _connections = 1;
+    private static int _handled;
     private static readonly ManualResetEvent Done = new ManualResetEvent(false);
 
     private static int Main(string[] args)
@@ -38,13 +43,13 @@ internal static class Program
         {
             Console.Error.WriteLine("usage: NetManager.Example <driver> <address> [--log path | --telnet port] [--level ALL|NORMAL|WARN] [--call Name[:arg,...]]... " +
                                     "[--order file.xml] [--abort-at percent] [--firmware Kind=file]... [--module hexAddress=dbId=name]... " +
-                                    "[--person transponder=name]... [--timeout seconds] [--set DriverProperty=value]... [--not-needed] [--active] [--listen host:port]");
+                                    "[--person transponder=name]... [--timeout seconds] [--set DriverProperty=value[,value...]]... [--not-needed] [--active] [--listen host:port[,host:port...]] " +
+                                    "[--connect-to host|MAC] [--connections N] [--icons hexAddress=dbId=icon[,icon...]]...");
             Console.Error.WriteLine("drivers: connserver <listenHost:port>");
-            Console.Error.WriteLine("         connect <moduleHost> (ConnServerDriver.ConnectToModule), btconnserver <listenHost:port>, " +
-                                    "cellular <listenHost:port>, pollingip <host>[,<host>...], easypoint <host:port>");
-            Console.Error.WriteLine("         ap3201 <apHost> [--active], parani <apHost> --listen <host:port> [--active]");
+            Console.Error.WriteLine("         btconnserver <listenHost:port>, cellular <listenHost:port>, pollingip <host>[,<host>...], easypoint <host:port>");
+            Console.Error.WriteLine("         ap3201 <apHost>[,<apHost>...] [--active], parani <apHost>[,<apHost>...] --listen <host:port>[,<host:port>...] [--active]");
             Console.Error.WriteLine("         serial <port> | ftdi <COMname|locationId> [--strategy galnetor|smartlock] [--program-cable]");
-            Console.Error.WriteLine("         btstick <passive|active> [--mac-filter regex,...] (radio and devices: NETMANAGER_BT_* settings)");
+            Console.Error.WriteLine("         btstick <passive|active> (radio and devices: NETMANAGER_BT_* settings)");
             return 2;
         }
         var dataProvider = new DataProvider();
@@ -66,7 +71,9 @@ internal static class Program
                 case "--listen": _listen = value; i++; break;
                 case "--strategy": _strategy = value; i++; break;
                 case "--program-cable": _programCable = true; break;
-                case "--mac-filter": _macFilter = value.Split(',').ToList(); i++; break;
+                case "--connect-to": _connectTo = value; i++; break;
+                case "--connections": _connections = int.Parse(value); i++; break;
+                case "--icons": Icons.Add(value); i++; break;
                 case "--firmware":
                     var fw = value.Split('=');
                     Firmware.Add(new KeyValuePair<string, string>(fw[0], fw[1]));
@@ -103,42 +110,46 @@ internal static class Program
         IocUtil.Register<IMekmModuleService>(moduleService);
         IocUtil.Register<IEasyReportService>(easyReport);
         NetManager.DataProvider = dataProvider;
-
-        var driver = CreateDriver(args[0], args[1]);
-        driver.Error += (s, e) => Console.WriteLine($"Error: {e.ErrorLevel} {e.ErrorType} {string.Join(", ", e.Param)} {e.Exception?.Message}");
-        driver.ModuleInfo += (s, e) => Console.WriteLine($"ModuleInfo: {e.CurrentAction} {e.ModuleAddress}");
-        driver.ConnectionReady += OnConnectionReady;
-        if (driver is AbstractAccessPointDriver ap)
+        foreach (var icons in Icons)
         {
-            ap.AccessPointConnected += (s, e) => Console.WriteLine("AccessPointConnected " + ap.AccessPointAddress);
-            ap.AccessPointDisconnected += (s, e) => Console.WriteLine("AccessPointDisconnected " + ap.AccessPointAddress);
-            ap.AccessPointConnectError += (s, e) => Console.WriteLine("AccessPointConnectError " + e.Exception.Message);
+            var parts = icons.Split('=');
+            NetManager.UpdateModuleStatusIcons(uint.Parse(parts[0], NumberStyles.HexNumber), int.Parse(parts[1]), parts[2].Split(','));
         }
-        foreach (var setting in DriverSettings)
+
+        var drivers = CreateDrivers(args[0], args[1]);
+        foreach (var driver in drivers)
         {
-            Set(driver, setting);
+            Prepare(driver);
         }
         try
         {
-            driver.Start();
+            foreach (var driver in drivers)
+            {
+                driver.Start();
+            }
         }
         catch (Exception ex)
         {
             Console.WriteLine($"Start failed: {ex.GetType().Name} {ex.Message}");
-            driver.Dispose();
+            drivers.ForEach(d => d.Dispose());
             return 1;
         }
-        if (args[0] == "connect")
+        if (_connectTo != null)
         {
-            driver.ConnectToModule(new WlanAddress(args[1]));
+            var mac = Regex.IsMatch(_connectTo, "^([0-9A-Fa-f]{2}:){5}[0-9A-Fa-f]{2}$");
+            var module = mac ? new BluetoothAddress(PhysicalAddress.Parse(_connectTo), null) : (ModuleAddress)new WlanAddress(_connectTo);
+            drivers.ForEach(d => d.ConnectToModule(module));
         }
         var ok = Done.WaitOne(TimeSpan.FromSeconds(timeout));
         if (!ok)
         {
-            Console.WriteLine("No connection within " + timeout + " s");
+            Console.WriteLine($"{_handled} of {_connections} connections within {timeout} s");
         }
-        driver.Stop();
-        driver.Dispose();
+        foreach (var driver in drivers)
+        {
+            driver.Stop();
+            driver.Dispose();
+        }
 
         Console.WriteLine("Host services received:");
         Console.WriteLine($"  drivers created {indoorLocator.DriversCreated.Count}, started {indoorLocator.DriversStarted.Count}, " +
@@ -150,6 +161,10 @@ internal static class Program
             Console.WriteLine($"  ModuleStatusEvent: module {e.ModuleId.ModuleAddress:X4} db {e.ModuleId.DbID} name {e.VehicleName} " +
                               $"driver {e.DriverName} status {e.Status} remote {e.RemoteAddress} AP {e.WifiAccessPointAddress} " +
                               $"icons {string.Join("/", e.MekmStatusIcons ?? new string[0])} position {report.Position}");
+        }
+        foreach (var icons in indoorLocator.StatusIcons)
+        {
+            Console.WriteLine($"  StatusIcons: module {icons.ModuleId.ModuleAddress:X4} db {icons.ModuleId.DbID} icons {string.Join("/", icons.Icons)}");
         }
         foreach (var position in dataProvider.Positions)
         {
@@ -166,15 +181,50 @@ internal static class Program
         return ok ? 0 : 1;
     }
 
+    /// <summary>Prints the driver's events and sets the properties named with --set.</summary>
+    private static void Prepare(ObreliaDriver driver)
+    {
+        driver.Error += (s, e) => Console.WriteLine($"Error: {e.ErrorLevel} {e.ErrorType} {string.Join(", ", e.Param)} {e.Exception?.Message}");
+        driver.ModuleInfo += (s, e) => Console.WriteLine($"ModuleInfo: {e.CurrentAction} {e.ModuleAddress}");
+        driver.ConnectionReady += OnConnectionReady;
+        if (driver is AbstractAccessPointDriver ap)
+        {
+            ap.AccessPointConnected += (s, e) => Console.WriteLine("AccessPointConnected " + ap.AccessPointAddress);
+            ap.AccessPointDisconnected += (s, e) => Console.WriteLine("AccessPointDisconnected " + ap.AccessPointAddress);
+            ap.AccessPointConnectError += (s, e) => Console.WriteLine("AccessPointConnectError " + e.Exception.Message);
+        }
+        foreach (var setting in DriverSettings)
+        {
+            Set(driver, setting);
+        }
+    }
+
+    /// <summary>One driver; ap3201 and parani one per access point address (comma-separated), as MEKM runs them.</summary>
+    private static List<ObreliaDriver> CreateDrivers(string name, string address)
+    {
+        switch (name)
+        {
+            case "ap3201":
+                return address.Split(',').Select(a => (ObreliaDriver)new Ap3201Driver("Example " + a, Guid.NewGuid(), a, _active)).ToList();
+            case "parani":
+                var listen = _listen.Split(',');
+                return address.Split(',').Select((a, i) => (ObreliaDriver)new ParaniDriver("Example " + a, Guid.NewGuid(), a,
+                    IPEndPoint.Parse(listen[i]), _active)).ToList();
+            default:
+                return new List<ObreliaDriver> { CreateDriver(name, address) };
+        }
+    }
+
     private static ObreliaDriver CreateDriver(string name, string address)
     {
+        if (name == "serial" || name == "ftdi")
+        {
+            Console.WriteLine($"IsFtdi {address}: {SerialFtdiDriver.IsFtdi(address).ToString().ToLower()}");
+        }
         switch (name)
         {
             case "connserver":
                 return new ConnServerDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
-            case "connect":
-                // listens too (any free port); the module is dialled by ConnectToModule
-                return new ConnServerDriver("Example", Guid.NewGuid(), new IPEndPoint(IPAddress.Loopback, 0));
             case "btconnserver":
                 return new OBRELIA.Obdario.NetManager.Driver.Bluetooth.BluetoothConnServerDriver("Example", Guid.NewGuid(), IPEndPoint.Parse(address));
             case "cellular":
@@ -188,21 +238,12 @@ internal static class Program
                 var colon = address.LastIndexOf(':');
                 return new OBRELIA.Obdario.NetManager.Driver.Impl.EasyPointDriver("Example", Guid.NewGuid(), address.Substring(0, colon),
                     int.Parse(address.Substring(colon + 1)));
-            case "ap3201":
-                return new Ap3201Driver("Example", Guid.NewGuid(), address, _active);
-            case "parani":
-                return new ParaniDriver("Example", Guid.NewGuid(), address, IPEndPoint.Parse(_listen), _active);
             case "serial":
                 return new SerialDriver("Example", Guid.NewGuid(), address) { HybridTypeStrategy = Strategy() };
             case "ftdi":
                 return new SerialFtdiDriver("Example", Guid.NewGuid(), address, _programCable) { HybridTypeStrategy = Strategy() };
             case "btstick":
-                var stick = new BluetoothStickDriver("Example", Guid.NewGuid(), address == "active");
-                if (_macFilter != null)
-                {
-                    stick.MacFilter = _macFilter;
-                }
-                return stick;
+                return new BluetoothStickDriver("Example", Guid.NewGuid(), address == "active");
             default:
                 throw new ArgumentException("unknown driver " + name);
         }
@@ -244,9 +285,10 @@ internal static class Program
                 {
                     Console.WriteLine($"{call} = {Describe(Call(proxy, call))}");
                 }
-                catch (System.Reflection.TargetInvocationException ex)
+                catch (Exception ex)
                 {
-                    Console.WriteLine($"{call} failed: {ex.InnerException.GetType().Name} {ex.InnerException.Message}");
+                    var cause = (ex as System.Reflection.TargetInvocationException)?.InnerException ?? ex;
+                    Console.WriteLine($"{call} failed: {cause.GetType().Name} {cause.Message}");
                 }
             }
             foreach (var fw in Firmware)
@@ -272,7 +314,10 @@ internal static class Program
         }
         finally
         {
-            Done.Set();
+            if (Interlocked.Increment(ref _handled) == _connections)
+            {
+                Done.Set();
+            }
         }
     }
 
@@ -285,7 +330,7 @@ internal static class Program
         return method.Invoke(proxy, values);
     }
 
-    /// <summary>"Name=value": sets the driver's property or field of that name (TimeSpan as hh:mm:ss).</summary>
+    /// <summary>"Name=value": sets the driver's property or field of that name (TimeSpan as hh:mm:ss, a list comma-separated).</summary>
     private static void Set(ObreliaDriver driver, string setting)
     {
         var nameValue = setting.Split(new[] { '=' }, 2);
@@ -293,7 +338,8 @@ internal static class Program
         var property = member as System.Reflection.PropertyInfo;
         var field = member as System.Reflection.FieldInfo;
         var type = property?.PropertyType ?? field.FieldType;
-        var value = type == typeof(TimeSpan) ? TimeSpan.Parse(nameValue[1], CultureInfo.InvariantCulture) : Convert(nameValue[1], type);
+        var value = type == typeof(TimeSpan) ? TimeSpan.Parse(nameValue[1], CultureInfo.InvariantCulture)
+            : type == typeof(List<string>) ? nameValue[1].Split(',').ToList() : Convert(nameValue[1], type);
         if (property != null)
         {
             property.SetValue(driver, value);

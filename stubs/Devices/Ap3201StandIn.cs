@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace NetManager.Devices
 {
@@ -16,6 +17,7 @@ namespace NetManager.Devices
         private volatile bool _loggedIn;
         private bool _pingPending;
         private DateTime _nextPing;
+        private static readonly TimeSpan NameRequestTime = TimeSpan.FromMilliseconds(300);
 
         public Ap3201StandIn(IEnumerable<ApModule> modules) : base("ap3201", ConsolePort, modules)
         {
@@ -78,10 +80,16 @@ namespace NetManager.Devices
                             Send($"INQUIRY_PARTIAL {m.Mac} {m.Cod} \"{m.Name}\" {m.Rssi}");
                         }
                         Send("INQUIRY " + Modules.Count);
-                        foreach (var m in Modules)
+                        // the name of each device found is asked of it after the inquiry (a remote name request),
+                        // while the console takes commands
+                        ThreadPool.QueueUserWorkItem(_ =>
                         {
-                            Send($"INQUIRY {m.Mac} {m.Cod} {m.Name}");
-                        }
+                            foreach (var m in Modules)
+                            {
+                                Thread.Sleep(NameRequestTime);
+                                Send($"INQUIRY {m.Mac} {m.Cod} {m.Name}");
+                            }
+                        });
                         break;
                     case "CALL" when words.Length == 4 && words[3] == "RFCOMM":
                         Call(words[1]);
