@@ -130,10 +130,6 @@ namespace OBRELIA.Obdario.CrashRemote
 {
     public class CommandNotSupportedException : Exception
     {
-        public CommandNotSupportedException() : base("Command not supported by the module")
-        {
-        }
-
         public CommandNotSupportedException(string message) : base(message)
         {
         }
@@ -141,10 +137,6 @@ namespace OBRELIA.Obdario.CrashRemote
 
     public class AccNAKException : Exception
     {
-        public AccNAKException() : base("ACC rejected the command")
-        {
-        }
-
         public AccNAKException(string message) : base(message)
         {
         }

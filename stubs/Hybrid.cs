@@ -114,10 +114,6 @@ namespace OBRELIA.Obdario.Hybrid
 
     public class ModuleChangedException : Exception
     {
-        public ModuleChangedException() : base("Module changed")
-        {
-        }
-
         public ModuleChangedException(string message) : base(message)
         {
         }
@@ -125,10 +121,6 @@ namespace OBRELIA.Obdario.Hybrid
 
     public class ModuleErrorException : Exception
     {
-        public ModuleErrorException() : base("Module error")
-        {
-        }
-
         public ModuleErrorException(string message) : base(message)
         {
         }
@@ -140,10 +132,6 @@ namespace OBRELIA.Obdario.Hybrid
 
     public class ModuleGoneException : Exception
     {
-        public ModuleGoneException() : base("Module gone")
-        {
-        }
-
         public ModuleGoneException(string message) : base(message)
         {
         }
@@ -151,10 +139,6 @@ namespace OBRELIA.Obdario.Hybrid
 
     public class ObdarioIOException : Exception
     {
-        public ObdarioIOException() : base("I/O error talking to the module")
-        {
-        }
-
         public ObdarioIOException(string message) : base(message)
         {
         }
@@ -185,10 +169,6 @@ namespace OBRELIA.Obdario.Hybrid
 
     public class ConnectionClosedException : ObdarioIOException
     {
-        public ConnectionClosedException() : base("Connection closed")
-        {
-        }
-
         public ConnectionClosedException(string message) : base(message)
         {
         }
@@ -200,10 +180,6 @@ namespace OBRELIA.Obdario.Hybrid
 
     public class SubModuleNotRespondingException : ObdarioIOException
     {
-        public SubModuleNotRespondingException() : base("Sub-module not responding")
-        {
-        }
-
         public SubModuleNotRespondingException(string message) : base(message)
         {
         }
@@ -415,6 +391,7 @@ namespace OBRELIA.Obdario.Hybrid
     /// </summary>
     public class EventsTimerConfiguration
     {
+        /// <summary>For System.Text.Json: the module stand-in reads the configuration from the wire and its state file.</summary>
         public EventsTimerConfiguration()
         {
         }

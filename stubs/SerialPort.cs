@@ -11,10 +11,6 @@ namespace OBRELIA.SerialPort
     /// </summary>
     public abstract class SerialPortBase : IDisposable
     {
-        protected SerialPortBase()
-        {
-        }
-
         public abstract Stream BaseStream { get; }
 
         public abstract int BaudRate { get; set; }
