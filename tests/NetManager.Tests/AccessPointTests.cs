@@ -89,8 +89,9 @@ namespace NetManager.Tests
                 Assert.True(Harness.Until(() => rec.Has("Connected")));
                 ap.Stop();
                 Assert.True(Harness.Until(() => rec.Has("Disconnected")));
-                // cannot be reached while it is away
+                // cannot be reached while it is away: the indoor locator is told of the error state
                 Assert.True(Harness.Until(() => rec.Has("ConnectError")));
+                Assert.Contains(Harness.IndoorLocator.ErrorStates, e => e.DriverId == driver.MekmId && e.IsError);
                 ap.Start(ap.Host);
                 Assert.True(Harness.Until(() => rec.Times("Connected") == 2));
             }

@@ -88,20 +88,6 @@ namespace NetManager.Tests
         }
 
         [Fact]
-        public void UnreachableAccessPointIsReportedAsErrorState()
-        {
-            Harness.Init();
-            var id = Guid.NewGuid();
-            using (var driver = new Ap3201Driver("AP", id, "127.0.0.77", false))
-            {
-                driver.Start();
-                Harness.Until(() => Harness.IndoorLocator.ErrorStates.Any(e => e.DriverId == id), 5000);
-                driver.Stop();
-            }
-            Assert.Contains(Harness.IndoorLocator.ErrorStates, e => e.DriverId == id && e.IsError);
-        }
-
-        [Fact]
         public void StatusIconsReachTheIndoorLocator()
         {
             Harness.Init();
