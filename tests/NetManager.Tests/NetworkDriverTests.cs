@@ -214,7 +214,7 @@ namespace NetManager.Tests
                 Assert.Equal(52.518723, positions[0].Positions[0].Latitude, 5);
                 Assert.Empty(module.State.V6.GpsLogBlocks);
                 Assert.True(events.Ready.Single().ModuleSupportsGpsLog);
-                var position = GprmcData.FromString(Welcome).ToMekmString();
+                const string position = "52.513333;13.368333;2024-05-03 09:30:12";
                 Assert.Equal(position + "|" + position, events.Results[0]);
             }
         }
@@ -352,7 +352,7 @@ namespace NetManager.Tests
             var address = Loopback();
             using (var refused = new EasyPointDriver("Test", Guid.NewGuid(), address.ToString(), 10001))
             {
-                Assert.ThrowsAny<Exception>(() => refused.Start());
+                Assert.Throws<Exception>(() => refused.Start());
             }
 
             var module = Module(null);

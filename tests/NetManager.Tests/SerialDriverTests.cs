@@ -156,10 +156,10 @@ namespace NetManager.Tests
         }
 
         [Theory]
-        [InlineData("serial", false)]
-        [InlineData("ftdi", true)]
-        [InlineData("btstick", true)]
-        public void MissingPortDeviceOrRadioFailsStart(string kind, bool bindingFailedReported)
+        [InlineData("serial", false, typeof(UnauthorizedAccessException))]
+        [InlineData("ftdi", true, typeof(Exception))]
+        [InlineData("btstick", true, typeof(NotSupportedException))]
+        public void MissingPortDeviceOrRadioFailsStart(string kind, bool bindingFailedReported, Type thrown)
         {
             Env("NETMANAGER_FTDI_DEVICES", null);
             Env("NETMANAGER_BT_RADIO", null);
@@ -171,7 +171,7 @@ namespace NetManager.Tests
             var errors = new List<DriverErrorEventArgs.DriverErrorType>();
             driver.Error += (s, e) => errors.Add(e.ErrorType);
 
-            Assert.ThrowsAny<Exception>(driver.Start);
+            Assert.Throws(thrown, driver.Start);
             Assert.False(driver.IsStarted);
             Assert.Equal(bindingFailedReported, errors.Contains(DriverErrorEventArgs.DriverErrorType.BindingFailed));
             driver.Dispose();
