@@ -15,8 +15,6 @@ namespace NetManager.Tests
     /// <summary>The AP3201 and Parani access point drivers against their stand-ins.</summary>
     public class AccessPointTests
     {
-        private static readonly Random Rng = new Random();
-
         [Fact]
         public void ModuleBehindAp3201IsCalledAndHandedOver()
         {
@@ -24,7 +22,7 @@ namespace NetManager.Tests
             ap.Sdp[3] = ap.Sdp[4] = "SERIALPORT 1 SPP-over-IP"; // a duplicate the driver deletes
             using (var driver = Ap3201(ap))
             {
-                var rec = new Recorder(driver, e => e.Proxy.ReadTimeDiff());
+                var rec = new Harness.Recorder(driver, e => e.Proxy.ReadTimeDiff());
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Results.Count == 1 && ap.Pongs > 0));
 
@@ -49,7 +47,7 @@ namespace NetManager.Tests
             {
                 driver.MacFilter = new List<string> { "^00:0B:53:00:00:01" };
                 driver.CodFilter = new List<string> { "001F00" };
-                var rec = new Recorder(driver);
+                var rec = new Harness.Recorder(driver);
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Has("ModuleInfo CoDFilterMismatch 000B53000001") &&
                                         rec.Has("ModuleInfo MacFilterMismatch 000B53000002") && Count(ap, "INQUIRY") >= 2));
@@ -67,7 +65,7 @@ namespace NetManager.Tests
             var ap = Start(new Ap3201StandIn(new[] { module }));
             using (var driver = Ap3201(ap))
             {
-                var rec = new Recorder(driver);
+                var rec = new Harness.Recorder(driver);
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Has("ModuleInfo ConnectError 000B53000001")));
                 Assert.Empty(rec.Ready);
@@ -84,7 +82,7 @@ namespace NetManager.Tests
             var ap = Start(new Ap3201StandIn(new ApModule[0]));
             using (var driver = Ap3201(ap))
             {
-                var rec = new Recorder(driver);
+                var rec = new Harness.Recorder(driver);
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Has("Connected")));
                 ap.Stop();
@@ -106,8 +104,8 @@ namespace NetManager.Tests
             using (var nearDriver = Ap3201(near))
             using (var farDriver = Ap3201(far))
             {
-                var nearRec = new Recorder(nearDriver);
-                var farRec = new Recorder(farDriver);
+                var nearRec = new Harness.Recorder(nearDriver);
+                var farRec = new Harness.Recorder(farDriver);
                 nearDriver.Start();
                 Assert.True(Harness.Until(() => nearRec.Ready.Count == 1));
                 farDriver.Start();
@@ -125,7 +123,7 @@ namespace NetManager.Tests
             var ap = Start(new Ap3201StandIn(new[] { Module(1, active: true) }));
             using (var driver = Ap3201(ap, true))
             {
-                var rec = new Recorder(driver);
+                var rec = new Harness.Recorder(driver);
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Ready.Count == 1));
                 Assert.Equal(3, ap.PageMode);
@@ -141,7 +139,7 @@ namespace NetManager.Tests
             var release = new ManualResetEventSlim();
             using (var driver = Ap3201(ap))
             {
-                var rec = new Recorder(driver, e => release.Wait(20000));
+                var rec = new Harness.Recorder(driver, e => release.Wait(20000));
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Ready.Count == 7));
                 Thread.Sleep(500);
@@ -161,7 +159,7 @@ namespace NetManager.Tests
             using (var driver = Parani(parani, listen))
             {
                 driver.ExcludedWifiChannels = new uint[] { 1, 6 };
-                var rec = new Recorder(driver, e => e.Proxy.ReadTimeDiff());
+                var rec = new Harness.Recorder(driver, e => e.Proxy.ReadTimeDiff());
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Results.Count == 1));
 
@@ -190,7 +188,7 @@ namespace NetManager.Tests
             {
                 driver.MacFilter = new List<string> { "^AA" };
                 driver.QuickConnectTimeout = expired ? 1u : 10u;
-                var rec = new Recorder(driver);
+                var rec = new Harness.Recorder(driver);
                 driver.ConnectToModule(new BluetoothAddress(PhysicalAddress.Parse("000B53000001"), null));
                 if (expired)
                 {
@@ -219,7 +217,7 @@ namespace NetManager.Tests
             var parani = Start(new ParaniStandIn(new ApModule[0]));
             using (var driver = Parani(parani, new IPEndPoint(IPAddress.Loopback, Harness.FreePort())))
             {
-                var rec = new Recorder(driver);
+                var rec = new Harness.Recorder(driver);
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Has("Connected")));
                 parani.Settings[setting] = setting == "SCAN" ? "inquiry page" : new IPEndPoint(IPAddress.Loopback, 1).ToString();
@@ -238,7 +236,7 @@ namespace NetManager.Tests
             var parani = Start(new ParaniStandIn(new ApModule[0]) { Status = 2 });
             using (var driver = Parani(parani, new IPEndPoint(IPAddress.Loopback, Harness.FreePort())))
             {
-                var rec = new Recorder(driver);
+                var rec = new Harness.Recorder(driver);
                 driver.Start();
                 Assert.True(Harness.Until(() => rec.Has("Error WARNING AccessPointConfigurationChanged")));
                 Assert.Equal(3, Count(parani, "STAT"));
@@ -257,7 +255,7 @@ namespace NetManager.Tests
             return new ApModule
             {
                 Mac = $"00:0B:53:00:00:{n:X2}", Name = "Forklift " + n, Cod = cod, Rssi = rssi, Active = active,
-                Module = new ModuleStandIn(state, null) { Output = null }
+                Module = Harness.StandIn(state)
             };
         }
 
@@ -270,7 +268,7 @@ namespace NetManager.Tests
             {
                 try
                 {
-                    accessPoint.Start(new IPAddress(new[] { (byte)127, (byte)Rng.Next(1, 255), (byte)Rng.Next(256), (byte)Rng.Next(1, 255) }));
+                    accessPoint.Start(Harness.Loopback());
                     return accessPoint;
                 }
                 catch (SocketException)
@@ -309,56 +307,6 @@ namespace NetManager.Tests
                 lines = Count(ap, "");
                 Thread.Sleep(300);
             } while (Count(ap, "") != lines);
-        }
-
-        /// <summary>What the driver tells the host: access point events, module info, errors, connections (and the host's results).</summary>
-        private sealed class Recorder
-        {
-            public readonly List<string> Events = new List<string>();
-            public readonly List<ConnectionReadyEventArgs> Ready = new List<ConnectionReadyEventArgs>();
-            public readonly List<object> Results = new List<object>();
-
-            public Recorder(AbstractAccessPointDriver driver, Func<ConnectionReadyEventArgs, object> host = null)
-            {
-                driver.AccessPointConnected += (s, e) => Add("Connected");
-                driver.AccessPointDisconnected += (s, e) => Add("Disconnected");
-                driver.AccessPointConnectError += (s, e) => Add("ConnectError");
-                driver.ModuleInfo += (s, e) => Add($"ModuleInfo {e.CurrentAction} {e.ModuleAddress}");
-                driver.Error += (s, e) => Add($"Error {e.ErrorLevel} {e.ErrorType}");
-                driver.ConnectionReady += (s, e) =>
-                {
-                    lock (Events)
-                    {
-                        Ready.Add(e);
-                    }
-                    var result = host?.Invoke(e);
-                    lock (Events)
-                    {
-                        Results.Add(result);
-                    }
-                };
-            }
-
-            public bool Has(string text)
-            {
-                return Times(text) > 0;
-            }
-
-            public int Times(string text)
-            {
-                lock (Events)
-                {
-                    return Events.Count(e => e == text);
-                }
-            }
-
-            private void Add(string text)
-            {
-                lock (Events)
-                {
-                    Events.Add(text);
-                }
-            }
         }
     }
 }

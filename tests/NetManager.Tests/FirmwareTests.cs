@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Text;
-using System.Threading;
 using MekmDataSetDa;
 using NetManager.Devices;
 using OBRELIA.Obdario.CrashRemote.Firmware;
@@ -169,13 +167,13 @@ namespace NetManager.Tests
             var state = Harness.Sample();
             state.HybridType = type;
             state.Bootloader = new BootloaderState { Active = true, Type = kind, SerialNumber = 98765 };
-            var (ready, result) = ConnectByPolling(state, e =>
+            var (ready, result) = Harness.Connect(state, e =>
             {
                 e.Proxy.LoadFirmwareF(Image(type, 50));
                 e.Proxy.LoadFirmwareAtMega1284(Image(type, 50));
                 return ((e.IsBootloaderActive, e.DetectedBootloader, e.SmartLockSerialNumber),
                     e.Proxy.ExecuteOrder(Order(FlashF, type, timing: 1)));
-            }, out var written);
+            }, out var written, polling: true);
 
             Assert.Equal((true, kind, serialNumber), ready);
             Assert.True(result.Success, result.Reason?.ToString());
@@ -191,60 +189,16 @@ namespace NetManager.Tests
             state.Bootloader = new BootloaderState { Active = true, Type = BootloaderType.MekHybrid };
             state.StagedFlash.StatusCode = HybFwStatusCode.STATUS_CODE_SET_READY;
             state.StagedFlash.Image = new FirmwareInfo { Kind = "AtMega1284", HybridType = 77, HybridVersion = 49 };
-            var (detected, result) = ConnectByPolling(state, e =>
+            var (detected, result) = Harness.Connect(state, e =>
             {
                 e.Proxy.LoadFirmwareAtMega1284(Image(77, 50));
                 return (e.DetectedBootloader, e.Proxy.ExecuteOrder(Order(FlashF, 77, timing: 1)));
-            }, out var written);
+            }, out var written, polling: true);
 
             Assert.Equal(BootloaderType.Undetermined, detected);
             Assert.True(result.Success, result.Reason?.ToString());
             Assert.Equal(50, written.StagedFlash.Image.HybridVersion);
             Assert.True(written.Bootloader.Active);
-        }
-
-        /// <summary>
-        /// PollingIpDriver (it hands possible bootloader connections over) dials the module stand-in listening on
-        /// TCP 10001 of a loopback address picked here; runs <paramref name="host"/> on ConnectionReady.
-        /// </summary>
-        private static T ConnectByPolling<T>(ModuleState state, Func<ConnectionReadyEventArgs, T> host, out ModuleState written)
-        {
-            Harness.Init();
-            var random = new Random();
-            var address = $"127.{random.Next(1, 255)}.{random.Next(1, 255)}.{random.Next(2, 255)}";
-            var path = Path.GetTempFileName();
-            state.Save(path);
-            var module = new ModuleStandIn(state, path) { Output = null };
-            var ended = new ManualResetEventSlim();
-            module.ConnectionEnded += (s, e) => ended.Set();
-            module.Listen(new IPEndPoint(IPAddress.Parse(address), 10001));
-            var result = default(T);
-            Exception error = null;
-            using (var driver = new PollingIpDriver("Test driver", Guid.NewGuid(), new[] { address }))
-            {
-                driver.ConnectionReady += (s, e) =>
-                {
-                    try
-                    {
-                        result = host(e);
-                    }
-                    catch (Exception ex)
-                    {
-                        error = ex;
-                    }
-                };
-                driver.Start();
-                Assert.True(ended.Wait(TimeSpan.FromSeconds(30)), "no connection");
-                driver.Stop();
-            }
-            module.Stop();
-            written = ModuleState.Load(path);
-            File.Delete(path);
-            if (error != null)
-            {
-                throw new Exception("host failed", error);
-            }
-            return result;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -24,6 +25,10 @@ namespace NetManager.Tests
         public static readonly EasyReportService EasyReport = new EasyReportService();
         public static readonly MekmModuleService Modules = new MekmModuleService();
         public static readonly DataProvider Provider = new DataProvider();
+        private static readonly Random Random = new Random();
+
+        /// <summary>Where the module stand-ins' state files go; removed when the test run ends.</summary>
+        private static readonly string StateFiles = Directory.CreateTempSubdirectory("nm-tests-").FullName;
 
         static Harness()
         {
@@ -31,6 +36,16 @@ namespace NetManager.Tests
             IocUtil.Register<IMekmModuleService>(Modules);
             IocUtil.Register<IEasyReportService>(EasyReport);
             OBRELIA.Obdario.NetManager.NetManager.DataProvider = Provider;
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                try
+                {
+                    Directory.Delete(StateFiles, true);
+                }
+                catch (IOException)
+                {
+                }
+            };
         }
 
         public static void Init()
@@ -41,6 +56,26 @@ namespace NetManager.Tests
         public static ModuleState Sample()
         {
             return ModuleState.Load(Path.Combine(AppContext.BaseDirectory, "sample-module.json"));
+        }
+
+        /// <summary>
+        /// The module stand-in as the device program makes it, from a state file (<paramref name="state"/> saved to a
+        /// new one). The file is removed once read, so that it is there again when the stand-in has written the state
+        /// back after a connection (<see cref="WrittenBack"/>).
+        /// </summary>
+        public static ModuleStandIn StandIn(ModuleState state)
+        {
+            var path = Path.Combine(StateFiles, Guid.NewGuid() + ".json");
+            state.Save(path);
+            var module = new ModuleStandIn(path) { Output = null };
+            File.Delete(path);
+            return module;
+        }
+
+        /// <summary>Waits until the stand-in has written its state file back, that is until its first connection ended.</summary>
+        public static bool WrittenBack(ModuleStandIn module, int milliseconds = 15000)
+        {
+            return Until(() => File.Exists(module.StateFilePath), milliseconds);
         }
 
         /// <summary>Polls <paramref name="condition"/> until it holds (true) or the time is up (false).</summary>
@@ -67,21 +102,31 @@ namespace NetManager.Tests
             return port;
         }
 
+        /// <summary>A loopback address of the test's own, for fixed ports (module 10001, console 23, access points).</summary>
+        public static IPAddress Loopback()
+        {
+            return new IPAddress(new[] { (byte)127, (byte)Random.Next(1, 255), (byte)Random.Next(1, 255), (byte)Random.Next(2, 255) });
+        }
+
         /// <summary>
-        /// Starts a ConnServerDriver, lets the module stand-in connect to it once, runs <paramref name="host"/> on
-        /// ConnectionReady, and returns its result; <paramref name="written"/> is the state file written back.
+        /// Lets the module stand-in made from <paramref name="state"/> connect once: it dials a ConnServerDriver's listen
+        /// endpoint, or with <paramref name="polling"/> a PollingIpDriver (it hands bootloader connections over) dials
+        /// it on TCP 10001 of a loopback address of its own. Runs <paramref name="host"/> on ConnectionReady and returns
+        /// its result; <paramref name="written"/> is the state file written back.
         /// </summary>
         public static T Connect<T>(ModuleState state, Func<ConnectionReadyEventArgs, T> host, out ModuleState written,
-            Action<ObreliaDriver> setUp = null)
+            bool polling = false)
         {
             Init();
-            var path = Path.GetTempFileName();
-            state.Save(path);
+            var module = StandIn(state);
+            var address = Loopback();
             var port = FreePort();
             var result = default(T);
             Exception error = null;
             var called = false;
-            using (var driver = new ConnServerDriver("Test driver", Guid.NewGuid(), new IPEndPoint(IPAddress.Loopback, port)))
+            using (ObreliaDriver driver = polling
+                       ? new PollingIpDriver("Test driver", Guid.NewGuid(), new[] { address.ToString() })
+                       : new ConnServerDriver("Test driver", Guid.NewGuid(), new IPEndPoint(IPAddress.Loopback, port)))
             {
                 driver.ConnectionReady += (s, e) =>
                 {
@@ -95,21 +140,104 @@ namespace NetManager.Tests
                         error = ex;
                     }
                 };
-                setUp?.Invoke(driver);
+                if (polling)
+                {
+                    module.Listen(new IPEndPoint(address, 10001));
+                }
                 driver.Start();
-                var module = new ModuleStandIn(state, path) { Once = true, Output = null };
-                module.ConnectTo("127.0.0.1", port);
-                module.WaitUntilDone();
+                if (!polling)
+                {
+                    module.Once = true;
+                    module.ConnectTo("127.0.0.1", port);
+                }
+                Assert.True(WrittenBack(module, 30000), "no connection");
                 driver.Stop();
             }
-            written = ModuleState.Load(path);
-            File.Delete(path);
+            module.Stop();
+            written = ModuleState.Load(module.StateFilePath);
             Assert.True(called, "no ConnectionReady");
             if (error != null)
             {
                 throw new Exception("host failed", error);
             }
             return result;
+        }
+
+        /// <summary>
+        /// What a driver tells the host: ModuleInfo (the action, and when it came), Error and, from an access point
+        /// driver, AccessPointConnected/Disconnected/ConnectError, all as text in <see cref="Events"/> ("ModuleInfo
+        /// ConnectError 000B53000001", "Error ERROR HybridTypeNotSupported", "Connected"); each ConnectionReady and,
+        /// once the host's part run on it has returned, its result. The lists are copies.
+        /// </summary>
+        internal sealed class Recorder
+        {
+            private readonly List<string> _events = new List<string>();
+            private readonly List<ModuleInfoEventArgs.ModuleAction> _infos = new List<ModuleInfoEventArgs.ModuleAction>();
+            private readonly List<DateTime> _infoTimes = new List<DateTime>();
+            private readonly List<ConnectionReadyEventArgs> _ready = new List<ConnectionReadyEventArgs>();
+            private readonly List<object> _results = new List<object>();
+
+            public Recorder(ObreliaDriver driver, Func<ConnectionReadyEventArgs, object> host = null)
+            {
+                Driver = driver;
+                driver.ModuleInfo += (s, e) => Add(() =>
+                {
+                    _events.Add($"ModuleInfo {e.CurrentAction} {e.ModuleAddress}");
+                    _infos.Add(e.CurrentAction);
+                    _infoTimes.Add(DateTime.Now);
+                });
+                driver.Error += (s, e) => Add(() => _events.Add($"Error {e.ErrorLevel} {e.ErrorType}"));
+                driver.ConnectionReady += (s, e) =>
+                {
+                    Add(() => _ready.Add(e));
+                    var result = host?.Invoke(e);
+                    Add(() => _results.Add(result));
+                };
+                if (driver is AbstractAccessPointDriver accessPoint)
+                {
+                    accessPoint.AccessPointConnected += (s, e) => Add(() => _events.Add("Connected"));
+                    accessPoint.AccessPointDisconnected += (s, e) => Add(() => _events.Add("Disconnected"));
+                    accessPoint.AccessPointConnectError += (s, e) => Add(() => _events.Add("ConnectError"));
+                }
+            }
+
+            public ObreliaDriver Driver { get; }
+
+            public List<string> Events => Copy(_events);
+
+            public List<ModuleInfoEventArgs.ModuleAction> Infos => Copy(_infos);
+
+            public List<DateTime> InfoTimes => Copy(_infoTimes);
+
+            public List<ConnectionReadyEventArgs> Ready => Copy(_ready);
+
+            public List<object> Results => Copy(_results);
+
+            public bool Has(string text)
+            {
+                return Times(text) > 0;
+            }
+
+            public int Times(string text)
+            {
+                return Events.Count(e => e == text);
+            }
+
+            private void Add(Action add)
+            {
+                lock (_events)
+                {
+                    add();
+                }
+            }
+
+            private List<T> Copy<T>(List<T> list)
+            {
+                lock (_events)
+                {
+                    return new List<T>(list);
+                }
+            }
         }
 
         internal sealed class DataProvider : INetManagerDataProvider

@@ -26,13 +26,6 @@ namespace NetManager.Tests
         private const string Welcome = "$GPRMC,093012,A,5230.8000,N,01322.1000,E,0.0,0.0,030524,,,A*6A";
         private const string ReadPosOrder = "<DataSetDa><DaOrders><OrderID>1</OrderID><OrderType>4194304</OrderType><OrderDone>0</OrderDone>" +
                                             "</DaOrders><DaState><HybridID>4711</HybridID><DatabaseID>42</DatabaseID></DaState></DataSetDa>";
-        private static readonly Random Random = new Random();
-
-        /// <summary>A loopback address of the test's own: the module's port 10001 and the console's port 23 are fixed.</summary>
-        private static IPAddress Loopback()
-        {
-            return new IPAddress(new[] { (byte)127, (byte)Random.Next(1, 255), (byte)Random.Next(1, 255), (byte)Random.Next(2, 255) });
-        }
 
         private static ModuleStandIn Module(PreambleState preamble, Action<ModuleState> change = null)
         {
@@ -40,83 +33,23 @@ namespace NetManager.Tests
             var state = Harness.Sample();
             state.Preamble = preamble;
             change?.Invoke(state);
-            return new ModuleStandIn(state, null) { Output = null, Once = true };
-        }
-
-        private static bool Until(Func<bool> condition, int milliseconds = 8000)
-        {
-            return Harness.Until(condition, milliseconds);
-        }
-
-        /// <summary>A driver's events; ConnectionReady runs the host's part and keeps its result.</summary>
-        private sealed class Events
-        {
-            public readonly List<ConnectionReadyEventArgs> Ready = new List<ConnectionReadyEventArgs>();
-            public readonly List<object> Results = new List<object>();
-            public readonly List<ModuleAction> Infos = new List<ModuleAction>();
-            public readonly List<DateTime> InfoTimes = new List<DateTime>();
-            public readonly List<DriverErrorEventArgs.DriverErrorType> Errors = new List<DriverErrorEventArgs.DriverErrorType>();
-
-            public Events(ObreliaDriver driver, Func<ConnectionReadyEventArgs, object> host = null)
-            {
-                driver.ConnectionReady += (s, e) =>
-                {
-                    var result = host?.Invoke(e);
-                    lock (this)
-                    {
-                        Ready.Add(e);
-                        Results.Add(result);
-                    }
-                };
-                driver.ModuleInfo += (s, e) =>
-                {
-                    lock (this)
-                    {
-                        Infos.Add(e.CurrentAction);
-                        InfoTimes.Add(DateTime.Now);
-                    }
-                };
-                driver.Error += (s, e) =>
-                {
-                    lock (this)
-                    {
-                        Errors.Add(e.ErrorType);
-                    }
-                };
-            }
-
-            public int ReadyCount
-            {
-                get
-                {
-                    lock (this)
-                    {
-                        return Ready.Count;
-                    }
-                }
-            }
-
-            public bool Has(ModuleAction action)
-            {
-                lock (this)
-                {
-                    return Infos.Contains(action);
-                }
-            }
+            var module = Harness.StandIn(state);
+            module.Once = true;
+            return module;
         }
 
         [Fact]
         public void ConnectToModuleDialsPort10001AndAnswersThePasswordPrompt()
         {
-            var address = Loopback();
+            var address = Harness.Loopback();
             var module = Module(new PreambleState { PortPassword = "secret" });
             module.Listen(new IPEndPoint(address, 10001));
             using (var driver = new ConnServerDriver("Test", Guid.NewGuid(), new IPEndPoint(address, 0)) { PortPassword = "secret" })
             {
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
                 driver.ConnectToModule(new WlanAddress(address.ToString()));
-                Assert.True(Until(() => module.ConnectionCount == 1));
+                Assert.True(Harness.WrittenBack(module));
                 module.Stop();
 
                 Assert.Equal(0x1267u, events.Ready.Single().ModuleAddress);
@@ -131,18 +64,18 @@ namespace NetManager.Tests
         [InlineData(null, "secret", ModuleAction.NoPasswordConfigured, true)]
         public void PortPasswordMissingWrongOrNotAsked(string modulePassword, string driverPassword, ModuleAction info, bool connects)
         {
-            var address = Loopback();
+            var address = Harness.Loopback();
             var module = Module(new PreambleState { PortPassword = modulePassword });
             module.Listen(new IPEndPoint(address, 10001));
             using (var driver = new ConnServerDriver("Test", Guid.NewGuid(), new IPEndPoint(address, 0)) { PortPassword = driverPassword })
             {
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.ConnectToModule(new WlanAddress(address.ToString()));
-                Assert.True(Until(() => events.Has(info)));
-                Until(() => events.ReadyCount > 0, connects ? 8000 : 500);
+                Assert.True(Harness.Until(() => events.Infos.Contains(info)));
+                Harness.Until(() => events.Ready.Count > 0, connects ? 8000 : 500);
                 module.Stop();
 
-                Assert.Equal(connects ? 1 : 0, events.ReadyCount);
+                Assert.Equal(connects ? 1 : 0, events.Ready.Count);
             }
         }
 
@@ -152,7 +85,7 @@ namespace NetManager.Tests
             var port = Harness.FreePort();
             using (var driver = new BluetoothConnServerDriver("Test", Guid.NewGuid(), new IPEndPoint(IPAddress.Loopback, port)))
             {
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
                 var module = Module(new PreambleState { BluetoothMac = "00:80:25:1A:2B:3C", FriendlyName = "Forklift 7" });
                 module.ConnectTo(IPAddress.Loopback.ToString(), port);
@@ -174,7 +107,7 @@ namespace NetManager.Tests
             using (var driver = new BluetoothConnServerDriver("Test", Guid.NewGuid(), new IPEndPoint(IPAddress.Loopback, port)))
             using (var client = new TcpClient())
             {
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
                 client.Connect(IPAddress.Loopback, port);
                 client.ReceiveTimeout = 5000;
@@ -184,7 +117,7 @@ namespace NetManager.Tests
 
                 // closed without a command sent
                 Assert.Equal(0, client.GetStream().Read(new byte[64], 0, 64));
-                Assert.Equal(0, events.ReadyCount);
+                Assert.Empty(events.Ready);
             }
         }
 
@@ -198,7 +131,7 @@ namespace NetManager.Tests
             {
                 var positions = new List<ModulePositionsReceivedEventArgs>();
                 driver.ModulePositionsReceived += (s, e) => positions.Add(e);
-                var events = new Events(driver, e =>
+                var events = new Harness.Recorder(driver, e =>
                 {
                     var order = new DataSetDa();
                     order.ReadXml(new StringReader(e.Proxy.ExecuteOrder(ReadPosOrder).DataXml));
@@ -206,7 +139,7 @@ namespace NetManager.Tests
                 });
                 driver.Start();
                 module.ConnectTo(IPAddress.Loopback.ToString(), port);
-                Assert.True(Until(() => module.ConnectionCount == 1));
+                Assert.True(Harness.WrittenBack(module));
 
                 // block by block, each acknowledged
                 Assert.Equal(new[] { 2, 1 }, positions.Select(p => p.Positions.Count));
@@ -232,12 +165,12 @@ namespace NetManager.Tests
             {
                 using (var driver = new CellularDriver("Test", Guid.NewGuid(), new IPEndPoint(IPAddress.Loopback, port)))
                 {
-                    var events = new Events(driver, e => e.Proxy.QueryPosition());
+                    var events = new Harness.Recorder(driver, e => e.Proxy.QueryPosition());
                     driver.Start();
                     module.ConnectTo(IPAddress.Loopback.ToString(), port);
-                    Assert.True(Until(() => module.ConnectionCount == 1));
+                    Assert.True(Harness.WrittenBack(module));
 
-                    Assert.Equal(ready ? 1 : 0, events.ReadyCount);
+                    Assert.Equal(ready ? 1 : 0, events.Ready.Count);
                     Assert.Equal(logRead ? 0 : 1, module.State.V6.GpsLogBlocks.Count);
                     if (ready)
                     {
@@ -254,14 +187,14 @@ namespace NetManager.Tests
         [Fact]
         public void PollingIpPingsConnectsToPort10001WithPasswordAndHandsOver()
         {
-            var address = Loopback();
+            var address = Harness.Loopback();
             var module = Module(new PreambleState { PortPassword = "secret" });
             module.Listen(new IPEndPoint(address, 10001));
             using (var driver = new PollingIpDriver("Test", Guid.NewGuid(), new[] { address.ToString() }) { PortPassword = "secret" })
             {
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => module.ConnectionCount == 1));
+                Assert.True(Harness.WrittenBack(module));
                 driver.Stop();
                 module.Stop();
 
@@ -275,9 +208,9 @@ namespace NetManager.Tests
         {
             using (var driver = new PollingIpDriver("Test", Guid.NewGuid(), new[] { "nohost.invalid" }) { PingInterval = 1 })
             {
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => events.InfoTimes.Count >= 2));
+                Assert.True(Harness.Until(() => events.InfoTimes.Count >= 2));
                 driver.Stop();
 
                 Assert.Equal(new[] { ModuleAction.PingTimeout, ModuleAction.PingTimeout }, events.Infos.Take(2));
@@ -288,35 +221,35 @@ namespace NetManager.Tests
         [Fact]
         public void PollingIpRefusedConnectIsConnectErrorAndConnectToModulePingsAtOnce()
         {
-            var address = Loopback();
+            var address = Harness.Loopback();
             using (var driver = new PollingIpDriver("Test", Guid.NewGuid(), new[] { address.ToString() }) { PingInterval = 60 })
             {
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => events.Has(ModuleAction.ConnectError)));
+                Assert.True(Harness.Until(() => events.Infos.Contains(ModuleAction.ConnectError)));
                 Assert.Equal(new[] { ModuleAction.PingSent, ModuleAction.Connecting, ModuleAction.ConnectError }, events.Infos);
 
                 var module = Module(null);
                 module.Listen(new IPEndPoint(address, 10001));
                 driver.ConnectToModule(new WlanAddress(address.ToString()));
-                Assert.True(Until(() => module.ConnectionCount == 1, 5000));
+                Assert.True(Harness.WrittenBack(module, 5000));
                 driver.Stop();
                 module.Stop();
-                Assert.Equal(1, events.ReadyCount);
+                Assert.Single(events.Ready);
             }
         }
 
         [Fact]
         public void EasyPointProbesTheModuleAndHandsOverAgainAndAgain()
         {
-            var address = Loopback();
+            var address = Harness.Loopback();
             var module = Module(null);
             module.Listen(new IPEndPoint(address, 0));
             using (var driver = new EasyPointDriver("Test", Guid.NewGuid(), address.ToString(), module.ListenEndPoint.Port))
             {
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => events.ReadyCount >= 2));
+                Assert.True(Harness.Until(() => events.Ready.Count >= 2));
                 driver.Stop();
                 module.Stop();
 
@@ -328,28 +261,35 @@ namespace NetManager.Tests
         [Fact]
         public void EasyPointWithoutModuleConnectionIsResetOverItsTelnetConsole()
         {
-            var address = Loopback();
-            var console = new EasyPointConsole { Output = null };
+            var address = Harness.Loopback();
+            var log = new StringWriter();
+            var console = new EasyPointConsole { Output = log };
             console.Listen(new IPEndPoint(address, 23));
             var module = Module(null, s => s.Bootloader.Active = true);
             module.Listen(new IPEndPoint(address, 0));
             using (var driver = new EasyPointDriver("Test", Guid.NewGuid(), address.ToString(), module.ListenEndPoint.Port))
             {
                 driver.ResetEasyPointAfterInactivityDuration = TimeSpan.FromMilliseconds(300);
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => console.ResetCount >= 1));
+                Assert.True(Harness.Until(() =>
+                {
+                    lock (log)
+                    {
+                        return log.ToString().Contains("easypoint: reset (1)");
+                    }
+                }));
                 module.Stop();
                 console.Stop();
                 driver.Stop();
-                Assert.Equal(0, events.ReadyCount);
+                Assert.Empty(events.Ready);
             }
         }
 
         [Fact]
         public void EasyPointRefusingAtStartThrowsAndLostConnectionIsConnectFailedAfterTolerance()
         {
-            var address = Loopback();
+            var address = Harness.Loopback();
             using (var refused = new EasyPointDriver("Test", Guid.NewGuid(), address.ToString(), 10001))
             {
                 Assert.Throws<Exception>(() => refused.Start());
@@ -360,12 +300,12 @@ namespace NetManager.Tests
             using (var driver = new EasyPointDriver("Test", Guid.NewGuid(), address.ToString(), module.ListenEndPoint.Port))
             {
                 driver.ReconnectToleranceTime = TimeSpan.FromMilliseconds(500);
-                var events = new Events(driver);
+                var events = new Harness.Recorder(driver);
                 driver.Start();
-                Assert.True(Until(() => events.ReadyCount >= 1));
+                Assert.True(Harness.Until(() => events.Ready.Count >= 1));
                 var lost = Stopwatch.StartNew();
                 module.Stop();
-                Assert.True(Until(() => { lock (events) { return events.Errors.Contains(DriverErrorEventArgs.DriverErrorType.ConnectFailed); } }));
+                Assert.True(Harness.Until(() => events.Has("Error FAILURE ConnectFailed")));
                 Assert.True(lost.ElapsedMilliseconds >= 500);
                 driver.Stop();
             }

@@ -71,7 +71,7 @@ namespace NetManager.Tests
             // the module stays on the line: the driver connects again once the host returned
             WaitFor(() => run.Ready.Count >= 2);
             run.Driver.Stop();
-            Assert.Equal(new Ready(0x1267, link, false, BootloaderType.None, 115200, 1), run.Ready.First());
+            Assert.Equal(new Ready(0x1267, link, false, BootloaderType.None, 115200, 1), run.Results.First());
             Assert.True(orders.Single());
         }
 
@@ -89,9 +89,9 @@ namespace NetManager.Tests
             Pty(link, Module(state));
             var run = Start(new SerialDriver("Test", Guid.NewGuid(), link) { HybridTypeStrategy = StrategyOf(strategy) });
 
-            WaitFor(() => run.Ready.Count > 0);
+            WaitFor(() => run.Results.Count > 0);
             run.Driver.Stop();
-            Assert.Equal(new Ready(0, link, true, bootloader, baud, stopBits), run.Ready.First());
+            Assert.Equal(new Ready(0, link, true, bootloader, baud, stopBits), run.Results.First());
         }
 
         [Theory]
@@ -105,7 +105,7 @@ namespace NetManager.Tests
             Ftdi("COM5", 5005, module);
             var run = Start(new SerialFtdiDriver("Test", Guid.NewGuid(), "COM5") { HybridTypeStrategy = StrategyOf(strategy) });
 
-            WaitFor(() => run.Has(DriverErrorEventArgs.DriverErrorType.HybridTypeNotSupported));
+            WaitFor(() => run.Has("Error ERROR HybridTypeNotSupported"));
             Assert.Empty(run.Ready);
         }
 
@@ -119,18 +119,18 @@ namespace NetManager.Tests
             var run = Start(new SerialFtdiDriver("Test", Guid.NewGuid(), "com7", true), e => gate.Wait(10000));
 
             WaitFor(() => run.Ready.Count == 1);
-            Assert.Equal(new Ready(0x1267, "com7", false, BootloaderType.None, 115200, 1), run.Ready.First());
 
             // the cable stays; the module goes and comes back on the same endpoint
             first.Stop();
             gate.Set();
             var state = Harness.Sample();
             state.Address = 0x0815;
-            var second = new ModuleStandIn(state, null) { Output = null };
+            var second = Harness.StandIn(state);
             second.Listen(new IPEndPoint(IPAddress.Loopback, port));
             _cleanup.Add(second.Stop);
-            WaitFor(() => run.Ready.Any(r => r.Address == 0x0815));
+            WaitFor(() => run.Ready.Any(r => r.ModuleAddress == 0x0815));
             run.Driver.Stop();
+            Assert.Equal(new Ready(0x1267, "com7", false, BootloaderType.None, 115200, 1), run.Results.First());
             Assert.Equal(("K+L", "KL", "D+M ProgramCable"), Eeprom(location));
         }
 
@@ -141,7 +141,7 @@ namespace NetManager.Tests
             var run = Start(new SerialFtdiDriver("Test", Guid.NewGuid(), location.ToString()));
 
             WaitFor(() => run.Ready.Count > 0);
-            Assert.Equal(0x1267u, run.Ready.First().Address);
+            Assert.Equal(0x1267u, run.Ready.First().ModuleAddress);
             run.Driver.Stop();
             Assert.Equal(("FTDI", "FT", "FT232R USB UART"), Eeprom(location));
         }
@@ -168,12 +168,11 @@ namespace NetManager.Tests
                 : kind == "ftdi"
                     ? new SerialFtdiDriver("Test", Guid.NewGuid(), "COM3")
                     : new BluetoothStickDriver("Test", Guid.NewGuid(), false);
-            var errors = new List<DriverErrorEventArgs.DriverErrorType>();
-            driver.Error += (s, e) => errors.Add(e.ErrorType);
+            var run = new Harness.Recorder(driver);
 
             Assert.Throws(thrown, driver.Start);
             Assert.False(driver.IsStarted);
-            Assert.Equal(bindingFailedReported, errors.Contains(DriverErrorEventArgs.DriverErrorType.BindingFailed));
+            Assert.Equal(bindingFailedReported, run.Events.Any(e => e.EndsWith(" BindingFailed")));
             driver.Dispose();
         }
 
@@ -187,11 +186,11 @@ namespace NetManager.Tests
             var run = Start(new BluetoothStickDriver("Test", Guid.NewGuid(), false));
 
             WaitFor(() => run.Ready.Count > 0);
-            var remote = Assert.IsType<BluetoothAddress>(run.Remote.First());
+            var remote = Assert.IsType<BluetoothAddress>(run.Ready.First().RemoteAddress);
             Assert.Equal(("000B53123456", "Forklift 7"), (remote.MacAddress.ToString(), remote.FriendlyName));
             Assert.Equal(ModuleInfoEventArgs.ModuleAction.Connecting, run.Infos.First());
             run.Driver.Stop();
-            Assert.Equal(0, foreign.ConnectionCount);
+            Assert.False(File.Exists(foreign.StateFilePath)); // no connection: its state was not written back
         }
 
         [Theory]
@@ -216,12 +215,13 @@ namespace NetManager.Tests
             Env("NETMANAGER_BT_LISTEN", listen.ToString());
             var modes = new List<RadioMode>();
             var run = Start(new BluetoothStickDriver("Test", Guid.NewGuid(), true), e => modes.Add(BluetoothRadio.PrimaryRadio.Mode));
-            var module = new ModuleStandIn(Harness.Sample(), null) { Once = true, Output = null };
+            var module = Harness.StandIn(Harness.Sample());
+            module.Once = true;
             module.ConnectTo("127.0.0.1", listen.Port);
             _cleanup.Add(module.Stop);
 
             WaitFor(() => run.Ready.Count > 0);
-            Assert.Equal("000B53123456", run.Remote.First().ToString());
+            Assert.Equal("000B53123456", run.Ready.First().RemoteAddress.ToString());
             Assert.Equal(RadioMode.Discoverable, modes[0]);
             run.Driver.Stop();
             Assert.Equal(RadioMode.Connectable, BluetoothRadio.PrimaryRadio.Mode);
@@ -229,32 +229,20 @@ namespace NetManager.Tests
 
         private record Ready(uint Address, string Remote, bool Bootloader, BootloaderType Type, int Baud, double StopBits);
 
-        /// <summary>The events of a started driver; on ConnectionReady it keeps what the connection says, then runs host.</summary>
-        private sealed class Run
+        /// <summary>
+        /// Starts the driver with a recorder; the result it keeps of each ConnectionReady is what the connection says
+        /// as it is handed over (<see cref="Ready"/>: the port's line settings change with the next try); then runs host.
+        /// </summary>
+        private Harness.Recorder Start(ObreliaDriver driver, Action<ConnectionReadyEventArgs> host = null)
         {
-            public ObreliaDriver Driver;
-            public readonly ConcurrentQueue<Ready> Ready = new ConcurrentQueue<Ready>();
-            public readonly ConcurrentQueue<ModuleAddress> Remote = new ConcurrentQueue<ModuleAddress>();
-            public readonly ConcurrentQueue<DriverErrorEventArgs.DriverErrorType> Errors = new ConcurrentQueue<DriverErrorEventArgs.DriverErrorType>();
-            public readonly ConcurrentQueue<ModuleInfoEventArgs.ModuleAction> Infos = new ConcurrentQueue<ModuleInfoEventArgs.ModuleAction>();
-
-            public bool Has(DriverErrorEventArgs.DriverErrorType type) => Errors.Contains(type);
-        }
-
-        private Run Start(ObreliaDriver driver, Action<ConnectionReadyEventArgs> host = null)
-        {
-            var run = new Run { Driver = driver };
-            driver.Error += (s, e) => run.Errors.Enqueue(e.ErrorType);
-            driver.ModuleInfo += (s, e) => run.Infos.Enqueue(e.CurrentAction);
-            driver.ConnectionReady += (s, e) =>
+            var run = new Harness.Recorder(driver, e =>
             {
                 var port = e.Connection.Stream.SerialPort;
                 var ready = new Ready(e.IsBootloaderActive ? 0 : e.ModuleAddress, e.RemoteAddress.ToString(), e.IsBootloaderActive,
                     e.DetectedBootloader, port?.BaudRate ?? 0, port?.StopBits ?? 0);
-                run.Remote.Enqueue(e.RemoteAddress);
-                run.Ready.Enqueue(ready);
                 host?.Invoke(e);
-            };
+                return ready;
+            });
             driver.Start();
             _cleanup.Add(driver.Dispose);
             return run;
@@ -262,7 +250,7 @@ namespace NetManager.Tests
 
         private ModuleStandIn Module(ModuleState state)
         {
-            var module = new ModuleStandIn(state, null) { Output = null };
+            var module = Harness.StandIn(state);
             module.Listen(new IPEndPoint(IPAddress.Loopback, 0));
             _cleanup.Add(module.Stop);
             return module;
