@@ -17,9 +17,6 @@ namespace NetManager.Devices
         /// <summary>The console password asked at the "#" prompt.</summary>
         public string Password { get; set; } = "access";
 
-        /// <summary>Resets done (INit, then EXit or LOgout).</summary>
-        public int ResetCount => _resetCount;
-
         public IPEndPoint ListenEndPoint { get; private set; }
 
         /// <summary>Where the one-line log goes (stdout by default; null: nowhere).</summary>

@@ -57,18 +57,11 @@ namespace NetManager.Devices
         // firmware transfer (FlashBegin .. FlashEnd)
         private FlashTransfer _flash;
 
-        private SelectableController? _selectedController;
-
         public ModuleCommands(ModuleState state, ModuleSession session)
         {
             _state = state ?? throw new ArgumentNullException(nameof(state));
             _session = session;
         }
-
-        public ModuleState State => _state;
-
-        /// <summary>The controller the IO board routes the line to (SelectController), or null.</summary>
-        public SelectableController? SelectedController => _selectedController;
 
         /// <summary>Handles one request line; returns the text to send (with line end) or null.</summary>
         public string Handle(string line)
@@ -324,12 +317,8 @@ namespace NetManager.Devices
                 case "DtrReset":
                     return DtrReset();
                 case "SelectController":
-                    RequireIoBoard();
-                    _selectedController = a.Get<SelectableController>(0);
-                    return Ok();
                 case "UnselectController":
                     RequireIoBoard();
-                    _selectedController = null;
                     return Ok();
 
                 // ACC
@@ -684,7 +673,6 @@ namespace NetManager.Devices
 
         private string DtrReset()
         {
-            _selectedController = null;
             _state.ResetCount++;
             // no answer line; an IO board announces its restart
             return _state.IoBoard ? "StartSystem\nIO-System ready\n\r" : null;

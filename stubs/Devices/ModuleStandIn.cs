@@ -24,24 +24,12 @@ namespace NetManager.Devices
         private readonly List<Thread> _threads = new List<Thread>();
         private TcpListener _listener;
         private volatile bool _stopping;
-        private int _connectionCount;
 
         /// <summary>Loads the state from <paramref name="stateFilePath"/>.</summary>
         public ModuleStandIn(string stateFilePath)
         {
             StateFilePath = stateFilePath;
             State = ModuleState.Load(stateFilePath);
-            Output = Console.Out;
-            ReconnectPause = TimeSpan.FromSeconds(2);
-            BeforeProtocol = ModulePreamble.Run;
-        }
-
-        /// <summary>Uses the given state; <paramref name="stateFilePath"/> may be null (nothing is written).</summary>
-        public ModuleStandIn(ModuleState state, string stateFilePath)
-        {
-            StateFilePath = stateFilePath;
-            State = state ?? throw new ArgumentNullException(nameof(state));
-            State.Normalize();
             Output = Console.Out;
             ReconnectPause = TimeSpan.FromSeconds(2);
             BeforeProtocol = ModulePreamble.Run;
@@ -70,9 +58,6 @@ namespace NetManager.Devices
         /// before the first command is read; null: nothing is sent. Default: <see cref="ModulePreamble.Run"/> (State.Preamble).
         /// </summary>
         public Action<Stream, ModuleState> BeforeProtocol { get; set; }
-
-        /// <summary>Number of connections handled so far (ended ones).</summary>
-        public int ConnectionCount => _connectionCount;
 
         /// <summary>Raised after a connection ended and the state was written back.</summary>
         public event EventHandler ConnectionEnded;
@@ -171,10 +156,6 @@ namespace NetManager.Devices
         /// <summary>Writes the state to the state file (indented JSON).</summary>
         public void SaveState()
         {
-            if (StateFilePath == null)
-            {
-                return;
-            }
             lock (_sync)
             {
                 State.Save(StateFilePath);
@@ -356,7 +337,6 @@ namespace NetManager.Devices
             {
                 Print("module: cannot write state file: " + e.Message);
             }
-            Interlocked.Increment(ref _connectionCount);
             Print("module: connection with " + peer + " ended, state written");
             ConnectionEnded?.Invoke(this, EventArgs.Empty);
         }
