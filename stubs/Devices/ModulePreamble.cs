@@ -39,7 +39,7 @@ namespace NetManager.Devices
         /// <summary>How long the module waits for the port password.</summary>
         public static readonly TimeSpan PasswordTimeout = TimeSpan.FromSeconds(30);
 
-        /// <summary>The hook for <see cref="ModuleStandIn.BeforeProtocol"/>.</summary>
+        /// <summary>Sends (and reads) the preamble of <paramref name="state"/> before the first command is read.</summary>
         public static void Run(Stream stream, ModuleState state)
         {
             var preamble = state.Preamble;

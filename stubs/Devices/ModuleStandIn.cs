@@ -32,7 +32,6 @@ namespace NetManager.Devices
             State = ModuleState.Load(stateFilePath);
             Output = Console.Out;
             ReconnectPause = TimeSpan.FromSeconds(2);
-            BeforeProtocol = ModulePreamble.Run;
         }
 
         /// <summary>The module state. Commands lock it (<see cref="StateLock"/>) while they run.</summary>
@@ -52,18 +51,8 @@ namespace NetManager.Devices
         /// <summary>With <see cref="ConnectTo"/>: pause before dialling again after a connection ended.</summary>
         public TimeSpan ReconnectPause { get; set; }
 
-        /// <summary>
-        /// Hook for what a real module sends (and reads) on the raw stream before the command protocol starts:
-        /// port password prompt, cellular welcome lines, DTINFO header. Called with the connection's raw stream
-        /// before the first command is read; null: nothing is sent. Default: <see cref="ModulePreamble.Run"/> (State.Preamble).
-        /// </summary>
-        public Action<Stream, ModuleState> BeforeProtocol { get; set; }
-
         /// <summary>Raised after a connection ended and the state was written back.</summary>
         public event EventHandler ConnectionEnded;
-
-        /// <summary>Raised for every command handled: the request line and the answer line.</summary>
-        public event EventHandler<CommandEventArgs> CommandHandled;
 
         /// <summary>The local endpoint <see cref="Listen"/> listens on (useful with port 0).</summary>
         public IPEndPoint ListenEndPoint { get; private set; }
@@ -167,7 +156,7 @@ namespace NetManager.Devices
         {
             try
             {
-                BeforeProtocol?.Invoke(stream, State);
+                ModulePreamble.Run(stream, State);
                 var session = new ModuleSession(this, stream, peer);
                 session.Run();
             }
@@ -196,11 +185,6 @@ namespace NetManager.Devices
                 output.WriteLine(line);
                 output.Flush();
             }
-        }
-
-        internal void RaiseCommandHandled(string request, string answer)
-        {
-            CommandHandled?.Invoke(this, new CommandEventArgs(request, answer));
         }
 
         private void ConnectLoop(string host, int port)
@@ -367,20 +351,6 @@ namespace NetManager.Devices
         }
     }
 
-    /// <summary>A command the stand-in handled: request line and answer line.</summary>
-    public class CommandEventArgs : EventArgs
-    {
-        public CommandEventArgs(string request, string answer)
-        {
-            Request = request;
-            Answer = answer;
-        }
-
-        public string Request { get; }
-
-        public string Answer { get; }
-    }
-
     /// <summary>One connection: reads request lines, answers each with one line (the line protocol).</summary>
     public class ModuleSession
     {
@@ -431,7 +401,6 @@ namespace NetManager.Devices
                 }
                 string shown = reply == null ? "(no answer)" : reply.TrimEnd('\n', '\r').Replace("\r", "\\r").Replace("\n", "\\n");
                 _owner.Print(Shorten(line, 90) + " -> " + Shorten(shown, 110));
-                _owner.RaiseCommandHandled(line, reply);
                 if (CloseAfterAnswer)
                 {
                     return;
