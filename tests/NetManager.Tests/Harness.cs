@@ -27,8 +27,8 @@ namespace NetManager.Tests
         public static readonly DataProvider Provider = new DataProvider();
         private static readonly Random Random = new Random();
 
-        /// <summary>Where the module stand-ins' state files go; removed when the test run ends.</summary>
-        private static readonly string StateFiles = Directory.CreateTempSubdirectory("nm-tests-").FullName;
+        /// <summary>Where the module stand-ins' state files go: in the build output, emptied as a test run begins.</summary>
+        private static readonly string StateFiles = Path.Combine(AppContext.BaseDirectory, "module-states");
 
         static Harness()
         {
@@ -36,16 +36,11 @@ namespace NetManager.Tests
             IocUtil.Register<IMekmModuleService>(Modules);
             IocUtil.Register<IEasyReportService>(EasyReport);
             OBRELIA.Obdario.NetManager.NetManager.DataProvider = Provider;
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            if (Directory.Exists(StateFiles))
             {
-                try
-                {
-                    Directory.Delete(StateFiles, true);
-                }
-                catch (IOException)
-                {
-                }
-            };
+                Directory.Delete(StateFiles, true);
+            }
+            Directory.CreateDirectory(StateFiles);
         }
 
         public static void Init()
