@@ -188,6 +188,7 @@ namespace NetManager.Tests
             {
                 driver.MacFilter = new List<string> { "^AA" };
                 driver.QuickConnectTimeout = expired ? 1u : 10u;
+                driver.ConnectionRetryInterval = 1; // the expired quick connect's ConnectError holds the module back so long
                 var rec = new Harness.Recorder(driver);
                 driver.ConnectToModule(new BluetoothAddress(PhysicalAddress.Parse("000B53000001"), null));
                 if (expired)

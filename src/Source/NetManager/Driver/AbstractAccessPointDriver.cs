@@ -315,7 +315,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
 
                 {
                     if (!TargetModules.ContainsKey(macAddress) ||
-                        TargetModules[macAddress] > DateTime.Now)
+                        TargetModules[macAddress] <= DateTime.Now)
                     {
                         TriggerModuleInfo(new ModuleInfoEventArgs(btModule.Address,
                             ModuleInfoEventArgs.ModuleAction.CoDFilterMismatch,
@@ -331,7 +331,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
 
                 {
                     if (!TargetModules.ContainsKey(macAddress) ||
-                        TargetModules[macAddress] > DateTime.Now)
+                        TargetModules[macAddress] <= DateTime.Now)
                     {
                         TriggerModuleInfo(new ModuleInfoEventArgs(btModule.Address,
                             ModuleInfoEventArgs.ModuleAction.MacFilterMismatch,
