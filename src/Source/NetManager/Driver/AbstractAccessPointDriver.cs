@@ -227,24 +227,30 @@ namespace OBRELIA.Obdario.NetManager.Driver
 
         protected void StartConnectionTimeoutTimer(BluetoothAddress moduleAddress, uint timeoutInSeconds)
         {
-            // stop and remove timer, if it already exists (instead adding a second timer)
-            if (_connectionTimeoutTimers.ContainsKey(moduleAddress))
+            lock (_connectionTimeoutTimers)
             {
-                _connectionTimeoutTimers[moduleAddress].Change(-1, -1);
-                _connectionTimeoutTimers[moduleAddress].Dispose();
-                _connectionTimeoutTimers.Remove(moduleAddress);
+                // stop and remove timer, if it already exists (instead adding a second timer)
+                if (_connectionTimeoutTimers.ContainsKey(moduleAddress))
+                {
+                    _connectionTimeoutTimers[moduleAddress].Change(-1, -1);
+                    _connectionTimeoutTimers[moduleAddress].Dispose();
+                    _connectionTimeoutTimers.Remove(moduleAddress);
+                }
+                Timer timer = new Timer(TimeoutTimerCallback, moduleAddress, timeoutInSeconds * 1000, -1);
+                _connectionTimeoutTimers[moduleAddress] = timer;
             }
-            Timer timer = new Timer(TimeoutTimerCallback, moduleAddress, timeoutInSeconds * 1000, -1);
-            _connectionTimeoutTimers[moduleAddress] = timer;
         }
 
         protected void StopConnectionTimeoutTimer(BluetoothAddress btAddress)
         {
-            if (_connectionTimeoutTimers.ContainsKey(btAddress))
+            lock (_connectionTimeoutTimers)
             {
-                _connectionTimeoutTimers[btAddress].Change(-1, -1);
-                _connectionTimeoutTimers[btAddress].Dispose();
-                _connectionTimeoutTimers.Remove(btAddress);
+                if (_connectionTimeoutTimers.ContainsKey(btAddress))
+                {
+                    _connectionTimeoutTimers[btAddress].Change(-1, -1);
+                    _connectionTimeoutTimers[btAddress].Dispose();
+                    _connectionTimeoutTimers.Remove(btAddress);
+                }
             }
         }
 
@@ -258,7 +264,13 @@ namespace OBRELIA.Obdario.NetManager.Driver
             {
                 TargetModules[moduleAddress.MacAddress] = nextConnectTry;
             }
-            _connectionTimeoutTimers.Remove(moduleAddress);
+            lock (_connectionTimeoutTimers)
+            {
+                if (_connectionTimeoutTimers.Remove(moduleAddress, out var timer))
+                {
+                    timer.Dispose();
+                }
+            }
         }
 
         /// <summary>
