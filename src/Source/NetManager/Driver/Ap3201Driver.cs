@@ -52,7 +52,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
 
         private void Ap3201OnModuleConnecting(object sender, BluetoothModuleEventArgs bluetoothModuleEventArgs)
         {
-            ScheduleNextConnectTry(bluetoothModuleEventArgs.Address, DateTime.Now.AddMinutes(ConnectionRepeatInterval));
+            ScheduleNextConnectTry(bluetoothModuleEventArgs.Address, DateTime.Now.AddSeconds(ConnectionRepeatInterval));
             SendModuleInfo(bluetoothModuleEventArgs.Address, ModuleInfoEventArgs.ModuleAction.Connecting);
         }
 
