@@ -63,6 +63,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             {
                 Thread.CurrentThread.IsBackground = true;
                 var btModule = moduleConnectedEvegtArgs.BluetoothAddress;
+                TcpClient tcpConnection = null;
                 try
                 {
                     IoControllerConnection cs3Connection;
@@ -71,7 +72,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                     using (ThreadContext.Stacks["Module"].Push(btModule.ToString()))
                     {
                         // Open TCP connection to get ObdaRio connection (possibly blockingly, but we are in own thread)
-                        var tcpConnection = new TcpClient
+                        tcpConnection = new TcpClient
                         {
                             NoDelay = true,
                             SendTimeout = 5000,
@@ -94,6 +95,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                     using (ThreadContext.Stacks["Module"].Push(btModule.ToString()))
                     {
                         Log.Debug("TCP Connection failed!");
+                        tcpConnection?.Close();
                         ScheduleNextConnectTry(btModule, DateTime.Now.AddSeconds(ConnectionRetryInterval));
                         SendModuleInfo(btModule, ModuleInfoEventArgs.ModuleAction.ConnectError);
                     }
