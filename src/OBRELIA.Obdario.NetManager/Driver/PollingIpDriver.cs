@@ -189,12 +189,13 @@ namespace OBRELIA.Obdario.NetManager.Driver
         private void TcpConnectToModule(string hostNameOrAddress)
         {
             var target = new WlanAddress(hostNameOrAddress);
+            TcpClient client = null;
 
             try
             {
                 SendModuleInfo(target, ModuleInfoEventArgs.ModuleAction.Connecting);
 
-                var client = new TcpClient {NoDelay = true, SendTimeout = 5000, ReceiveTimeout = 5000};
+                client = new TcpClient {NoDelay = true, SendTimeout = 5000, ReceiveTimeout = 5000};
                 client.Connect(hostNameOrAddress, 10001);
                 Log.DebugFormat(String.Format("Connected to {0}", target));
                 ScheduleNextConnectTry(target, DateTime.Now.AddSeconds(PingInterval));
@@ -210,6 +211,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             catch (SocketPasswordException)
             {
                 Log.Debug("Problem with socket password");
+                client.Close();
                 ConnectionEnded(target);
             }
             catch (Exception ex)
@@ -218,6 +220,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                 Log.Info("Connection failed", ex);
                 ScheduleNextConnectTry(target, DateTime.Now.AddSeconds(PingInterval));
                 SendModuleInfo(target, ModuleInfoEventArgs.ModuleAction.ConnectError);
+                client?.Close();
                 ConnectionEnded(target);
             }
         }
