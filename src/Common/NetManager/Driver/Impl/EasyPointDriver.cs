@@ -121,7 +121,7 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl
                     sock.Close();
 
                     // Sleep so that we don't hammer the module if the OpenStream fails early because of some other client using the module
-                    int sleepTime = (DateTime.Now - start).Milliseconds;
+                    int sleepTime = (int)(DateTime.Now - start).TotalMilliseconds;
                     if (sleepTime > 0)
                     {
                         Thread.Sleep(sleepTime);
