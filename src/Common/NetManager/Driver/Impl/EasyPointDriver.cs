@@ -143,7 +143,7 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl
                 try
                 {
                     // EasyPoint dances to its own batoken, we have to use telnet ...
-                    TcpClient client = new TcpClient();
+                    using TcpClient client = new TcpClient();
                     client.Connect(_address.IpAddress, 23);
 
                     using (StreamConnection connection = new StreamConnection(client.Client))
