@@ -137,7 +137,7 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl
         private void CheckForReset(object state)
         {
             log.Debug("Keep-alive check");
-            if (!_hadConnectionInInterval)
+            if (!Interlocked.Exchange(ref _hadConnectionInInterval, false))
             {
                 log.Info("EasyPoint had no connection in interval => reset");
                 try
@@ -165,7 +165,6 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl
                     log.Warn("Error resetting EasyPoint: " + e.Message);
                 }
             }
-            _hadConnectionInInterval = false;
         }
 
         private void ReconnectFailed(object state)
