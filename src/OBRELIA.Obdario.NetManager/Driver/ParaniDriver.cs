@@ -420,14 +420,14 @@ namespace OBRELIA.Obdario.NetManager.Driver
                     throw new Exception("Property not settable if active");
                 }
 
+                if (Array.Exists(value, channel => channel < 1 || channel > 13))
+                {
+                    throw new ArgumentOutOfRangeException("ExcludedWifiChannels");
+                }
+
                 _excludedWifiChannels.Clear();
                 foreach (uint channel in value)
                 {
-                    if (channel < 1 || channel > 13)
-                    {
-                        throw new ArgumentOutOfRangeException("ExcludedWifiChannels");
-                    }
-
                     if (!_excludedWifiChannels.Contains(channel))
                     {
                         _excludedWifiChannels.Add(channel);
