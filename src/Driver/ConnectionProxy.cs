@@ -369,7 +369,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                     DriverErrorEventArgs.DriverErrorType.InsufficientHardwareCapabilities, "GetTeachState"));
                 return false;
             }
-            var splitted = response.Substring(4, response.Length-5).Split(';');
+            var splitted = response.Substring(2, response.Length-3).Split(';');
             foreach (var part in splitted)
             {
                 var values = part.Split(new[] {':'}, 2);

@@ -1160,13 +1160,13 @@ namespace NetManager.Devices
         {
             var cs = _state.CrashRemote;
             int flags = (cs.StatusFlags & ~0x01) | (cs.TeachRunning ? 0x01 : 0);
-            // the library strips 4 leading characters and the last one: "RSP:" ... ";"
+            // "Z;ST:1E92;MP:60;" (stubs/CrashRemote.cs)
             string extra = cs.StatusExtra ?? "";
             if (extra.Length > 0 && !extra.EndsWith(";", StringComparison.Ordinal))
             {
                 extra += ";";
             }
-            return string.Format(CultureInfo.InvariantCulture, "RSP:Z;ST:{0:X4};{1}", flags, extra);
+            return string.Format(CultureInfo.InvariantCulture, "Z;ST:{0:X4};{1}", flags, extra);
         }
 
         private string Cs3StartTeach(int profileNr)

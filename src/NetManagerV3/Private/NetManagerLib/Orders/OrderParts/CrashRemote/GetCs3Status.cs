@@ -32,7 +32,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts.CrashRemote
                 return;
             }
             // Z;ST:1E92;MP:60;
-            foreach (string sf in responseString.Substring(4, responseString.Length - 5).Split(';'))
+            foreach (string sf in responseString.Substring(2, responseString.Length - 3).Split(';'))
             {
                 var statusFragmentSplit = sf.Split(new[] { ':' }, 2);
                 if (statusFragmentSplit.Length == 2)
