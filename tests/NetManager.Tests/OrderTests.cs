@@ -292,6 +292,15 @@ namespace NetManager.Tests
         }
 
         [Fact]
+        public void ResumedCellsOrderWithEveryCellDoneCommitsTheUpdate()
+        {
+            var (_, d, m) = Run(Module(), Xml(OrderTypes.CellsDiff, St + Update(18, 17) +
+                T("DaCells", "CellNr=1 CellValue=100000888 CellDate=2099-12-31T00:00:00 CellByte=0 Done=true")));
+            Assert.Equal(((int)OrderTypes.CellsDiff, 18, 100000777L), (d.DaOrders[0].OrderDone, m.MekmMaster.UpdateNr,
+                m.Transponders.Single(c => c.Position == 5).Transponder));
+        }
+
+        [Fact]
         public void DepartureControlTextsReachTheAcc()
         {
             var row = "Text1=Brakes Text2=Bremsen Positiv1=Yes Positiv2=Ja Negativ1=No Negativ2=Nein Vital=true ButtonOrder=1 TextNr=";

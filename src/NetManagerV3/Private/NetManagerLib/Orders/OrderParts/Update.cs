@@ -53,7 +53,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
         public override void Execute()
         {
-            while (true)
+            while (_currentCellNr < _cells.Count)
             {
                 CheckForAbort();
 
