@@ -12,6 +12,7 @@ using NetManager.Devices;
 using OBRELIA.Obdario.NetManager.Driver;
 using OBRELIA.Obdario.NetManager.Driver.Bluetooth;
 using OBRELIA.Obdario.NetManager.Driver.Impl;
+using OBRELIA.Obdario.NetManager.Util;
 using Xunit;
 using ModuleAction = OBRELIA.Obdario.NetManager.Driver.ModuleInfoEventArgs.ModuleAction;
 
@@ -153,10 +154,11 @@ namespace NetManager.Tests
         }
 
         [Theory]
-        [InlineData(Welcome, true, false, false, true, true)]
+        [InlineData(Welcome, true, false, false, true, null)]
         [InlineData(Welcome, false, true, true, false, true)]
-        [InlineData("r000.2 modem ready", true, true, true, true, false)]
-        public void CellularNotNeededNoHeartbeatOrNoGprmc(string welcome, bool heartbeat, bool needed, bool ready, bool logRead, bool positionKnown)
+        [InlineData("r000.2 modem ready", true, true, true, true, null)]
+        [InlineData("$GPRMC,,V,,,,,,,,,,N*53", true, true, true, true, false)] // no fix
+        public void CellularNotNeededNoHeartbeatOrNoGprmc(string welcome, bool heartbeat, bool needed, bool ready, bool logRead, bool? valid)
         {
             var module = Module(new PreambleState { Cellular = new CellularPreamble { Position = welcome, Heartbeat = heartbeat } });
             var port = Harness.FreePort();
@@ -165,7 +167,7 @@ namespace NetManager.Tests
             {
                 using (var driver = new CellularDriver("Test", Guid.NewGuid(), new IPEndPoint(IPAddress.Loopback, port)))
                 {
-                    var events = new Harness.Recorder(driver, e => e.Proxy.QueryPosition());
+                    var events = new Harness.Recorder(driver, e => e.Proxy.Connection.GetAttribute(ConnectionAttribute.GpsPosition));
                     driver.Start();
                     module.ConnectTo(IPAddress.Loopback.ToString(), port);
                     Assert.True(Harness.WrittenBack(module));
@@ -174,7 +176,7 @@ namespace NetManager.Tests
                     Assert.Equal(logRead ? 0 : 1, module.State.V6.GpsLogBlocks.Count);
                     if (ready)
                     {
-                        Assert.Equal(positionKnown, events.Results[0] != null);
+                        Assert.Equal(valid, (events.Results[0] as GprmcData)?.IsValid);
                     }
                 }
             }

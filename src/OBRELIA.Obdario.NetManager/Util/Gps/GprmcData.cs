@@ -23,7 +23,8 @@ namespace OBRELIA.Obdario.NetManager.Driver
             {
                 throw new FormatException("Not a GPRMC sentence: " + sentence);
             }
-            var time = DateTime.ParseExact(fields[9] + fields[1].Split('.')[0], "ddMMyyHHmmss", CultureInfo.InvariantCulture,
+            var time = fields[1].Length == 0 || fields[9].Length == 0 ? default(DateTime) // no fix: time and date empty
+                : DateTime.ParseExact(fields[9] + fields[1].Split('.')[0], "ddMMyyHHmmss", CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
             return new GprmcData
             {
