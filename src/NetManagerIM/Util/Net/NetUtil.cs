@@ -17,7 +17,10 @@ namespace OBRELIA.Obdario.NetManager.Util.Net
             {
                 byte[] macAddr = new byte[6];
                 int macAddrLen = macAddr.Length;
-                SendARP(BitConverter.ToUInt32(dst.GetAddressBytes(), 0), 0, macAddr, ref macAddrLen);
+                if (SendARP(BitConverter.ToUInt32(dst.GetAddressBytes(), 0), 0, macAddr, ref macAddrLen) != 0)
+                {
+                    return null;
+                }
                 return new PhysicalAddress(macAddr);
             }
             catch (Exception)
