@@ -446,18 +446,17 @@ namespace OBRELIA.Obdario.NetManager.Driver
             }
 
             OrderResult result = new OrderResult();
+            var oldMaxTries = Connection.MaxCommandTries;
             try
             {
                 if (!IsBootloaderActive)
                     Connection.AutoHoldMode = HoldMode.Blank;
 
-                var oldMaxTries = Connection.MaxCommandTries;
                 Connection.MaxCommandTries = 8;
 
                 _currentOrder.OrderProgress += order_OrderProgress;
                 _currentOrder.DriverError += order_DriverError;
                 _currentOrder.Execute();
-                Connection.MaxCommandTries = oldMaxTries;
                 if (_currentOrder.SuccessfullyReadLogbook)
                 {
                     SuccessfullyReadLogbook = true;
@@ -489,6 +488,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             }
             finally
             { 
+                Connection.MaxCommandTries = oldMaxTries;
                 _currentOrder.OrderProgress -= order_OrderProgress;
                 _currentOrder.DriverError -= order_DriverError;
 
