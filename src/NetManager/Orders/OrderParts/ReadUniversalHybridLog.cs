@@ -138,7 +138,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
             _totalLogEntriesToRead = memPosLast >= memPosFirst
                 ? memPosLast - memPosFirst + 1
-                : (MemorySize - memPosFirst) + (memPosLast - FirstPos) + 2;
+                : (MemorySize - memPosFirst) + (memPosLast - FirstPos) + 1;
 
             if (!_readLogConfig.IsReadMaxCountNull())
             {
