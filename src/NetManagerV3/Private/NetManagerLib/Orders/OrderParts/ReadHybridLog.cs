@@ -146,7 +146,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
                     Log.InfoFormat("Case 2a: Continue from MEKM position, pos={0:X4}", _readLogConfig.LastLogEntryPosition);
 
                     var logEntry = Connection.ReadLogEntryFromEEProm(_readLogConfig.LastLogEntryPosition);
-                    if (logEntry.Transponder == _readLogConfig.LastLogEntryValue && logEntry.Date.Value == _readLogConfig.LastLogEntryTime)
+                    if (logEntry.Transponder == _readLogConfig.LastLogEntryValue && logEntry.Date == _readLogConfig.LastLogEntryTime)
                     {
                         Log.InfoFormat("Compared log entry, matches, continue possible");
                         readTo = _readLogConfig.LastLogEntryPosition;
