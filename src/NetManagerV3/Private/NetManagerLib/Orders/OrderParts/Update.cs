@@ -82,6 +82,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
                     expirationDate);
 
                 row.Done = true;
+                _currentCellNr++;
                 SkipDoneRows();
                 if (_currentCellNr >= _cells.Count)
                 {
