@@ -343,7 +343,10 @@ namespace OBRELIA.Obdario.NetManager.Orders
                     part.OrderProgress -= TriggerOrderProgress;
                 }
 
-                _remainingParts.Dequeue();
+                lock (_remainingParts)
+                {
+                    _remainingParts.Dequeue();
+                }
                 _finishedParts.Add(part);
 
                 TriggerOrderProgress(this, null);
@@ -370,9 +373,12 @@ namespace OBRELIA.Obdario.NetManager.Orders
         {
             Log.Info("Order Abort");
             _isAborted = true;
-            if (_remainingParts.Count > 0)
+            lock (_remainingParts)
             {
-                _remainingParts.Peek().Abort();
+                if (_remainingParts.Count > 0)
+                {
+                    _remainingParts.Peek().Abort();
+                }
             }
         }
         
