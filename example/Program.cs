@@ -293,9 +293,17 @@ internal static class Program
             }
             foreach (var fw in Firmware)
             {
-                using (var stream = File.OpenRead(fw.Value))
+                try
                 {
-                    typeof(ConnectionProxy).GetMethod("LoadFirmware" + fw.Key).Invoke(proxy, new object[] { stream });
+                    using (var stream = File.OpenRead(fw.Value))
+                    {
+                        typeof(ConnectionProxy).GetMethod("LoadFirmware" + fw.Key).Invoke(proxy, new object[] { stream });
+                    }
+                }
+                catch (Exception ex)
+                {
+                    var cause = (ex as System.Reflection.TargetInvocationException)?.InnerException ?? ex;
+                    Console.WriteLine($"LoadFirmware{fw.Key} {fw.Value} failed: {cause.GetType().Name} {cause.Message}");
                 }
             }
             if (_orderFile != null)
