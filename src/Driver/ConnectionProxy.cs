@@ -369,7 +369,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                     DriverErrorEventArgs.DriverErrorType.InsufficientHardwareCapabilities, "GetTeachState"));
                 return false;
             }
-            var splitted = response.Substring(4, response.Length-5).Split(';');
+            var splitted = response.Substring(2, response.Length-3).Split(';');
             foreach (var part in splitted)
             {
                 var values = part.Split(new[] {':'}, 2);
@@ -446,18 +446,17 @@ namespace OBRELIA.Obdario.NetManager.Driver
             }
 
             OrderResult result = new OrderResult();
+            var oldMaxTries = Connection.MaxCommandTries;
             try
             {
                 if (!IsBootloaderActive)
                     Connection.AutoHoldMode = HoldMode.Blank;
 
-                var oldMaxTries = Connection.MaxCommandTries;
                 Connection.MaxCommandTries = 8;
 
                 _currentOrder.OrderProgress += order_OrderProgress;
                 _currentOrder.DriverError += order_DriverError;
                 _currentOrder.Execute();
-                Connection.MaxCommandTries = oldMaxTries;
                 if (_currentOrder.SuccessfullyReadLogbook)
                 {
                     SuccessfullyReadLogbook = true;
@@ -489,6 +488,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             }
             finally
             { 
+                Connection.MaxCommandTries = oldMaxTries;
                 _currentOrder.OrderProgress -= order_OrderProgress;
                 _currentOrder.DriverError -= order_DriverError;
 
