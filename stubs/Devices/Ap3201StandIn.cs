@@ -34,6 +34,9 @@ namespace NetManager.Devices
 
         public int Pongs { get; private set; }
 
+        /// <summary>False: NO CARRIER lines end at the error code, without the message after it (as some devices send them).</summary>
+        public bool NoCarrierMessages { get; set; } = true;
+
         protected override bool LetsModulesIn => PageMode >= 2 && _loggedIn;
 
         protected override void RunConsole(StreamReader reader)
@@ -137,7 +140,7 @@ namespace NetManager.Devices
             var link = NewLink(module, 7);
             if (link == null)
             {
-                Send("NO CARRIER 7 ERROR 109 HCI_ERROR_MAX_NUMBER_OF_CONNECTIONS");
+                NoCarrier(7, 109, "HCI_ERROR_MAX_NUMBER_OF_CONNECTIONS");
                 return;
             }
             Send("CALL " + link.Slot);
@@ -145,11 +148,16 @@ namespace NetManager.Devices
             if (module?.Module == null)
             {
                 EndLink(link);
-                Send($"NO CARRIER {link.Slot} ERROR 104 HCI_ERROR_PAGE_TIMEOUT");
+                NoCarrier(link.Slot, 104, "HCI_ERROR_PAGE_TIMEOUT");
                 return;
             }
             Open(link);
             Send($"CONNECT {link.Slot} RFCOMM {link.Port}");
+        }
+
+        private void NoCarrier(int slot, int error, string message)
+        {
+            Send($"NO CARRIER {slot} ERROR {error}" + (NoCarrierMessages ? " " + message : ""));
         }
 
         protected override void CallIn(ApModule module)
@@ -183,7 +191,7 @@ namespace NetManager.Devices
                 if (open)
                 {
                     EndLink(link);
-                    Send($"NO CARRIER {link.Slot} ERROR 0 RFCOMM_CONNECTION_CLOSED");
+                    NoCarrier(link.Slot, 0, "RFCOMM_CONNECTION_CLOSED");
                 }
             });
         }

@@ -18,9 +18,11 @@ namespace NetManager.Devices
             "  The state file is written back after every connection.\n" +
             "       NetManager.Devices easypoint --console host:port [--password <pw>]   (EasyPoint telnet console; its port is 23)\n" +
             "       NetManager.Devices (ap3201 | parani) --host <address> --module mac,name,cod,rssi,state.json|-[,active]... [--call-pause <seconds>]\n" +
+            "         [--plain-no-carrier]\n" +
             "  an access point console on <address>, TCP 10101 (AP3201) or 2525 (Parani), reaching the modules given: Bluetooth\n" +
             "  address, name, class of device, signal strength (dB), module state file (-: a page to it times out); active modules\n" +
-            "  call in where the access point lets them (again --call-pause after each link, default 30 s).";
+            "  call in where the access point lets them (again --call-pause after each link, default 30 s); --plain-no-carrier: the\n" +
+            "  AP3201's NO CARRIER lines end at the error code, without the message.";
 
         public static int Main(string[] args)
         {
@@ -186,6 +188,7 @@ namespace NetManager.Devices
             IPAddress host = null;
             var modules = new System.Collections.Generic.List<ApModule>();
             double pauseSeconds = 30;
+            bool plainNoCarrier = false;
             for (int i = 1; i < args.Length; i++)
             {
                 switch (args[i])
@@ -210,6 +213,9 @@ namespace NetManager.Devices
                             throw new UsageException("--call-pause needs a number of seconds");
                         }
                         break;
+                    case "--plain-no-carrier" when args[0] == "ap3201":
+                        plainNoCarrier = true;
+                        break;
                     default:
                         throw new UsageException("unknown option: " + args[i]);
                 }
@@ -218,7 +224,7 @@ namespace NetManager.Devices
             {
                 throw new UsageException("--host is missing");
             }
-            AccessPointStandIn accessPoint = args[0] == "ap3201" ? new Ap3201StandIn(modules) : new ParaniStandIn(modules);
+            AccessPointStandIn accessPoint = args[0] == "ap3201" ? new Ap3201StandIn(modules) { NoCarrierMessages = !plainNoCarrier } : new ParaniStandIn(modules);
             accessPoint.CallPause = TimeSpan.FromSeconds(pauseSeconds);
             accessPoint.Start(host);
             Console.WriteLine("{0}: console on {1}, {2} module(s)", args[0], host, modules.Count);

@@ -56,13 +56,15 @@ namespace NetManager.Tests
             ap.Stop();
         }
 
-        [Fact]
-        public void PageTimeoutIsConnectErrorAndTheModuleIsCalledAgainLater()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)] // NO CARRIER without its message
+        public void PageTimeoutIsConnectErrorAndTheModuleIsCalledAgainLater(bool noCarrierMessages)
         {
             var module = Module(1);
             var behind = module.Module;
             module.Module = null;
-            var ap = Start(new Ap3201StandIn(new[] { module }));
+            var ap = Start(new Ap3201StandIn(new[] { module }) { NoCarrierMessages = noCarrierMessages });
             using (var driver = Ap3201(ap))
             {
                 var rec = new Harness.Recorder(driver);

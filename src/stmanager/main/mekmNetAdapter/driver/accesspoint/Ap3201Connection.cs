@@ -242,7 +242,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
                         {
                             ParseLine(s);
                         }
-                        catch (FormatException e)
+                        catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is OverflowException)
                         {
                             Log.Warn("Parse error in line: " + s, e);
                         }
@@ -439,7 +439,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
                 string[] parts = line.Split(new[] { ' ' }, 6);
                 int slot = int.Parse(parts[2]);
                 int errorCode = int.Parse(parts[4]);
-                string msg = parts[5];
+                string msg = parts.Length > 5 ? parts[5] : "";
                 BluetoothAddress address = null;
                 lock (_slotModules)
                 {
