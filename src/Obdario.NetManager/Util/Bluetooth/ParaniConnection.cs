@@ -48,8 +48,16 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
                     throw new InvalidOperationException("Already connected");
                 }
                 TcpConnect(_hostname, DefaultParaniControlPort);
-                Client.GetStream().ReadTimeout = 30000;
-                Login();
+                try
+                {
+                    Client.GetStream().ReadTimeout = 30000;
+                    Login();
+                }
+                catch
+                {
+                    TcpDisconnect();
+                    throw;
+                }
                 IsConnectionReady = true;
             }
             LoggedIn?.Invoke(this, EventArgs.Empty);

@@ -34,12 +34,14 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
             }
             catch (SocketException)
             {
+                Client.Close();
                 Client = null;
                 throw;
             }
             catch (Exception e)
             {
                 Log.Warn("Unknown Exception: " + e.Message + " " + e.StackTrace);
+                Client.Close();
                 Client = null;
                 throw new Exception("Unknown exception during connect");
             }
@@ -58,7 +60,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
             {
                 Log.Info("Exception while closing TCP client", e);
             }
-            InStream.Close();
+            InStream?.Close();
             InStream = null;
             OutStream = null;
             Client = null;

@@ -59,8 +59,16 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
                 if (IsConnectionReady) throw new InvalidOperationException("Already connected");
 
                 TcpConnect(_hostname, DefaultIwrapControlPort);
-                Client.GetStream().ReadTimeout = 60 * 1000;
-                Login();
+                try
+                {
+                    Client.GetStream().ReadTimeout = 60 * 1000;
+                    Login();
+                }
+                catch
+                {
+                    TcpDisconnect();
+                    throw;
+                }
                 IsConnectionReady = true;
             }
             _callRequestPendingSince = null;
@@ -91,10 +99,12 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
                 IsConnectionReady = false;
             }
 
-            if (_readThread != null)
+            var readThread = _readThread;
+            if (readThread != null)
             {
-                _readThread.Interrupt();
-                _readThread.Join();
+                readThread.Interrupt();
+                Client.Close(); // Interrupt does not end a blocked socket read
+                readThread.Join();
                 _readThread = null;
             }
 
@@ -527,11 +537,11 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
 
             if (nextCallAddress == null) return;
 
-            using (log4net.ThreadContext.Stacks["Module"].Push(_currentlyCalledModule.ToString()))
+            using (log4net.ThreadContext.Stacks["Module"].Push(nextCallAddress.ToString()))
             {
                 Log.DebugFormat("CALL / Requesting RFCOMM connection");
-                ModuleConnecting?.Invoke(this, new BluetoothModuleEventArgs { Address = _currentlyCalledModule });
-                SendRawCommand("CALL {0} {1} RFCOMM", _currentlyCalledModule.MacAddress, 1);
+                ModuleConnecting?.Invoke(this, new BluetoothModuleEventArgs { Address = nextCallAddress });
+                SendRawCommand("CALL {0} {1} RFCOMM", nextCallAddress.MacAddress, 1);
                 _callRequestPendingSince = DateTime.Now;
             }
         }
