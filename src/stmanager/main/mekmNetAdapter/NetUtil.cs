@@ -64,9 +64,9 @@ namespace OBRELIA.Obdario.NetManager.Util.Net
             {
                 sizeRead = _client.GetStream().Read(buffer, offset, count);
             }
-            catch (System.IO.IOException)
+            catch (System.IO.IOException e) when ((e.InnerException as SocketException)?.SocketErrorCode != SocketError.TimedOut)
             {
-                return 0;
+                sizeRead = 0; // connection reset or broken; a read timeout goes to the caller
             }
 
             if (sizeRead == 0) // Reconnect
@@ -162,7 +162,15 @@ namespace OBRELIA.Obdario.NetManager.Util.Net
         {
             _client = new TcpClient();
             _client.NoDelay = true;
-            _client.Connect(_targetEp);
+            try
+            {
+                _client.Connect(_targetEp);
+            }
+            catch
+            {
+                _client.Close();
+                throw;
+            }
         }
     }
 }

@@ -70,6 +70,10 @@ namespace OBRELIA.Obdario.NetManager.Util.Net
                 _resAccept = _listener.BeginAcceptTcpClient(ClientAccepted, null);
             }
         }
+        public override void Write(char value)
+        {
+            Write(value.ToString());
+        }
         public override void WriteLine(string value)
         {
             Write(value + "\r\n");
@@ -85,6 +89,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Net
             }
             catch (System.Net.Sockets.SocketException)
             {
+                _resAccept = _listener.BeginAcceptTcpClient(ClientAccepted, null);
             }
             catch (System.ObjectDisposedException)
             {
