@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using OBRELIA.Obdario.Hybrid;
 using OBRELIA.Obdario.NetManager.Driver;
 using Xunit;
@@ -26,6 +27,23 @@ namespace NetManager.Tests
             Assert.False(ready.IsCrashActive);
             // after the host returned, the ACC config reached the module
             Assert.Contains("Mode:0B;T1:3000;T2:5;Evt:1007;", written.Acc.Commands);
+        }
+
+        [Fact]
+        public void ModuleFailingTheHandshakeIsLetGo()
+        {
+            var state = Harness.Sample();
+            state.Bootloader.Active = true; // ObdarioInit is not answered
+            var module = Harness.StandIn(state);
+            var port = Harness.FreePort();
+            using (var driver = new ConnServerDriver("Test", Guid.NewGuid(), new IPEndPoint(IPAddress.Loopback, port)))
+            {
+                driver.Start();
+                module.Once = true;
+                module.ConnectTo("127.0.0.1", port);
+                Assert.True(Harness.WrittenBack(module, 20000));
+            }
+            module.Stop();
         }
 
         [Theory]

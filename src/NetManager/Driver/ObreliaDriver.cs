@@ -264,6 +264,10 @@ namespace OBRELIA.Obdario.NetManager.Driver {
 
           if (!earlyMekmMasterAvailable) {
             // no detach response with initial data received
+            if (!_reusedConnection) {
+              connection.Dispose();
+            }
+            ConnectionEnded(remoteAddress);
             return;
           }
 
@@ -279,6 +283,10 @@ namespace OBRELIA.Obdario.NetManager.Driver {
             Log.Info("Waiting until module is disconnected...");
             moduleLostEvent.WaitOne();
             Log.Info("Module disconnected.");
+            if (!_reusedConnection) {
+              connection.Dispose();
+            }
+            ConnectionEnded(remoteAddress);
             return;
           }
 
