@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using OBRELIA.Obdario.Hybrid;
 using OBRELIA.Obdario.NetManager.Driver;
 using Xunit;
@@ -43,6 +45,35 @@ namespace NetManager.Tests
                 module.ConnectTo("127.0.0.1", port);
                 Assert.True(Harness.WrittenBack(module, 20000));
             }
+            module.Stop();
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void PollingIpConnectsAgainAfterABootloaderOrSilentConnection(bool silent)
+        {
+            var address = Harness.Loopback();
+            var state = Harness.Sample();
+            state.Bootloader.Active = true;
+            var module = Harness.StandIn(state);
+            var listener = new TcpListener(address, 10001); // silent: connected, never answers
+            if (silent)
+            {
+                listener.Start();
+            }
+            else
+            {
+                module.Listen(new IPEndPoint(address, 10001));
+            }
+            using (var driver = new PollingIpDriver("Test", Guid.NewGuid(), new[] { address.ToString() }) { PingInterval = 1 })
+            {
+                var events = new Harness.Recorder(driver, e => e.Proxy.AccConnectInterval = 10);
+                driver.Start();
+                Assert.True(Harness.Until(() => events.Infos.Count(i => i == ModuleInfoEventArgs.ModuleAction.Connecting) >= 2
+                    && events.Ready.Count == (silent ? 0 : 2), 30000));
+            }
+            listener.Stop();
             module.Stop();
         }
 

@@ -515,6 +515,10 @@ namespace OBRELIA.Obdario.NetManager.Driver {
         Log.Error("Unhandled exception", e);
         TriggerError(new DriverErrorEventArgs(DriverErrorEventArgs.DriverErrorLevel.WARNING,
           DriverErrorEventArgs.DriverErrorType.Unknown, null) {Exception = e});
+        if (!_reusedConnection) {
+          connection.Dispose();
+        }
+        ConnectionEnded(remoteAddress);
       }
     }
 
@@ -533,6 +537,10 @@ namespace OBRELIA.Obdario.NetManager.Driver {
           Log.Info("Handling connection with bootloader: " + bootloaderType.ToString());
           var h = ConnectionReady;
           if (h == null) {
+            if (!_reusedConnection) {
+              connection.Dispose();
+            }
+            ConnectionEnded(remoteAddress);
             return;
           }
 
@@ -589,6 +597,7 @@ namespace OBRELIA.Obdario.NetManager.Driver {
         if (!_reusedConnection) {
           connection.Dispose();
         }
+        ConnectionEnded(remoteAddress);
       }
     }
 
