@@ -394,7 +394,7 @@ namespace InTheHand.Net.Sockets
         public string DeviceName { get; private set; }
     }
 
-    public class BluetoothClient
+    public class BluetoothClient : IDisposable
     {
         /// <summary>An inquiry takes a while on a real radio; a short one here.</summary>
         private const int InquiryMilliseconds = 200;
@@ -488,6 +488,12 @@ namespace InTheHand.Net.Sockets
             _socket = socket;
             RemoteEndPoint = new BluetoothEndPoint(device.Address, remoteEP.Service, remoteEP.Port);
             RemoteMachineName = device.Name;
+        }
+
+        /// <summary>Closes the connection, if there is one.</summary>
+        public void Dispose()
+        {
+            _socket?.Dispose();
         }
     }
 

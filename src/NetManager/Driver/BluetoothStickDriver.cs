@@ -205,7 +205,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
         {
           try
           {
-            var cli = new BluetoothClient();
+            using var cli = new BluetoothClient();
             var results = cli.DiscoverDevices(255, true, true, true, true);
 
             Log.Debug($"Inquiry returned {results.Length} modules");
@@ -252,6 +252,10 @@ namespace OBRELIA.Obdario.NetManager.Driver
             {
               Exception = e
             });
+          }
+          catch (Exception e) when (!(e is ThreadInterruptedException))
+          {
+            Log.Error("Inquiry failed", e);
           }
 
           try
@@ -315,6 +319,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
           catch (System.Net.Sockets.SocketException e)
           {
             Log.DebugFormat("Connection failed: " + e.Message);
+            cli.Dispose();
             SendModuleInfo(btAddress, ModuleInfoEventArgs.ModuleAction.ConnectError);
           }
 
