@@ -81,10 +81,11 @@ namespace OBRELIA.Obdario.NetManager.Driver
           {
             Log.DebugFormat("Connecting to module at {0}", moduleAddress);
 
+            Socket socket = null;
             try
             {
               TriggerModuleInfo(new ModuleInfoEventArgs(moduleAddress, ModuleInfoEventArgs.ModuleAction.Connecting, DateTime.Now));
-              var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+              socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
               socket.Connect(wlanAddress.HostName, 10001);
 
               var connection = new IoControllerConnection(socket)
@@ -98,11 +99,13 @@ namespace OBRELIA.Obdario.NetManager.Driver
             catch (SocketPasswordException)
             {
               Log.Debug("Problem with socket password");
+              socket.Close();
               ConnectionEnded(moduleAddress);
             }
             catch (Exception e)
             {
               Log.Info("Unable to connect", e);
+              socket?.Close();
               TriggerModuleInfo(new ModuleInfoEventArgs(moduleAddress, ModuleInfoEventArgs.ModuleAction.ConnectError, DateTime.Now));
               ConnectionEnded(moduleAddress);
             }
