@@ -60,7 +60,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                 return (other.MacAddress == null);
             }
 
-            return other.MacAddress.Equals(_macAddress);
+            return _macAddress.Equals(other.MacAddress);
         }
 
         public override int GetHashCode()
