@@ -35,7 +35,19 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    /// <summary>The query's result.</summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        internal ManagementObjectCollection(IEnumerable<ManagementObject> objects) : base(objects)
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         private const string PortsQuery = "Select * from Win32_PnPEntity Where ClassGuid='{4D36E978-E325-11CE-BFC1-08002BE10318}'";
 
@@ -47,13 +59,17 @@ namespace System.Management
         }
 
         /// <summary>Runs the query; any other query than IsFtdi's throws ArgumentException.</summary>
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             if (!string.Equals(_query, PortsQuery, StringComparison.OrdinalIgnoreCase))
             {
                 throw new ArgumentException("Not the query this stand-in answers: " + _query);
             }
-            return FTDI.ReadDevices().ConvertAll(device => new ManagementObject("USB Serial Port (" + device.ComName + ")"));
+            return new ManagementObjectCollection(FTDI.ReadDevices().ConvertAll(device => new ManagementObject("USB Serial Port (" + device.ComName + ")")));
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

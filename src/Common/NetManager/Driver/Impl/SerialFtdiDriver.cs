@@ -23,8 +23,9 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl
         public static bool IsFtdi(string comPortName)
         {
             string searchPattern = "(" + comPortName.ToUpper() + ")";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_PnPEntity Where ClassGuid='{4D36E978-E325-11CE-BFC1-08002BE10318}'");
-            foreach (ManagementObject queryObj in searcher.Get())
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_PnPEntity Where ClassGuid='{4D36E978-E325-11CE-BFC1-08002BE10318}'");
+            using ManagementObjectCollection results = searcher.Get();
+            foreach (ManagementObject queryObj in results)
             {
                 try
                 {
