@@ -264,6 +264,10 @@ namespace OBRELIA.Obdario.NetManager.Driver {
 
           if (!earlyMekmMasterAvailable) {
             // no detach response with initial data received
+            if (!_reusedConnection) {
+              connection.Dispose();
+            }
+            ConnectionEnded(remoteAddress);
             return;
           }
 
@@ -279,6 +283,10 @@ namespace OBRELIA.Obdario.NetManager.Driver {
             Log.Info("Waiting until module is disconnected...");
             moduleLostEvent.WaitOne();
             Log.Info("Module disconnected.");
+            if (!_reusedConnection) {
+              connection.Dispose();
+            }
+            ConnectionEnded(remoteAddress);
             return;
           }
 
@@ -507,6 +515,10 @@ namespace OBRELIA.Obdario.NetManager.Driver {
         Log.Error("Unhandled exception", e);
         TriggerError(new DriverErrorEventArgs(DriverErrorEventArgs.DriverErrorLevel.WARNING,
           DriverErrorEventArgs.DriverErrorType.Unknown, null) {Exception = e});
+        if (!_reusedConnection) {
+          connection.Dispose();
+        }
+        ConnectionEnded(remoteAddress);
       }
     }
 
@@ -525,6 +537,10 @@ namespace OBRELIA.Obdario.NetManager.Driver {
           Log.Info("Handling connection with bootloader: " + bootloaderType.ToString());
           var h = ConnectionReady;
           if (h == null) {
+            if (!_reusedConnection) {
+              connection.Dispose();
+            }
+            ConnectionEnded(remoteAddress);
             return;
           }
 
@@ -581,6 +597,7 @@ namespace OBRELIA.Obdario.NetManager.Driver {
         if (!_reusedConnection) {
           connection.Dispose();
         }
+        ConnectionEnded(remoteAddress);
       }
     }
 
