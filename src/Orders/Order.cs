@@ -92,13 +92,13 @@ namespace OBRELIA.Obdario.NetManager.Orders
 
         public DataSetDa DataSet { get; private set; }
 
-        public void InitFromDataSet(DataSetDa xml)
+        public void InitFromDataSet(DataSetDa dataSet)
         {
-            DataSet = xml;
+            DataSet = dataSet;
             var daOrdersRow = DataSet.DaOrders[0];
-            var order = (OrderTypes) daOrdersRow.OrderType;
+            var orderType = (OrderTypes) daOrdersRow.OrderType;
             var orderDone = (OrderTypes) daOrdersRow.OrderDone;
-            var remainingOrderTypes = order & ~orderDone;
+            var remainingOrderTypes = orderType & ~orderDone;
             
             CheckAdditionalConstraints(remainingOrderTypes);
 

@@ -278,11 +278,11 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
 		internal static bool HasEventsTimer(byte type, byte version)
 		{
-		    const byte v69 = 0x45;
-		    const byte v20 = 0x14;
-		    const byte v70 = 0x46;
-			return type == v69 && version >= v20 || 
-                type >= v70;
+		    const byte typeE = 0x45;
+		    const byte minVersionE = 0x14;
+		    const byte typeF = 0x46;
+			return type == typeE && version >= minVersionE || 
+                type >= typeF;
 		}
 
 		private void InitDefaultEventConfig(byte newType, byte newVersion)

@@ -237,10 +237,10 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
             Log.InfoFormat("Finish reached");
         }
 
-        private void AddLogRowToDataSet(int cellNr, LogEntry entry)
+        private void AddLogRowToDataSet(int memPos, LogEntry entry)
         {
-            Log.DebugFormat("Adding entry #{0:X4} LogNr {1}", cellNr, _nextLogNr);
-            DataSetDa.DaLogRow row = CreateLogRowFromEntry(cellNr, entry);
+            Log.DebugFormat("Adding entry #{0:X4} LogNr {1}", memPos, _nextLogNr);
+            DataSetDa.DaLogRow row = CreateLogRowFromEntry(memPos, entry);
 
             row.LogNr = _nextLogNr--;
 

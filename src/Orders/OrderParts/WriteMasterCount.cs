@@ -26,11 +26,11 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
         public override void Execute()
         {
             ConfigBlock0 configBlock0 = Connection.ReadConfigBlock0();
-            ConfigBlock1 cbCp = Connection.ReadConfigBlock1(configBlock0.ConfigBlock1Address);
-            if (cbCp.MasterCount != _targetMasterCount)
+            ConfigBlock1 configBlock1 = Connection.ReadConfigBlock1(configBlock0.ConfigBlock1Address);
+            if (configBlock1.MasterCount != _targetMasterCount)
             {
-                cbCp.MasterCount = _targetMasterCount;
-                Connection.WriteConfigBlock1(configBlock0.ConfigBlock1Address, cbCp);
+                configBlock1.MasterCount = _targetMasterCount;
+                Connection.WriteConfigBlock1(configBlock0.ConfigBlock1Address, configBlock1);
             }
         }
 

@@ -32,17 +32,17 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts.CrashRemote
                 return;
             }
             // Z;ST:1E92;MP:60;
-            foreach (string sf in responseString.Substring(2, responseString.Length - 3).Split(';'))
+            foreach (string statusFragment in responseString.Substring(2, responseString.Length - 3).Split(';'))
             {
-                var statusFragmentSplit = sf.Split(new[] { ':' }, 2);
+                var statusFragmentSplit = statusFragment.Split(new[] { ':' }, 2);
                 if (statusFragmentSplit.Length == 2)
                 {
                     string statusFragmentKey = statusFragmentSplit[0];
                     string statusFragmentValue = statusFragmentSplit[1];
                     if ("ST".Equals(statusFragmentKey))
                     {
-                        var stfi = Int32.Parse(statusFragmentValue, NumberStyles.HexNumber);
-                        _stateRow.CSIII_TeachRunning = (stfi & 0x01) > 0;
+                        var statusFlags = Int32.Parse(statusFragmentValue, NumberStyles.HexNumber);
+                        _stateRow.CSIII_TeachRunning = (statusFlags & 0x01) > 0;
                     }
                 }
             }

@@ -21,10 +21,10 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts.CrashRemote
 
         public override void Execute()
         {
-            string s;
+            string longVersion;
             try
             {
-                s = Connection.Cs3ReadModuleID();
+                longVersion = Connection.Cs3ReadModuleID();
             }
             catch (SubModuleNotRespondingException)
             {
@@ -32,19 +32,19 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts.CrashRemote
                 InvokeDriverError(new DriverErrorEventArgs(DriverErrorEventArgs.DriverErrorLevel.WARNING, DriverErrorEventArgs.DriverErrorType.Cs3Timeout));
                 return;
             }
-            Log.Info("Crash Remote Version: " + s);
-            String shortVersion = s;
-            int doubleStarPos = shortVersion.LastIndexOf(" * ", StringComparison.Ordinal);
-            if (doubleStarPos > -1)
+            Log.Info("Crash Remote Version: " + longVersion);
+            String shortVersion = longVersion;
+            int starPos = shortVersion.LastIndexOf(" * ", StringComparison.Ordinal);
+            if (starPos > -1)
             {
-                shortVersion = shortVersion.Substring(0, doubleStarPos);
+                shortVersion = shortVersion.Substring(0, starPos);
             }
             _stateRow.DeviceVersion = String.IsNullOrEmpty(_stateRow.DeviceVersion)
                 ? "CS3:" + shortVersion
                 : (_stateRow.DeviceVersion + ";CS3:" + shortVersion);
             _stateRow.DeviceVersionLong = _stateRow.IsDeviceVersionLongNull()
-                ? s
-                : (_stateRow.DeviceVersionLong + Environment.NewLine + s);
+                ? longVersion
+                : (_stateRow.DeviceVersionLong + Environment.NewLine + longVersion);
         }
 
         public override int GetStepCount()

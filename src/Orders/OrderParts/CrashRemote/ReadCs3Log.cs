@@ -86,8 +86,8 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts.CrashRemote
             {
                 DateTime logDate = logEntry.LogDate;
                 int? remaining = logEntry.Remaining;
-                int? handlerClass = logEntry.MaxClass;
-                int? fingerPulseValue = null, volumeQv = null, duration = null;
+                int? maxClass = logEntry.MaxClass;
+                int? crashValue = null, volumeQv = null, duration = null;
                 var details = new StringBuilder();
 
                 foreach (var pair in logEntry.OtherFields)
@@ -95,7 +95,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts.CrashRemote
                     switch (pair.Key)
                     {
                         case "R":
-                            fingerPulseValue = Int32.Parse(pair.Value);
+                            crashValue = Int32.Parse(pair.Value);
                             continue;
                         case "QV":
                         case "V":
@@ -108,7 +108,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts.CrashRemote
                     details.AppendFormat("{0}:{1}", pair.Key, pair.Value).AppendLine();
                 }
 
-                if (!remaining.HasValue || !handlerClass.HasValue || !fingerPulseValue.HasValue || !volumeQv.HasValue ||
+                if (!remaining.HasValue || !maxClass.HasValue || !crashValue.HasValue || !volumeQv.HasValue ||
                     !duration.HasValue)
                 {
                     throw new FormatException("Missing value in Crash Remote response");
@@ -125,10 +125,10 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts.CrashRemote
                 csLogRow.OrderID = _orderId;
                 csLogRow.LogNr = logNr++;
                 csLogRow.CSDate = logDate;
-                csLogRow.CSClass = handlerClass.Value;
+                csLogRow.CSClass = maxClass.Value;
                 csLogRow.CSClassMikro = logEntry.MicrophoneClassValue.Value;
                 csLogRow.CSClassSensor = logEntry.Sensor.Value;
-                csLogRow.CSValue = fingerPulseValue.Value;
+                csLogRow.CSValue = crashValue.Value;
                 csLogRow.CSValueQV = volumeQv.Value;
                 csLogRow.CSDuration = duration.Value;
                 string detailValue = details.ToString();
