@@ -534,8 +534,3 @@ namespace MekmDataSetDa
         }
     }
 }
-
-namespace MekmDataSetDa.DataSetDaTableAdapters
-{
-    // Empty: OrderBuilder.cs has a using of this namespace but uses no type from it.
-}

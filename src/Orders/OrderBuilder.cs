@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using log4net;
-using MekmDataSetDa.DataSetDaTableAdapters;
 using OBRELIA.Obdario.NetManager.Driver;
 using OBRELIA.Obdario.NetManager.Mekm;
 using OBRELIA.Obdario.NetManager.Orders.OrderParts;
@@ -86,7 +85,7 @@ namespace OBRELIA.Obdario.NetManager.Orders
                     }
                     else
                     {
-                        _daOrdersRow.OrderDone |= 0x00080000;
+                        _daOrdersRow.OrderDone |= (int) OrderTypes.SetBtr;
                         Log.Debug("Skip SetBtr (both -1)");
                     }
 

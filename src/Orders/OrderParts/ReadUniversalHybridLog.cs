@@ -39,7 +39,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
         {
             this._readLogConfig = readLogConfig;
             _retryState = new ReadHybridLogRetryState(false);
-            _retryState.DriverError += new EventHandler<DriverErrorEventArgs>(retryState_DriverError);
+            _retryState.DriverError += retryState_DriverError;
         }
 
         public override void Execute()
@@ -72,9 +72,9 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
                 else
                 {
                     int testPos = -latestRow.MemPos;
-                    var testRow = ReadLogEntry(testPos, true);
-                    if (latestRow.LogValue == testRow.Transponder
-                        && latestRow.LogDate == testRow.Date)
+                    var testEntry = ReadLogEntry(testPos, true);
+                    if (latestRow.LogValue == testEntry.Transponder
+                        && latestRow.LogDate == testEntry.Date)
                     {
                         Log.InfoFormat("Compared log entry, matches, continue possible");
                         if (testPos == memPosLast)

@@ -26,7 +26,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
 
             Connection.ObdarioInit();
 
-            if ((long)Connection.ModuleAddress == _daState.HybridID && Connection.MekmMasterEntry.MekmDbId == _daState.DatabaseID)
+            if (Connection.ModuleAddress == _daState.HybridID && Connection.MekmMasterEntry.MekmDbId == _daState.DatabaseID)
             {
                 Log.Info("Hybrid address and MEKM database id matches");
             }

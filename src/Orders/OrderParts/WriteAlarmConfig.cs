@@ -125,7 +125,7 @@ namespace OBRELIA.Obdario.NetManager.Orders.OrderParts
             }
             else
             {
-                throw new ArgumentNullException($"Cannot write maintenance timers because of missing values");
+                throw new ArgumentNullException("Cannot write maintenance timers because of missing values");
             }
         }
 
