@@ -51,8 +51,8 @@ namespace OBRELIA.Obdario.NetManager.Driver
 			}
 			else
 			{
-				var memP = connection.ReadMemoryPartiton();
-				var startPos = memP.NewestLogEntryPos;
+				var memoryPartition = connection.ReadMemoryPartiton();
+				var startPos = memoryPartition.NewestLogEntryPos;
 
 				for (int i = 0; i < 28; i++)
 				{
@@ -72,7 +72,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
 						}
 					}
 					if (driverOrCrashCulpritTransponder.HasValue) if (crashLogPos.HasValue || !findCrashEntry) break;
-					startPos = memP.CalculateLogOverflow(startPos + 1);
+					startPos = memoryPartition.CalculateLogOverflow(startPos + 1);
 				}
 			}
 			return new LogStatusInformation

@@ -535,8 +535,8 @@ namespace OBRELIA.Obdario.NetManager.Driver {
       using (ThreadContext.Stacks["Module"].Push(remoteAddress.ToString())) {
         try {
           Log.Info("Handling connection with bootloader: " + bootloaderType.ToString());
-          var h = ConnectionReady;
-          if (h == null) {
+          var handler = ConnectionReady;
+          if (handler == null) {
             if (!_reusedConnection) {
               connection.Dispose();
             }
@@ -582,7 +582,7 @@ namespace OBRELIA.Obdario.NetManager.Driver {
             };
 
             Log.InfoFormat("Handing bootloader connection over to MEKM. {0}", connectionReadyEventArgs);
-            h(this, connectionReadyEventArgs);
+            handler(this, connectionReadyEventArgs);
             Log.Debug("MEKM returned bootloader connection");
 
             ScheduleNextConnection(remoteAddress, connectionProxy);

@@ -324,11 +324,11 @@ namespace OBRELIA.Obdario.NetManager.Driver
 
             // Ghost Timeout for Connection
             TargetModules[address.MacAddress] = nextTry;
-            var delimiteredMac = Util.Net.NetUtil.CreateDelimitedMac(address.MacAddress, ':');
+            var delimitedMac = Util.Net.NetUtil.CreateDelimitedMac(address.MacAddress, ':');
             
-            if (!_commandQueue.Contains("CONN " + delimiteredMac))
+            if (!_commandQueue.Contains("CONN " + delimitedMac))
             {
-                _commandQueue.Enqueue("CONN " + delimiteredMac);
+                _commandQueue.Enqueue("CONN " + delimitedMac);
                 StartConnectionTimeoutTimer(address, _connectTimeout);
             }
         }

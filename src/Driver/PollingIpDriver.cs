@@ -66,18 +66,18 @@ namespace OBRELIA.Obdario.NetManager.Driver
 
                     lock (TargetHosts)
                     {
-                        foreach (var i in TargetHosts)
+                        foreach (var targetHost in TargetHosts)
                         {
                             // Skip host that has currently a connection open
                             bool isConnected;
                             lock (CurrentConnections)
                             {
-                                isConnected = CurrentConnections.Contains(i.Key);
+                                isConnected = CurrentConnections.Contains(targetHost.Key);
                             }
-                            if (!isConnected && i.Value < nextTime)
+                            if (!isConnected && targetHost.Value < nextTime)
                             {
-                                nextHost = (WlanAddress)i.Key;
-                                nextTime = i.Value;
+                                nextHost = (WlanAddress)targetHost.Key;
+                                nextTime = targetHost.Value;
                             }
                         }
                     }

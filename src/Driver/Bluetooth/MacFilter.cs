@@ -71,8 +71,8 @@ namespace OBRELIA.Obdario.NetManager.Driver.Bluetooth
             string mac = address.ToString();
             if (Enabled) {
                 lock (_macFilter) {
-                    foreach (string line in _macFilter) {
-                        if (Regex.IsMatch(mac, line, RegexOptions.IgnoreCase)) {
+                    foreach (string pattern in _macFilter) {
+                        if (Regex.IsMatch(mac, pattern, RegexOptions.IgnoreCase)) {
                             return true;
                         }
                     }

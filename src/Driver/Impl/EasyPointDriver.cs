@@ -142,7 +142,7 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl
                 log.Info("EasyPoint had no connection in interval => reset");
                 try
                 {
-                    // EasyPoint dances to its own batoken, we have to use telnet ...
+                    // EasyPoint dances to its own tune, we have to use telnet ...
                     using TcpClient client = new TcpClient();
                     client.Connect(_address.IpAddress, 23);
 

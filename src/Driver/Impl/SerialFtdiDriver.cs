@@ -240,9 +240,9 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl
         private void ProgramFtdiToProgCable()
         {
                 FTDI.FT_DEVICE ftDevice = FTDI.FT_DEVICE.FT_DEVICE_UNKNOWN;
-                FTDI.FT_STATUS deviceTypeCode = _ftdiDevice.GetDeviceType(ref ftDevice);
+                FTDI.FT_STATUS ftStatus = _ftdiDevice.GetDeviceType(ref ftDevice);
 
-                if (deviceTypeCode != FTDI.FT_STATUS.FT_OK)
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     return;
                 }
