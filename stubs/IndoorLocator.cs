@@ -324,12 +324,3 @@ namespace OBRELIA.Obdario.IndoorLocator.Api
         }
     }
 }
-
-namespace IndoorLocator.Api
-{
-    // Imported by ObdarioBaseNetManager/Driver/AbstractPollingDriver.cs and ModulePositionsReceivedEventArgs.cs;
-    // no type of it is used. A namespace exists only with a type in it, so this one holds a marker.
-    internal static class NamespaceMarker
-    {
-    }
-}

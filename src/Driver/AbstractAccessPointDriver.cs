@@ -127,7 +127,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
         protected virtual void Init()
         {
             Log.Debug("Init");
-            TimClock = new Timer(timClock_TimerCallback, null, -1, -1);
+            TimClock = new Timer(timClock_TimerCallback, null, Timeout.Infinite, Timeout.Infinite);
             AccessPoint.LoggedIn += AccessPointOnLoggedIn;
             AccessPoint.Disconnected += AccessPointOnDisconnected;
         }
@@ -160,7 +160,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                     {
                         Log.InfoFormat("Error during connect: {0}", e.Message);
                         AccessPointConnectError?.Invoke(this, new AccessPointConnectErrorEventArgs(e));
-                        TimClock.Change(PollPeriod * 1000, -1);
+                        TimClock.Change(PollPeriod * 1000, Timeout.Infinite);
                         return;
                     }
                 }
@@ -199,7 +199,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
                         AccessPoint.Disconnect();
                     }
                 }
-                TimClock.Change(PollPeriod * 1000, -1);
+                TimClock.Change(PollPeriod * 1000, Timeout.Infinite);
             }
         }
 
@@ -211,7 +211,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             Log.InfoFormat("ConnectionRepeatInterval {0}s", ConnectionRepeatInterval);
             Log.InfoFormat("ConnectionRetryInteravl {0}s", ConnectionRetryInterval); IsActive = true;
             ConfigurationChangedExceptionThrown = false;
-            TimClock.Change(500, -1);
+            TimClock.Change(500, Timeout.Infinite);
         }
 
         protected override void InternalStop()
@@ -220,7 +220,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             {
                 Log.Info("Stop");
                 IsActive = false;
-                TimClock.Change(-1, -1);
+                TimClock.Change(Timeout.Infinite, Timeout.Infinite);
                 AccessPoint.Disconnect();
             }
         }
@@ -232,11 +232,11 @@ namespace OBRELIA.Obdario.NetManager.Driver
                 // stop and remove timer, if it already exists (instead adding a second timer)
                 if (_connectionTimeoutTimers.ContainsKey(moduleAddress))
                 {
-                    _connectionTimeoutTimers[moduleAddress].Change(-1, -1);
+                    _connectionTimeoutTimers[moduleAddress].Change(Timeout.Infinite, Timeout.Infinite);
                     _connectionTimeoutTimers[moduleAddress].Dispose();
                     _connectionTimeoutTimers.Remove(moduleAddress);
                 }
-                Timer timer = new Timer(TimeoutTimerCallback, moduleAddress, timeoutInSeconds * 1000, -1);
+                Timer timer = new Timer(TimeoutTimerCallback, moduleAddress, timeoutInSeconds * 1000, Timeout.Infinite);
                 _connectionTimeoutTimers[moduleAddress] = timer;
             }
         }
@@ -247,7 +247,7 @@ namespace OBRELIA.Obdario.NetManager.Driver
             {
                 if (_connectionTimeoutTimers.ContainsKey(btAddress))
                 {
-                    _connectionTimeoutTimers[btAddress].Change(-1, -1);
+                    _connectionTimeoutTimers[btAddress].Change(Timeout.Infinite, Timeout.Infinite);
                     _connectionTimeoutTimers[btAddress].Dispose();
                     _connectionTimeoutTimers.Remove(btAddress);
                 }

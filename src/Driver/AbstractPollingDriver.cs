@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using IndoorLocator.Api;
+using OBRELIA.Obdario.IndoorLocator.Api;
 using log4net;
 using OBRELIA.Obdario.CrashRemote;
 using OBRELIA.Obdario.NetManager.Mekm;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using IndoorLocator.Api;
+using OBRELIA.Obdario.IndoorLocator.Api;
 
 namespace OBRELIA.Obdario.NetManager.Driver
 {

@@ -25,11 +25,11 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl.Util
 
 			if (newStopBits == 1)
 			{
-				stopBits = (byte)FTDI.FT_STOP_BITS.FT_STOP_BITS_1;
+				stopBits = FTDI.FT_STOP_BITS.FT_STOP_BITS_1;
 			}
 			else if(newStopBits == 2)
 			{
-				stopBits = (byte)FTDI.FT_STOP_BITS.FT_STOP_BITS_2;
+				stopBits = FTDI.FT_STOP_BITS.FT_STOP_BITS_2;
 			}
 			else
 			{
@@ -40,18 +40,18 @@ namespace OBRELIA.Obdario.NetManager.Driver.Impl.Util
 
 			if (newDataBits == 7)
 			{
-				dataBits = (byte)FTDI.FT_DATA_BITS.FT_BITS_7;
+				dataBits = FTDI.FT_DATA_BITS.FT_BITS_7;
 			}
 			else if (newDataBits == 8)
 			{
-				dataBits = (byte)FTDI.FT_DATA_BITS.FT_BITS_8;
+				dataBits = FTDI.FT_DATA_BITS.FT_BITS_8;
 			}
 			else
 			{
 				throw new NotSupportedException();
 			}
 
-			CheckFtdiReturnCode(_ftdiDevice.SetDataCharacteristics(dataBits, stopBits, (byte)FTDI.FT_PARITY.FT_PARITY_NONE));
+			CheckFtdiReturnCode(_ftdiDevice.SetDataCharacteristics(dataBits, stopBits, FTDI.FT_PARITY.FT_PARITY_NONE));
 			_databits = newDataBits;
 			_stopbits = newStopBits;
 		}
