@@ -56,13 +56,13 @@ namespace OBRELIA.Obdario.NetManager.Driver
             SendModuleInfo(bluetoothModuleEventArgs.Address, ModuleInfoEventArgs.ModuleAction.Connecting);
         }
 
-        private void Ap3201OnModuleConnected(object sender, ModuleConnectedEvegtArgs moduleConnectedEvegtArgs)
+        private void Ap3201OnModuleConnected(object sender, ModuleConnectedEventArgs moduleConnectedEventArgs)
         {
-            StopConnectionTimeoutTimer(moduleConnectedEvegtArgs.BluetoothAddress);
+            StopConnectionTimeoutTimer(moduleConnectedEventArgs.BluetoothAddress);
             new Thread(() =>
             {
                 Thread.CurrentThread.IsBackground = true;
-                var btModule = moduleConnectedEvegtArgs.BluetoothAddress;
+                var btModule = moduleConnectedEventArgs.BluetoothAddress;
                 TcpClient tcpConnection = null;
                 try
                 {
@@ -78,10 +78,10 @@ namespace OBRELIA.Obdario.NetManager.Driver
                             SendTimeout = 5000,
                             ReceiveTimeout = 5000
                         };
-                        Log.Debug($"Connecting to {moduleConnectedEvegtArgs.TcpHost}:{moduleConnectedEvegtArgs.TcpPort}");
-                        tcpConnection.Connect(moduleConnectedEvegtArgs.TcpHost,
-                            moduleConnectedEvegtArgs.TcpPort);
-                        Log.Debug($"Connected to {moduleConnectedEvegtArgs.TcpHost}:{moduleConnectedEvegtArgs.TcpPort}");
+                        Log.Debug($"Connecting to {moduleConnectedEventArgs.TcpHost}:{moduleConnectedEventArgs.TcpPort}");
+                        tcpConnection.Connect(moduleConnectedEventArgs.TcpHost,
+                            moduleConnectedEventArgs.TcpPort);
+                        Log.Debug($"Connected to {moduleConnectedEventArgs.TcpHost}:{moduleConnectedEventArgs.TcpPort}");
                         // Successfull, arrange next try and notify client class
                         ScheduleNextConnectTry(btModule, DateTime.Now.AddSeconds(ConnectionRepeatInterval));
                         cs3Connection = new IoControllerConnection(tcpConnection.Client);

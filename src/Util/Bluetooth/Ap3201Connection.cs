@@ -46,7 +46,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
         public event System.EventHandler NeighborhoodUpdated;
         public override event EventHandler<BluetoothModuleEventArgs> ModuleFound;
         public event EventHandler<BluetoothModuleEventArgs> ModuleConnecting;
-        public event EventHandler<ModuleConnectedEvegtArgs> ModuleConnected;
+        public event EventHandler<ModuleConnectedEventArgs> ModuleConnected;
         public event EventHandler<BluetoothModuleEventArgs> ModuleConnectError;
 
         /// <summary>
@@ -145,18 +145,18 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
 
                 for (int i = 0; i < 20; i++)
                 {
-                    string sdpCountLine = InStream.ReadLine();
-                    if (sdpCountLine == null) throw new InvalidDataException("SDP line expected");
-                    if (sdpCountLine.StartsWith("SDP "))
+                    string sdpLine = InStream.ReadLine();
+                    if (sdpLine == null) throw new InvalidDataException("SDP line expected");
+                    if (sdpLine.StartsWith("SDP "))
                     {
-                        int sdpCount = int.Parse(sdpCountLine.Substring(4));
+                        int sdpCount = int.Parse(sdpLine.Substring(4));
                         Log.Debug($"Found {sdpCount} SDP services");
                         bool hasSdpSpp = false;
                         for (int j = 0; j < sdpCount; ++j)
                         {
-                            sdpCountLine = InStream.ReadLine();
-                            if (sdpCountLine == null) throw new InvalidDataException("SDP data line expected");
-                            var parts = sdpCountLine.Split(new[] {' '}, 5);
+                            sdpLine = InStream.ReadLine();
+                            if (sdpLine == null) throw new InvalidDataException("SDP data line expected");
+                            var parts = sdpLine.Split(new[] {' '}, 5);
                             if ("1".Equals(parts[3]) && "SERIALPORT".Equals(parts[2]))
                             {
                                 if (!hasSdpSpp)
@@ -344,7 +344,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
                                 _slotModules[slot] = moduleBtAddress;
                             }
                             ModuleConnected?.Invoke(this,
-                                new ModuleConnectedEvegtArgs
+                                new ModuleConnectedEventArgs
                                 {
                                     BluetoothAddress = moduleBtAddress,
                                     TcpHost = _hostname,
@@ -416,7 +416,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
                                 Log.DebugFormat("CONNECT, slot {0}, TCP port {1}", slot, port);
                             }
                             ModuleConnected?.Invoke(this,
-                                new ModuleConnectedEvegtArgs
+                                new ModuleConnectedEventArgs
                                 {
                                     BluetoothAddress = address,
                                     TcpHost = _hostname,
@@ -559,7 +559,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Bluetooth
         }
     }
 
-    class ModuleConnectedEvegtArgs : EventArgs
+    class ModuleConnectedEventArgs : EventArgs
     {
         public BluetoothAddress BluetoothAddress { get; set; }
         public bool IsInitiatedByModule { get; set; }

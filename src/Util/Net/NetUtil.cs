@@ -36,16 +36,16 @@ namespace OBRELIA.Obdario.NetManager.Util.Net
                 throw new FormatException("Requires string of length 17");
             }
 
-            var hexperation = "";
+            var undelimitedMac = "";
 
             for (var i = 0; i < 6; i++)
             {
-                hexperation = hexperation + delimitedMac.Substring(3 * i, 2);
+                undelimitedMac = undelimitedMac + delimitedMac.Substring(3 * i, 2);
             }
 
             try
             {
-                return PhysicalAddress.Parse(hexperation.ToUpper());
+                return PhysicalAddress.Parse(undelimitedMac.ToUpper());
             }
             catch (FormatException)
             {

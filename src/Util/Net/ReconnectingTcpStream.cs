@@ -99,7 +99,7 @@ namespace OBRELIA.Obdario.NetManager.Util.Net
                 throw new System.IO.IOException("Socket already closed.");
             }
 
-            if (_client.Connected == true)
+            if (_client.Connected)
             {
                 try
                 {
